@@ -1,0 +1,10 @@
+namespace MiraVo.WebRequest
+{
+    /// <summary>
+    /// Creates requests so tests can return canned responses without a network.
+    /// </summary>
+    public interface IWebClient
+    {
+        IWebRequest CreateRequest(string url);
+    }
+}
