@@ -17,9 +17,16 @@ using GarneBex;
 using System.Configuration;
 using GuiV1.Windows;
 using System.Diagnostics;
+using System.Collections.Generic;
+using Zenlavo;
 
 namespace GarneBex
 {
+    /// <summary>
+    /// ActiveClient is a static helper for the updater: it fetches and verifies signed update
+    /// manifests and packages, extracts a package, starts the installer, and answers commands on
+    /// the local pipe.
+    /// </summary>
 	public static class ActiveClient
 	{
 		private static AsymmetricKeyParameter _publicKey;
@@ -255,6 +262,7 @@ namespace GarneBex
 			string mainExeFilename = Ctx.Env.CurrentExePath;
 			// The installer gets the running exe path so it knows what to update. /silent is added
 			// only when isSilent is true.
+            // For example, this gives: /update "C:\App\app.exe" /silent
 			string args = "/update \"" + mainExeFilename + "\"" + (isSilent ? " /silent" : "");
 
 			Ctx.Log.WriteLine("[Updater] Starting process...");

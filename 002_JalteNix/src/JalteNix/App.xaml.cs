@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace JalteNix
+{
+    public partial class App : Application
+    {
+    }
+}
