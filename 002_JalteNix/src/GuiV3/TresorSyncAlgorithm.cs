@@ -570,7 +570,7 @@ namespace GuiV3
         }
     }
 
-    public class TresorSyncAlgorithmOld : ITresorSyncAlgorithmOld
+    public class TresorSyncAlgorithmOld : ITresorSyncAlgorithm
     {
         public TresorSyncDataOld SyncData { get; protected set; }
         public int BackoffLevel { get; set; }
@@ -603,11 +603,11 @@ namespace GuiV3
 
     public class TresorSyncDataOld
     {
-        public SyncManagerOld SyncMan { get; protected set; }
-        public ISyncTresorOld Tresor { get; protected set; }
+        public SyncManager SyncMan { get; protected set; }
+        public ISyncTresor Tresor { get; protected set; }
         public ThreadPoolJobOld Job { get; protected set; }
 
-        public ITresorSyncAlgorithmOld Algorithm { get; protected set; }
+        public ITresorSyncAlgorithm Algorithm { get; protected set; }
 
         public bool IsTresorActive { get; set; }
         /// <summary>
@@ -616,7 +616,7 @@ namespace GuiV3
         /// </summary>
         public bool CanBeDeleted { get { return !IsTresorActive && !Job.IsRunning; } }
 
-        public TresorSyncDataOld(SyncManagerOld syncMan, ISyncTresorOld tresor, Func<TresorSyncDataOld, ITresorSyncAlgorithmOld> algFactory)
+        public TresorSyncDataOld(SyncManager syncMan, ISyncTresor tresor, Func<TresorSyncDataOld, ITresorSyncAlgorithm> algFactory)
         {
             SyncMan = syncMan;
             Tresor = tresor;

@@ -67,20 +67,20 @@ namespace JalteNix
                                };
 
             WaitingControlModel = new WaitingControlModel();
-            // Reaching FINISHED stops polling. Any other state restarts polling with a fresh start
+            // Reaching Stopped stops polling. Any other state restarts polling with a fresh start
             // time, but only if the timer is currently stopped, so repeated state changes do not
             // reset the schedule.
             WaitingControlModel.OnPropertyChanged(
                 x => x.State,
                 () =>
                     {
-                        if (WaitingControlModel.State == State.FINISHED)
+                        if (WaitingControlModel.State == WaitingControlModel.States.Stopped)
                         {
                             Timer.Stop(false);
                         }
                         else
                         {
-                            if (Timer.Status == ThreadTimer.TimerStatus.Stopped)
+                            if (Timer.Status == ThreadTimer.Statuses.Stopped)
                             {
                                 StartTime = DateTime.Now;
                                 Timer.DefaultWaitTimeMs = 5000;

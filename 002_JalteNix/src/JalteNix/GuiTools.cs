@@ -156,7 +156,7 @@ namespace JalteNix
 
 		public static bool DisableGuiThreadInvoke = false;
 
-		public static void Busy(Action async, Action sync, Action<bool> busySetter = null, Action<Exception> exceptionHandler = null) {
+		public static void Busy(Action async, Action sync = null, Action<bool> busySetter = null, Action<Exception> exceptionHandler = null) {
 			Busy<object>(() => {async(); return null;}, sync != null ? x=>sync() : (Action<object>)null, busySetter, exceptionHandler);
 		}
 

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Security;
 using System.Threading;
 using Zenlavo.Facade;
-using Zenlavo.Facade.Net.Http;
 using MiraVo.ExtensionMethods;
 using MiraVo;
 using JalteNix;

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CoreLib;
 using MiraVo;
 using MiraVo.ExtensionMethods;
-using CtxPeerUiClassic.Model;
 using JalteNix.GuiTest;
 using JalteNix.Model;
 using JalteNix.ViewModels;

@@ -10,9 +10,7 @@ using System.Windows;
 using JalteNix.MvvmFw;
 using JalteNix.Model;
 using MiraVo;
-using JalteNix.Properties;
 using GarneBex;
-using ZenlavoBackendExchange;
 
 
 

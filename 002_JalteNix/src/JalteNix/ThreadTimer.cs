@@ -280,8 +280,10 @@ namespace JalteNix
 
                 lock (this)
                 {
-                    delay = (int)(nextRunTime - DateTime.Now).TotalMilliseconds;
-                    waitIndefinitely = delay < 0;
+                    // MaxValue (nothing scheduled) waits without a timeout; a far time is capped
+                    // so the cast to int cannot overflow into a negative, "due" delay.
+                    delay = nextRunTime == DateTime.MaxValue ? -1 : (int)Math.Min((nextRunTime - DateTime.Now).TotalMilliseconds, int.MaxValue);
+                    waitIndefinitely = nextRunTime != DateTime.MaxValue && delay < 0;
 
                     // The time has passed, so the job is due. nextRunTime is cleared before Action
                     // runs, so Action can set a new time that the loop then sees.

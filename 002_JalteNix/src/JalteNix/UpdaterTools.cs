@@ -6,7 +6,6 @@ using MiraVo;
 using MiraVo.FileSystem;
 using MiraVo.Processes;
 using GarneBex;
-using GarneBex;
 
 namespace JalteNix
 {

@@ -11,8 +11,11 @@ using Zenlavo.Facade;
 
 namespace JalteNix
 {
-    public class UsageAndLogReporter
+    public class UsageAndLogReporter : GuiV3.ISyncErrorCountProvider
     {
+        int GuiV3.ISyncErrorCountProvider.CallCount { get { return LastSyncCallCount; } }
+        int GuiV3.ISyncErrorCountProvider.ErrorCount { get { return LastSyncErrorCount; } }
+
         public Func<bool, CloudPerfStat> GetCloudPerfStat { get; protected set; }
         public int LastSyncErrorCount { get; protected set; }
         public int LastSyncCallCount { get; protected set; }

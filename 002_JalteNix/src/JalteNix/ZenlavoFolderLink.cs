@@ -7,7 +7,6 @@ namespace JalteNix
 
     using Monitor.Core.Utilities;
 
-    using JalteNix.OS.Windows;
 
     public class JunctionPointLinkManager : ITresorLinkManager
     {

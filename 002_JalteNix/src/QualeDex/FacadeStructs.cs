@@ -252,4 +252,104 @@ namespace QualeDex {
         }
     }
 
+    public struct tres_message_errors_t
+    {
+        public int networkErrorHappened;
+    }
+
+    /// <summary>
+    /// Released by tres_free_share_request_array, which frees the items and their buffers too.
+    /// </summary>
+    public struct tres_share_request_array_t
+    {
+        public uint count;
+        public IntPtr itemsArray;
+    }
+
+    /// <summary>
+    /// inviterCert holds PEM text; handshakeSerial is the raw serial that accept, decline and
+    /// remove take back. isPasswordProtected is a four-byte BOOL.
+    /// </summary>
+    public struct tres_share_request_t
+    {
+        public tres_wstring_t cloudName;
+        public tres_wstring_t groupName;
+        public tres_wstring_t groupUri;
+        public tres_bytearray_t inviterCert;
+        public tres_wstring_t inviterEmail;
+        public tres_wstring_t inviterName;
+        public uint pendingState;
+        [MarshalAs(UnmanagedType.Bool)]
+        public bool isPasswordProtected;
+        public uint numberOfUsers;
+        public uint permission;
+        public ulong sizeInBytes;
+        public tres_bytearray_t handshakeSerial;
+    }
+
+    public struct tres_cloud_auth_method_t
+    {
+        public uint type;
+        public tres_wstring_t data;
+    }
+
+    public struct tres_cloud_auth_method_array_t
+    {
+        public uint count;
+        public IntPtr itemsArray;
+    }
+
+    public struct tres_cloud_t
+    {
+        public tres_wstring_t cloudName;
+        public tres_wstring_t userName;
+        public ulong usedBytes;
+        public ulong maxBytes;
+        public float percentUsed;
+        public tres_cloud_auth_method_array_t authMethods;
+    }
+
+    /// <summary>
+    /// Released by tres_free_cloud_array together with each cloud's auth methods.
+    /// </summary>
+    public struct tres_cloud_array_t
+    {
+        public uint count;
+        public IntPtr itemsArray;
+    }
+
+    /// <summary>
+    /// Counters since the last reset; startTime and endTime are seconds since 1970.
+    /// </summary>
+    public struct tres_cloud_perf_stat_t
+    {
+        public ulong uploadedFilesCountWoConflict;
+        public ulong uploadedBytesWoConflict;
+        public ulong etagConflictCountBeforeUpload;
+        public ulong etagConflictCountAfterUpload;
+        public ulong etagConflictedBytes;
+        public ulong downloadedFilesCount;
+        public ulong downloadedBytes;
+        public ulong createdFilesCount;
+        public ulong createdTresorsCount;
+        public ulong networkErrorCount;
+        public ulong overloadedErrorCount;
+        public ulong getChangesCount;
+        public ulong googleAPICallCount;
+        public long startTime;
+        public long endTime;
+    }
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void tres_cb_file_status_callback(tres_wstring_t message, uint fileType, uint syncActionType, tres_wstring_t relPath, float position, tres_wstring_t groupUri, int finished, int isError);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void tres_cb_item_changed_callback(tres_changed_item_t itemChangedData);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void tres_cb_local_state_changed_callback(tres_wstring_t tresorUri, uint localState);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void tres_cb_version_status_callback(uint versionStatus);
+
 }

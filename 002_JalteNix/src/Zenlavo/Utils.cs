@@ -102,7 +102,7 @@ namespace Zenlavo
         /// Creates every missing parent directory and returns the absolute path. Relative names
         /// resolve against the current working directory.
         /// </summary>
-        public static string ProvidePath(string filename)
+        public static string ProvidePath(this string filename)
         {
             filename = Path.GetFullPath(filename);
 
@@ -128,7 +128,7 @@ namespace Zenlavo
         /// Null becomes an empty string rather than a lone backslash, so concatenating with a file
         /// name still yields a relative name.
         /// </summary>
-        public static string FixPath(string path)
+        public static string FixPath(this string path)
         {
             if (path == null)
             {

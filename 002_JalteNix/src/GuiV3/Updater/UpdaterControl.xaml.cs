@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using MiraVo;
-using MiraVo.Update;
 using MiraVo.ExtensionMethods;
 
 namespace GuiV3.Updater

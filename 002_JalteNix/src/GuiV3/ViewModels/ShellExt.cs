@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using JalteNix;
 using JalteNix.Model;
 using GarneBex;
-using ZenlavoLib.Facade;
 using Newtonsoft.Json;
 using System.Diagnostics.Contracts;
 using JalteNix.ViewModels;
@@ -228,7 +227,7 @@ namespace GuiV3.ViewModels
                                 if (tresorVM != null)
                                     GuiTools.RunOnGuiThread(() =>
                                         {
-                                            tresorVM.UsersModel.ChangePermissionsClicked(isInCompactView: true);
+                                            tresorVM.UsersModel.ChangePermissionsClicked(isUserAddVisible: true);
                                         });
                             }
                         }

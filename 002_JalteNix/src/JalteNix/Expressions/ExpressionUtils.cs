@@ -6,13 +6,13 @@ namespace JalteNix.Expressions
     /// <summary>
     /// Expression Utilities
     /// </summary>
-    internal class ExpressionUtils
+    internal static class ExpressionUtils
     {
         /// <summary>
         /// Returns the Name of the referenced property/field/method. Useful for OnPropertyChangedNotifications and such.
         /// </summary>
         /// <param name="expression">The expression to be evaluated</param>
-        public static string PropertyToString(Expression expression)
+        public static string PropertyToString(this Expression expression)
         {
             Expression x = expression;
 

@@ -9,6 +9,7 @@ using JalteNix.Model;
 using JalteNix.Facade;
 using System.Windows;
 using DDay.Base;
+using FacadeDelegates = JalteNix.Facade.FacadeDelegates;
 
 namespace JalteNix.GuiTest
 {

@@ -10,7 +10,6 @@ namespace JalteNix.Model
 
     using MiraVo;
 
-    using GuiV3.Misc;
 
     using Newtonsoft.Json;
 

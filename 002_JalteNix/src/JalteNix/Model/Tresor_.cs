@@ -508,7 +508,7 @@ namespace JalteNix.Model
                 if (FileSizeWarningVisible)
                     Manager.ShowFileSizeWarning();
 
-                if (!CurrentUser.Role.HasValue) return;
+                if (CurrentUser.Role == UserRole.NotSet) return;
             }
             catch{}
         }

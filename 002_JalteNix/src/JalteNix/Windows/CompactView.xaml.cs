@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Input;
 using JalteNix.ViewModels;
-using JalteNix.Windows.MainWindow;
 using Zenlavo.NullExtensionHelpers;
 
 namespace JalteNix.Windows

@@ -5,9 +5,6 @@ using JalteNix.ViewModels;
 using System.Windows.Forms;
 using JalteNix.Model;
 using JalteNix.MvvmFw;
-using Zenlavo.ExtensionHelpers;
-using Zenlavo.Logger;
-using Zenlavo.DebugHelpers;
 using MessageBox = System.Windows.MessageBox;
 using Zenlavo.NullExtensionHelpers;
 

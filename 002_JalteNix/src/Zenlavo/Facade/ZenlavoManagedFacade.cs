@@ -9,7 +9,6 @@ using System.Security;
 using JalteNix.Facade;
 using JalteNix.Facade.FacadeDelegates;
 using JalteNix;
-using JalteNix.Communication;
 
 namespace Zenlavo.Facade
 {
@@ -99,12 +98,17 @@ namespace Zenlavo.Facade
             return result;
         }
 
+        static tres_cb_file_status_callback _fileStatusCb;
+        static tres_cb_item_changed_callback _itemChangedCb;
+        static tres_cb_local_state_changed_callback _localStateChangedCb;
+        static tres_cb_version_status_callback _versionStatusCb;
+
         public static void InitCallbacks()
         {
-            // The lambdas are handed straight to the native call and no managed field keeps them,
-            // so whether they stay reachable after this returns depends on the generated binding.
+            // The lambdas are kept in static fields, so they stay reachable for as long as the core
+            // may call them.
             Facade.tres_set_callbacks(
-                (message, fileType, syncActionType, relPath, position, groupUriF, finished, isError) =>
+                _fileStatusCb = (message, fileType, syncActionType, relPath, position, groupUriF, finished, isError) =>
                 {
                     if (FileStatusCallback != null)
                     {
@@ -121,21 +125,21 @@ namespace Zenlavo.Facade
                             isError == 1);
                     }
                 },
-                (itemChangedData) =>
+                _itemChangedCb = (itemChangedData) =>
                 {
                     if (RefreshItemsCallback != null)
                     {
                         RefreshItemsCallback((ChangedItemType)itemChangedData.type, itemChangedData.id.Convert());
                     }
                 },
-                (tresorUri, localState) =>
+                _localStateChangedCb = (tresorUri, localState) =>
                 {
                     if (LocalStateChangedCallback != null)
                     {
                         LocalStateChangedCallback(tresorUri.Convert(), (TresorLocalStatus)localState);
                     }
                 },
-                (versionStatus) =>
+                _versionStatusCb = (versionStatus) =>
                 {
                     if (VersionStatusCallback != null)
                     {

@@ -3,7 +3,6 @@ using System.Windows.Input;
 using JalteNix.MvvmFw;
 using QualeDex;
 using MiraVo;
-using MiraVo.Application;
 using MiraVo.ExtensionMethods;
 
 namespace JalteNix.Windows.RegisterPages

@@ -1,0 +1,495 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using GuiV3;
+using JalteNix.Facade;
+using JalteNix.GuiTest;
+using JalteNix.Model;
+using JalteNix.MvvmFw;
+using JalteNix.ViewModels;
+using JalteNix.Windows;
+using JalteNix.Windows.Popups;
+using MiraVo;
+using MiraVo.ExtensionMethods;
+using QualeDex;
+using Zenlavo.Facade;
+
+namespace JalteNix
+{
+    /// <summary>
+    /// The program's root view model: it owns the facade, the sign-in state, the tresor list and
+    /// the managers that keep it current, and it carries out what tresors, sharing and the tray
+    /// ask for.
+    /// </summary>
+    public class GuiModel : MvvmBase, ITresorRefreshProvider, ITresorManagerProvider, ISystrayManagerProvider
+    {
+        public static GuiModel Instance { get; protected set; }
+
+        public IFacade Facade { get; protected set; }
+        public LoginHandler LoginHandler { get; protected set; }
+        public TresorRefreshManager TresorRefreshManager { get; protected set; }
+        public SyncManager SyncManager { get; protected set; }
+        public FileModificationHandler FileModificationHandler { get; protected set; }
+        public UsageAndLogReporter UsageAndLogReporter { get; protected set; }
+        public TresorOSManager TresorOSManager { get; protected set; }
+        public SystrayManager SystrayManager { get; protected set; }
+        public MessageChecker MessageChecker { get; protected set; }
+        public WindowsManager WindowsManager { get; protected set; }
+
+        public SignInViewModel SignInViewModel { get; protected set; }
+        public RegisterWindowModel RegisterWindowModel { get; protected set; }
+        public SettingsViewModel SettingsViewModel { get; protected set; }
+        public NewUserModel NewUserModel { get; protected set; }
+        public PopupContainerModel PopupContainerModel { get; protected set; }
+
+        public ObservableCollection<ICompactViewItem> CompactViewItems { get; protected set; }
+        public ObservableCollection<User> AvailableUsers { get; protected set; }
+
+        private LocalProfileData _lpData = new LocalProfileData();
+        public LocalProfileData LpData
+        {
+            get { return _lpData; }
+            protected set { _lpData = value; NotifyPropertyChanged("LpData"); }
+        }
+
+        private User _currentUser;
+        public User CurrentUser
+        {
+            get { return _currentUser; }
+            set
+            {
+                if (_currentUser == value) return;
+                _currentUser = value;
+                NotifyPropertyChanged("CurrentUser");
+            }
+        }
+
+        private TresorSelector[] _firstSyncTresors;
+        public TresorSelector[] FirstSyncTresors
+        {
+            get { return _firstSyncTresors; }
+            set { _firstSyncTresors = value; NotifyPropertyChanged("FirstSyncTresors"); }
+        }
+
+        private TresorViewModel _selectedTresor;
+        /// <summary>
+        /// Selecting a tresor clears the selected share request, and the reverse.
+        /// </summary>
+        public TresorViewModel SelectedTresor
+        {
+            get { return _selectedTresor; }
+            set
+            {
+                if (_selectedTresor == value) return;
+                if (_selectedTresor != null) _selectedTresor.Tresor.IsSelectedTresor = false;
+                _selectedTresor = value;
+                if (value != null)
+                {
+                    value.Tresor.IsSelectedTresor = true;
+                    SelectedShareRequest = null;
+                }
+                NotifyPropertyChanged("SelectedTresor");
+            }
+        }
+
+        private ShareRequest _selectedShareRequest;
+        public ShareRequest SelectedShareRequest
+        {
+            get { return _selectedShareRequest; }
+            set
+            {
+                if (_selectedShareRequest == value) return;
+                _selectedShareRequest = value;
+                if (value != null) SelectedTresor = null;
+                NotifyPropertyChanged("SelectedShareRequest");
+            }
+        }
+
+        /// <summary>
+        /// The compact view's selection, split into SelectedTresor and SelectedShareRequest.
+        /// </summary>
+        public ICompactViewItem SelectedItem
+        {
+            get { return (ICompactViewItem)SelectedTresor ?? SelectedShareRequest; }
+            set
+            {
+                if (value is TresorViewModel) SelectedTresor = (TresorViewModel)value;
+                else if (value is ShareRequest) SelectedShareRequest = (ShareRequest)value;
+                NotifyPropertyChanged("SelectedItem");
+            }
+        }
+
+        public IEnumerable<Tresor> Tresors
+        {
+            get { lock (CompactViewItems) return CompactViewItems.OfType<TresorViewModel>().Select(x => x.Tresor).ToArray(); }
+        }
+
+        public bool IsLoggedIn { get { return LoginHandler.State == LoginHandler.States.LoggedIn; } }
+        public bool IsCoreActive { get { return IsLoggedIn; } }
+        public bool IsInternetAvail { get { return SyncManager.IsInternetAvail; } }
+        public string UserEmail { get { return CurrentUser == null ? null : CurrentUser.Email; } }
+
+        public PopupMsgBox WarningPopup
+        {
+            get { return WindowsManager.MainWindow == null ? null : WindowsManager.MainWindow.WarningPopup; }
+        }
+
+        /// <summary>
+        /// The facade that fake_facade asks for: the real core, or FakeFacade asking its
+        /// questions, or FakeFacade with its answers preset so that no dialog appears (auto signs
+        /// in from its secure store, nologin shows the sign-in window).
+        /// </summary>
+        public static IFacade CreateFacade(AppSettings.FakeFacadeOptions option)
+        {
+            if (option == AppSettings.FakeFacadeOptions.Real)
+                return new FacadeMethodWrapper();
+
+            var fake = new FakeFacade();
+            if (option == AppSettings.FakeFacadeOptions.Questions)
+                return fake;
+
+            fake.LazyCodeState.Value = FakeFacade.ItemState.NotExists;
+            fake.SecureStoreState.Value = option == AppSettings.FakeFacadeOptions.AutoLogin ? FakeFacade.ItemState.Good : FakeFacade.ItemState.NotExists;
+            fake.IsActivationOk.Value = true;
+            fake.IsNetworkError.Value = false;
+            fake.IsProfileExistsInCloud.Value = true;
+            fake.IsUserAlreadyExists.Value = false;
+            fake.DefaultUserStatus = UserStatus.Ready;
+            return fake;
+        }
+
+        public GuiModel(IFacade facade)
+        {
+            Instance = this;
+            Facade = facade;
+            CompactViewItems = new ObservableCollection<ICompactViewItem>();
+            AvailableUsers = new ObservableCollection<User>();
+            FirstSyncTresors = new TresorSelector[0];
+            PopupContainerModel = new PopupContainerModel();
+            NewUserModel = new NewUserModel();
+            WindowsManager = new WindowsManager(this);
+
+            LoginHandler = new LoginHandler(facade);
+            SignInViewModel = new SignInViewModel(LoginHandler);
+            RegisterWindowModel = new RegisterWindowModel(LoginHandler);
+            SettingsViewModel = new SettingsViewModel();
+            SettingsViewModel.LogoutCommand = new DelegateCommand(x => Logout());
+
+            UsageAndLogReporter = new UsageAndLogReporter(facade.GetCloudPerfStat, Path.Combine(Ctx.Env.ProgramDirectory, "logs"));
+            MessageChecker = new MessageChecker(facade, UsageAndLogReporter);
+            SyncManager = new SyncManager(data => new TresorSyncAlgorithm(data), MessageChecker, UsageAndLogReporter);
+            if (AppSettings.DebugSyncManIntervals)
+            {
+                SyncManager.SharedTresorWaitTime = TimeSpan.FromSeconds(5);
+                SyncManager.NotSharedTresorWaitTime = TimeSpan.FromSeconds(10);
+                SyncManager.UserNotHereWaitTime = TimeSpan.FromSeconds(20);
+                SyncManager.InternetNotAvailWaitTime = TimeSpan.FromSeconds(30);
+                SyncManager.UnmountedNotSelectedTresorWaitTime = TimeSpan.FromSeconds(10);
+                SyncManager.UnmountedSelectedTresorWaitTime = TimeSpan.FromSeconds(5);
+            }
+            FileModificationHandler = new FileModificationHandler(facade, SyncManager, () => Tresors.ToArray());
+            TresorRefreshManager = new TresorRefreshManager(this);
+            TresorOSManager = new TresorOSManager(this);
+            SystrayManager = new SystrayManager(this);
+            SyncManager.OnInternetAvailabilityChanged = () => SystrayManager.RefreshTrayTooltip();
+
+            facade.RefreshItemsCallback += (type, id) => { if (IsLoggedIn) TresorRefreshManager.RefreshGroups(); };
+            facade.LocalStateChangedCallback += (uri, state) =>
+                GuiTools.RunOnGuiThread(() =>
+                {
+                    var tresor = Tresors.FirstOrDefault(x => x.TresorUri == uri);
+                    if (tresor != null) tresor.LocalStatus = state;
+                    SystrayManager.RefreshTrayTooltip();
+                }, false);
+            facade.FileStatusCallback += (message, fileType, syncAction, relPath, position, groupUri, finished, isError) =>
+                GuiTools.RunOnGuiThread(() =>
+                {
+                    var tresor = Tresors.FirstOrDefault(x => x.TresorUri == groupUri);
+                    if (tresor != null) tresor.OnFileStatusChanged(message, fileType, syncAction, relPath, position, finished, isError);
+                }, false);
+
+            LoginHandler.OnPropertyChanged(x => x.State, OnLoginStateChanged);
+        }
+
+        /// <summary>
+        /// Initializes the core and signs in from the stored login when there is one; runs on a
+        /// worker thread.
+        /// </summary>
+        public void Start()
+        {
+            Ctx.Thread.Create(() => Ctx.Exception.TryDo(LoginHandler.StartInit), "LoginInit", true).Start();
+        }
+
+        void OnLoginStateChanged()
+        {
+            if (LoginHandler.State == LoginHandler.States.LoggedIn)
+                OnLoggedIn();
+            NotifyPropertyChanged("IsLoggedIn");
+            GuiTools.RunOnGuiThread(() =>
+            {
+                WindowsManager.OnLoginStateChanged(LoginHandler.State);
+                SystrayManager.RefreshTrayTooltip();
+            }, false);
+        }
+
+        /// <summary>
+        /// What the core needs before group calls, then the tresors and the timers.
+        /// </summary>
+        void OnLoggedIn()
+        {
+            var email = Facade.RpGetUserEmail();
+            Facade.LpInit(GuiTools.GetUserProfilePath(email) + "local\\");
+            LpData = LocalProfileData.Load(Facade);
+            Facade.InitGroups();
+            CurrentUser = new User { Email = email, Name = Facade.RpGetUsername() };
+            TresorRefreshManager.Reset();
+            TresorRefreshManager.RefreshGroups();
+            SyncManager.Start();
+            MessageChecker.Start();
+            UsageAndLogReporter.Start();
+        }
+
+        /// <summary>
+        /// Stops what signing in started; the core is kept for the next sign-in.
+        /// </summary>
+        public void StopServices()
+        {
+            MessageChecker.Stop();
+            SyncManager.Stop();
+            UsageAndLogReporter.Stop();
+            TresorRefreshManager.Reset();
+        }
+
+        /// <summary>
+        /// Forgets the stored login and returns to the sign-in window.
+        /// </summary>
+        public void Logout()
+        {
+            StopServices();
+            Facade.DeleteSecureStoreData();
+            lock (CompactViewItems) CompactViewItems.Clear();
+            SelectedTresor = null;
+            SelectedShareRequest = null;
+            CurrentUser = null;
+            LoginHandler.GoToLoginScreen();
+        }
+
+        /// <summary>
+        /// At exit: the timers stop and the core is disposed.
+        /// </summary>
+        public void Shutdown()
+        {
+            StopServices();
+            Facade.CoreDispose();
+        }
+
+        #region ITresorRefreshProvider
+
+        public ShareRequest[] GetShareRequest() { return Facade.GetShareRequests(); }
+        public TresorBase[] GetTresors() { return Facade.GetGroups(); }
+        public User[] GetUsers() { return Facade.GetUsers(); }
+
+        public void OnNewInvitation(ShareRequest sr)
+        {
+            SystrayManager.ShowNewInvitationBalloon(sr, () =>
+            {
+                OpenZenlavo();
+                SelectedShareRequest = sr;
+            });
+        }
+
+        public void OnRefreshed()
+        {
+            if (SelectedTresor != null && !CompactViewItems.Contains(SelectedTresor))
+                SelectedTresor = null;
+            if (SelectedShareRequest != null && !CompactViewItems.Contains(SelectedShareRequest))
+                SelectedShareRequest = null;
+            SystrayManager.RefreshTrayTooltip();
+        }
+
+        #endregion
+
+        #region ITresorManager
+
+        public void Mount(Tresor t, string localPath)
+        {
+            Facade.MountTresor(t.TresorUri, localPath);
+            TresorRefreshManager.RefreshGroups();
+        }
+
+        /// <summary>
+        /// Unless the disable-syncing popup kept it, the local folder goes too.
+        /// </summary>
+        public void Unmount(Tresor t)
+        {
+            var localPath = t.LocalPath;
+            Facade.UnmountTresor(t.TresorUri);
+            if (!PopupContainerModel.KeepLocalFolder && localPath != null && Directory.Exists(localPath))
+                Directory.Delete(localPath, true);
+            TresorRefreshManager.RefreshGroups();
+        }
+
+        /// <summary>
+        /// Schedules the tresor's sync now and waits until it has run (its sync time is set).
+        /// </summary>
+        public void SyncNow(Tresor t)
+        {
+            var done = new System.Threading.ManualResetEvent(false);
+            System.ComponentModel.PropertyChangedEventHandler handler = (s, e) => { if (e.PropertyName == "LastSyncTime") done.Set(); };
+            t.PropertyChanged += handler;
+            t.MustPush = true;
+            SyncManager.SyncNow(t);
+            done.WaitOne(TimeSpan.FromMinutes(10));
+            t.PropertyChanged -= handler;
+        }
+
+        public void LeaveTresor(Tresor t)
+        {
+            Facade.LeaveTresor(t.TresorUri);
+            TresorRefreshManager.RefreshGroups();
+        }
+
+        public void DeleteTresor(Tresor t)
+        {
+            if (!Facade.DeleteTresor(t.TresorUri))
+                ShowMessagePopup("Could not delete \"" + t.Name + "\". Please try again later!");
+            TresorRefreshManager.RefreshGroups();
+        }
+
+        public string GetNameForEmail(string email)
+        {
+            if (CurrentUser != null && CurrentUser.Email == email && !string.IsNullOrEmpty(CurrentUser.Name)) return CurrentUser.Name;
+            var user = AvailableUsers.FirstOrDefault(x => x.Email == email);
+            return user == null || string.IsNullOrEmpty(user.Name) ? email : user.Name;
+        }
+
+        public void OnFileChanged(Tresor t, string filename, bool deleted)
+        {
+            FileModificationHandler.OnFileChanged(t, filename, deleted);
+        }
+
+        public void ShowFileSizeWarning()
+        {
+            SystrayManager.ShowFileSizeWarning();
+        }
+
+        #endregion
+
+        #region ITresorUsersManager
+
+        /// <summary>
+        /// Carries out the role change of one member: a Role of None is an invite, a NewRole of
+        /// None a removal (of a pending user, or of a member), anything else a new permission.
+        /// On success Role takes the new value.
+        /// </summary>
+        public bool SetPermissions(Tresor tresor, TresorUserState user)
+        {
+            var email = user.User.Email;
+            bool ok;
+            if (user.Role == UserRole.None)
+                ok = Facade.InviteUser(tresor.TresorUri, new UserPermission { Email = email, UserRole = user.NewRole, IsPending = true }, user.PairingPassword);
+            else if (user.NewRole == UserRole.None && user.IsPending)
+            {
+                Facade.RemovePendingUser(tresor.TresorUri, email);
+                ok = true;
+            }
+            else if (user.NewRole == UserRole.None)
+                ok = Facade.RemoveUser(tresor.TresorUri, email);
+            else
+                ok = Facade.ChangePermission(tresor.TresorUri, new UserPermission { Email = email, UserRole = user.NewRole });
+
+            if (ok)
+            {
+                user.Role = user.NewRole;
+                TresorRefreshManager.RefreshGroups();
+            }
+            return ok;
+        }
+
+        #endregion
+
+        #region Windows and popups
+
+        public void OpenZenlavo()
+        {
+            GuiTools.RunOnGuiThread(() => WindowsManager.ShowMainWindow(), true);
+        }
+
+        public void ShowMessagePopup(string message)
+        {
+            GuiTools.RunOnGuiThread(() =>
+            {
+                var pm = PopupContainerModel;
+                pm.Reset();
+                pm.MessageBoxText = message;
+                pm.OkAction = () => true;
+                pm.SelectedPopup = PopupContainerPopups.MessageBox;
+            }, true);
+        }
+
+        public void ShowBetaVersionMessage()
+        {
+            ShowMessagePopup("This function is not available in the beta version.");
+        }
+
+        /// <summary>
+        /// The new-tresor wizard, started with a folder (the shell's "convert to tresor") or
+        /// without one.
+        /// </summary>
+        public void NewTresorClicked(string localPath)
+        {
+            var model = new NewTresorModel(this);
+            var window = new NewTresorWindow { Model = model };
+            if (!string.IsNullOrEmpty(localPath)) model.LocalPath = localPath;
+            model.CancelCommand = new DelegateCommand(x => window.Close());
+            model.FinishCommand = new DelegateCommand(x =>
+            {
+                var name = model.Tresor.Name;
+                var path = model.LocalPath;
+                var invites = model.UsersModel.Users.Where(u => u.Role == UserRole.None && u.NewRole != UserRole.None).ToArray();
+                GuiTools.Busy(() =>
+                {
+                    var uri = Facade.CreateTresor(name, "");
+                    Facade.MountTresor(uri, path);
+                    model.Tresor.TresorUri = uri;
+                    foreach (var user in invites)
+                        SetPermissions(model.Tresor, user);
+                    TresorRefreshManager.RefreshGroups();
+                }, null);
+                var parent = Path.GetDirectoryName(path.TrimEnd('\\', '/'));
+                if (parent != null) LpData.LastTresorBasePath = parent;
+                LpData.Save();
+                window.Close();
+            });
+            window.ShowDialogEx();
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// Polls the core's messages on its own thread; a hot action (an accept, a decline) polls at
+    /// once. A failed poll marks the network as lost for the sync manager until a poll succeeds.
+    /// </summary>
+    public class MessageChecker : IInternetActionProvider
+    {
+        public ThreadTimer Timer { get; protected set; }
+        public bool HadNetworkConnectionError { get; protected set; }
+
+        public MessageChecker(IFacade facade, UsageAndLogReporter reporter)
+        {
+            Timer = new ThreadTimer(() =>
+            {
+                HadNetworkConnectionError = facade.HandleMessages().NetworkErrorHappened;
+                reporter.GetMessagesHappened();
+            }, (int)TimeSpan.FromSeconds(30).TotalMilliseconds) { ThreadName = "MessageChecker" };
+        }
+
+        public void Start() { Timer.Start(); }
+        public void Stop() { Timer.Stop(true); }
+        public void HotActionHappened() { Timer.RunJobNow(); }
+        public void Recheck() { Timer.RunJobNow(); }
+    }
+}

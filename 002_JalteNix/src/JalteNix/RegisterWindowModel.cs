@@ -1,0 +1,121 @@
+using System.Linq;
+using System.Windows.Input;
+using JalteNix.MvvmFw;
+using JalteNix.Windows.RegisterPages;
+using QualeDex;
+using Zenlavo.Facade;
+
+namespace JalteNix
+{
+    public enum RegisterWindowPage
+    {
+        PersonalData, AccountActivation, Done
+    }
+
+    /// <summary>
+    /// The registration wizard: personal data, then the e-mail activation, then done.
+    /// </summary>
+    public class RegisterWindowModel : MvvmBase
+    {
+        private RegisterWindowPage _currentPage;
+        private bool _isBusy;
+
+        public LoginHandler LoginHandler { get; protected set; }
+        public PersonalDataModel PersonalDataModel { get; protected set; }
+        public AccountActivationModel AccountActivationModel { get; protected set; }
+        public ICommand CancelCommand { get; set; }
+        public ICommand NextCommand { get; protected set; }
+        public ICommand BackToLoginCommand { get; protected set; }
+
+        public RegisterWindowPage CurrentPage
+        {
+            get { return _currentPage; }
+            set { if (_currentPage == value) return; _currentPage = value; NotifyPropertyChanged("CurrentPage"); }
+        }
+
+        public bool IsBusy { get { return _isBusy; } set { _isBusy = value; NotifyPropertyChanged("IsBusy"); } }
+
+        public RegisterWindowModel(LoginHandler loginHandler)
+        {
+            LoginHandler = loginHandler;
+            PersonalDataModel = new PersonalDataModel();
+            AccountActivationModel = new AccountActivationModel();
+
+            var waiting = AccountActivationModel.WaitingControlModel;
+            AccountActivationModel.CheckActivation = () =>
+            {
+                if (!LoginHandler.CheckAccountVerification()) return false;
+                GuiTools.RunOnGuiThread(Activated, false);
+                return true;
+            };
+            waiting.CheckCode = code =>
+            {
+                if (!LoginHandler.CheckAccountVerificationCode(code)) return false;
+                GuiTools.RunOnGuiThread(Activated, false);
+                return true;
+            };
+            waiting.RetryAction = () => LoginHandler.ResendVerificationEmail();
+
+            loginHandler.OnPropertyChanged(x => x.State, () =>
+            {
+                if (loginHandler.State == LoginHandler.States.Register)
+                {
+                    CurrentPage = RegisterWindowPage.PersonalData;
+                    if (loginHandler.IsLazyInvite && string.IsNullOrEmpty(PersonalDataModel.EmailAddress))
+                    {
+                        PersonalDataModel.EmailAddress = loginHandler.LazyInviteData.Email;
+                        PersonalDataModel.IsLazyInvite = true;
+                    }
+                }
+                else if (loginHandler.State == LoginHandler.States.AccountVerification)
+                    StartActivation();
+            });
+
+            NextCommand = new DelegateCommand(x =>
+            {
+                if (IsBusy) return;
+                if (CurrentPage == RegisterWindowPage.PersonalData) Register();
+            });
+            BackToLoginCommand = new DelegateCommand(x => LoginHandler.GoToLoginScreen());
+        }
+
+        /// <summary>
+        /// With errors in the form every field shows its error; otherwise the account is
+        /// registered. A known e-mail with another password offers to delete that unconfirmed
+        /// account.
+        /// </summary>
+        void Register()
+        {
+            var data = PersonalDataModel;
+            if (data.HasError)
+            {
+                foreach (var name in data.PropertyValidators.Keys.ToArray())
+                    data.SetInputFocus(name, false);
+                return;
+            }
+            var email = GuiTools.TrimEmailAddress(data.EmailAddress);
+            GuiTools.Busy(() => LoginHandler.DoRegister(email, data.Password.Copy(), data.FirstName.Trim(), data.LastName.Trim(), data.IsLazyInvite),
+                status =>
+                {
+                    if (status == UserStatus.InvalidPassword)
+                        data.ShowUserAlreadyExistsBadPassword = true;
+                    else if (status == UserStatus.Ready || status == UserStatus.Verified)
+                        CurrentPage = RegisterWindowPage.Done;
+                },
+                busy => IsBusy = busy);
+        }
+
+        void StartActivation()
+        {
+            AccountActivationModel.EmailAddress = PersonalDataModel.EmailAddress;
+            CurrentPage = RegisterWindowPage.AccountActivation;
+            AccountActivationModel.WaitingControlModel.State = WaitingControlModel.States.Waiting;
+        }
+
+        void Activated()
+        {
+            AccountActivationModel.WaitingControlModel.State = WaitingControlModel.States.Stopped;
+            CurrentPage = RegisterWindowPage.Done;
+        }
+    }
+}
