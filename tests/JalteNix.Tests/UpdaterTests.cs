@@ -72,7 +72,7 @@ namespace JalteNix.Tests
             Assert.False(ActiveClient.DownloadVersion(badInfo, Keys.Public, downloads, extractDir));
             Assert.Equal(ActiveClient.DownloadResult.LastSignatureError, ActiveClient.DownloadToFile(badInfo, downloads, TimeSpan.FromDays(1), Keys.Public, out _));
 
-            File.Delete(Directory.GetFiles(dir).Single(x => x.EndsWith("pkg.zip") && x != dir + "pkg.zip"));
+            File.Delete(Path.Combine(downloads, "pkg.zip"));
             var goodInfo = new VersionChangeInfo { FromVersion = "*", ToVersion = "2.0", Url = url, Signature = Sign(package, Keys) };
             Assert.True(ActiveClient.DownloadVersion(goodInfo, Keys.Public, downloads, extractDir));
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(extractDir + "app.txt"));
