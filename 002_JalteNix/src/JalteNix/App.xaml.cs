@@ -63,15 +63,10 @@ namespace JalteNix
             PipeServer = UpdaterTools.StartPipeServer();
             ActiveClient.ExitCallback = () => Dispatcher.BeginInvoke(new Action(ExitApp));
             ActiveClient.CheckFunctionalityCallback = () => Dispatcher.Invoke(() => GuiModel != null, System.Windows.Threading.DispatcherPriority.Normal, default(System.Threading.CancellationToken), TimeSpan.FromSeconds(30));
-            PipeServer.TextReceived += (client, text) =>
-            {
-                if (!text.StartsWith("args ")) return;
-                var received = new ArgumentsReceivedEventArgs { Args = ZenlavoPipeClient.StringArrayConv(text.Substring("args ".Length)) };
-                Dispatcher.BeginInvoke(new Action(() => ArgumentsReceived?.Invoke(this, received)));
-            };
+            UpdaterTools.ArgumentsReceived += (server, received) => Dispatcher.BeginInvoke(new Action(() => ArgumentsReceived?.Invoke(this, received)));
             ArgumentsReceived += (s, a) => GuiModel.OpenZenlavo();
 
-            var model = new GuiModel(GuiModel.CreateFacade(AppSettings.FakeFacade));
+            var model = new GuiModel(Facade.FacadeSelector.Create(AppSettings.FakeFacade));
             model.WindowsManager.StartHidden = args.Contains("/tray");
             new ShellExtManager(PipeServer);
             ShellExtInstaller.RegisterDll();

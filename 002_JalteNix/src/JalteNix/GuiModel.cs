@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using GuiV3;
 using JalteNix.Facade;
-using JalteNix.GuiTest;
 using JalteNix.Model;
 using JalteNix.MvvmFw;
 using JalteNix.ViewModels;
@@ -136,30 +135,6 @@ namespace JalteNix
             get { return WindowsManager.MainWindow == null ? null : WindowsManager.MainWindow.WarningPopup; }
         }
 
-        /// <summary>
-        /// The facade that fake_facade asks for: the real core, or FakeFacade asking its
-        /// questions, or FakeFacade with its answers preset so that no dialog appears (auto signs
-        /// in from its secure store, nologin shows the sign-in window).
-        /// </summary>
-        public static IFacade CreateFacade(AppSettings.FakeFacadeOptions option)
-        {
-            if (option == AppSettings.FakeFacadeOptions.Real)
-                return new FacadeMethodWrapper();
-
-            var fake = new FakeFacade();
-            if (option == AppSettings.FakeFacadeOptions.Questions)
-                return fake;
-
-            fake.LazyCodeState.Value = FakeFacade.ItemState.NotExists;
-            fake.SecureStoreState.Value = option == AppSettings.FakeFacadeOptions.AutoLogin ? FakeFacade.ItemState.Good : FakeFacade.ItemState.NotExists;
-            fake.IsActivationOk.Value = true;
-            fake.IsNetworkError.Value = false;
-            fake.IsProfileExistsInCloud.Value = true;
-            fake.IsUserAlreadyExists.Value = false;
-            fake.DefaultUserStatus = UserStatus.Ready;
-            return fake;
-        }
-
         public GuiModel(IFacade facade)
         {
             Instance = this;
@@ -263,12 +238,14 @@ namespace JalteNix
         }
 
         /// <summary>
-        /// Forgets the stored login and returns to the sign-in window.
+        /// Forgets the stored login, starts the core afresh and returns to the sign-in window.
         /// </summary>
         public void Logout()
         {
             StopServices();
             Facade.DeleteSecureStoreData();
+            Facade.CoreDispose();
+            LoginHandler.CoreInit();
             lock (CompactViewItems) CompactViewItems.Clear();
             SelectedTresor = null;
             SelectedShareRequest = null;

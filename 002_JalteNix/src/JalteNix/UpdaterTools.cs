@@ -6,6 +6,8 @@ using MiraVo;
 using MiraVo.FileSystem;
 using MiraVo.Processes;
 using GarneBex;
+using GuiV1.src.Updater.Clients;
+using PelroNix;
 
 namespace JalteNix
 {
@@ -16,9 +18,21 @@ namespace JalteNix
         /// </summary>
         public const string PipeName = "JalteNix-v0.5";
 
+        /// <summary>
+        /// Raised on the pipe's thread with the arguments that a second start sent
+        /// (ZenlavoPipeClient.SendArgs).
+        /// </summary>
+        public static event EventHandler<ArgumentsReceivedEventArgs> ArgumentsReceived;
+
         public static NamedPipeServer StartPipeServer()
         {
-            return ActiveClient.StartPipeServer(PipeName);
+            var server = ActiveClient.StartPipeServer(PipeName);
+            server.TextReceived += (client, text) =>
+            {
+                if (text.StartsWith("args "))
+                    ArgumentsReceived?.Invoke(server, new ArgumentsReceivedEventArgs { Args = ZenlavoPipeClient.StringArrayConv(text.Substring("args ".Length)) });
+            };
+            return server;
         }
 
         public static void StartUpdaterClient(string exePath, string exeArgs)

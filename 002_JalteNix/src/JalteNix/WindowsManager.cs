@@ -6,13 +6,15 @@ namespace JalteNix
 {
     /// <summary>
     /// The windows follow LoginHandler.State: the sign-in window, the registration window, then
-    /// the main window. Closing the sign-in or registration window ends the program.
+    /// the main window. Closing the sign-in window ends the program, closing the registration
+    /// window returns to it.
     /// </summary>
     public class WindowsManager
     {
         MainWindow mainWindow;
         SignInWindow signInWindow;
         RegisterWindow registerWindow;
+        SettingsWindow settingsWindow;
         bool switching;
 
         public GuiModel Model { get; protected set; }
@@ -53,8 +55,9 @@ namespace JalteNix
                     StartHidden = false;
                     break;
             }
-            if (state != LoginHandler.States.LoggedIn && mainWindow != null)
-                mainWindow.Hide();
+            if (state == LoginHandler.States.LoggedIn) return;
+            if (settingsWindow != null) settingsWindow.Close();
+            if (mainWindow != null) mainWindow.Hide();
         }
 
         void ShowSignInWindow()
@@ -62,7 +65,7 @@ namespace JalteNix
             if (signInWindow == null)
             {
                 signInWindow = new SignInWindow { Model = Model.SignInViewModel };
-                signInWindow.Closed += (s, e) => { signInWindow = null; if (!switching) Application.Current.Shutdown(); };
+                signInWindow.Closed += (s, e) => { signInWindow = null; if (!switching) App.Current.ExitApp(); };
             }
             signInWindow.Show();
             signInWindow.Activate();
@@ -73,7 +76,7 @@ namespace JalteNix
             if (registerWindow == null)
             {
                 registerWindow = new RegisterWindow { Model = Model.RegisterWindowModel };
-                registerWindow.Closed += (s, e) => { registerWindow = null; if (!switching) Application.Current.Shutdown(); };
+                registerWindow.Closed += (s, e) => { registerWindow = null; if (!switching) Model.LoginHandler.GoToLoginScreen(); };
             }
             registerWindow.Show();
             registerWindow.Activate();
@@ -114,17 +117,25 @@ namespace JalteNix
             mainWindow.SetForegroundWindow();
         }
 
+        /// <summary>
+        /// With MinimizeOnExit the window only hides (the program stays in the tray), otherwise
+        /// closing it ends the program.
+        /// </summary>
         void MainWindowClosing(object sender, CancelEventArgs e)
         {
-            if (App.IsShuttingDown || !Model.LpData.MinimizeOnExit) return;
+            if (App.IsShuttingDown) return;
             e.Cancel = true;
-            mainWindow.Hide();
+            if (Model.LpData.MinimizeOnExit) mainWindow.Hide();
+            else App.Current.Dispatcher.BeginInvoke(new System.Action(App.Current.ExitApp));
         }
 
         public void ShowSettingsWindow()
         {
+            if (settingsWindow != null) { settingsWindow.Activate(); return; }
             Model.SettingsViewModel.CurrentPage = SettingsViewModel.Pages.General;
-            new SettingsWindow { Model = Model.SettingsViewModel }.ShowDialogEx();
+            settingsWindow = new SettingsWindow { Model = Model.SettingsViewModel };
+            settingsWindow.Closed += (s, e) => settingsWindow = null;
+            settingsWindow.ShowDialogEx();
         }
     }
 }
