@@ -178,11 +178,15 @@ namespace JalteNix
                     if (tresor != null) tresor.LocalStatus = state;
                     SystrayManager.RefreshTrayTooltip();
                 }, false);
+            // A finished file goes into the tresor's history.
             facade.FileStatusCallback += (message, fileType, syncAction, relPath, position, groupUri, finished, isError) =>
                 GuiTools.RunOnGuiThread(() =>
                 {
-                    var tresor = Tresors.FirstOrDefault(x => x.TresorUri == groupUri);
-                    if (tresor != null) tresor.OnFileStatusChanged(message, fileType, syncAction, relPath, position, finished, isError);
+                    var tvm = CompactViewItems.OfType<TresorViewModel>().FirstOrDefault(x => x.Tresor.TresorUri == groupUri);
+                    if (tvm == null) return;
+                    tvm.Tresor.OnFileStatusChanged(message, fileType, syncAction, relPath, position, finished, isError);
+                    if (finished)
+                        tvm.HistoryModel.History.Insert(0, new ChangeHistoryItem { DateTime = DateTime.Now, Description = (isError ? "Error: " : "") + message + " " + relPath });
                 }, false);
 
             LoginHandler.OnPropertyChanged(x => x.State, OnLoginStateChanged);

@@ -8,7 +8,8 @@ namespace QualeDex.SimpleHLFacade
     /// <summary>
     /// Copies between managed values and the core's structs. Native to managed only copies;
     /// managed to native allocates with AllocHGlobal (passwords with the zeroing Unicode
-    /// allocator), which the struct's Dispose releases. A null value becomes a zero struct.
+    /// allocator), which the struct's Dispose releases. A null value becomes a zero struct, except
+    /// a password.
     /// </summary>
     public static class FacadeExtensionMethods
     {
@@ -47,9 +48,12 @@ namespace QualeDex.SimpleHLFacade
             return new tres_wstring_t { length = (uint)s.Length, data = data };
         }
 
+        /// <summary>
+        /// No password goes across as an empty one, since the struct's Dispose always frees.
+        /// </summary>
         public static tres_passwordstring_t Convert(this SecureString s)
         {
-            if (s == null) return new tres_passwordstring_t();
+            s = s ?? new SecureString();
             return new tres_passwordstring_t { length = (uint)s.Length, data = Marshal.SecureStringToGlobalAllocUnicode(s) };
         }
 

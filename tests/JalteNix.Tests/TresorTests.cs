@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using JalteNix.Model;
+using Xunit;
+using Zenlavo.Facade;
+
+namespace JalteNix.Tests
+{
+    /// <summary>
+    /// Tresors on the core stand-in. GuiModel does not load under Mono (it is the tray's
+    /// provider, whose warning popup is a WPF control), and Tresor's member list asks it who the
+    /// current user is, so the core's groups are checked as TresorBase and a Tresor follows their
+    /// states.
+    /// </summary>
+    [Collection("Core")]
+    public class TresorTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "jnx-tresor-" + Guid.NewGuid().ToString("N")) + "/";
+        readonly FacadeMethodWrapper facade = new FacadeMethodWrapper();
+
+        public TresorTests() { facade.CoreInit(dir, false); }
+
+        public void Dispose()
+        {
+            facade.CoreDispose();
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void CreatedTresorShowsMembersAndFollowsTheCoresStates()
+        {
+            FacadeTests.SignUp(facade, dir, "ann@example.com");
+            var uri = facade.CreateTresor("Docs", "");
+            facade.InviteUser(uri, new UserPermission { Email = "bob@example.com", UserRole = UserRole.Reader }, null);
+            var group = facade.GetGroups().Single();
+            Assert.Equal("Docs", group.Name);
+            Assert.Equal(new[] { "ann@example.com", "bob@example.com" }, group.UserPermissions.Select(x => x.Email));
+            Assert.True(group.UserPermissions.Single(x => x.Email == "bob@example.com").IsPending);
+            var tresor = new Tresor { ReadyStatus = group.ReadyStatus, LocalStatus = group.LocalStatus };
+            Assert.Equal(Tresor.Statuses.Unmounted, tresor.Status);
+
+            var states = new List<TresorLocalStatus>();
+            facade.LocalStateChangedCallback += (u, state) => { if (u == uri) { states.Add(state); tresor.LocalStatus = state; } };
+            facade.MountTresor(uri, dir + "Docs");
+            Assert.Equal(new[] { TresorLocalStatus.Mounting, TresorLocalStatus.MountedAndPulling, TresorLocalStatus.Mounted }, states.ToArray());
+            Assert.Equal(Tresor.Statuses.Mounted, tresor.Status);
+
+            facade.UnmountTresor(uri);
+            Assert.Equal(Tresor.Statuses.Unmounted, tresor.Status);
+            Assert.Null(facade.GetGroups().Single().LocalPath);
+
+            Assert.True(facade.DeleteTresor(uri));
+            Assert.Empty(facade.GetGroups());
+        }
+
+        [Fact]
+        public void LeavingRemovesTheTresorForTheMemberOnly()
+        {
+            FacadeTests.SignUp(facade, dir, "ann@example.com");
+            var uri = facade.CreateTresor("Team", "");
+            facade.InviteUser(uri, new UserPermission { Email = "bob@example.com", UserRole = UserRole.Editor }, null);
+            FacadeTests.SignUp(facade, dir, "bob@example.com");
+            var requests = QualeDex.Facade.tres_get_share_requests();
+            var serial = Convert.ToBase64String(QualeDex.SimpleHLFacade.FacadeExtensionMethods.Convert(
+                QualeDex.SimpleHLFacade.FacadeExtensionMethods.ToStructureArray<QualeDex.tres_share_request_t>(requests.itemsArray, requests.count)[0].handshakeSerial));
+            QualeDex.Facade.tres_free_share_request_array(requests);
+            Assert.True(facade.AcceptShareRequest(serial, null));
+
+            Assert.False(facade.DeleteTresor(uri));
+            facade.LeaveTresor(uri);
+            Assert.Empty(facade.GetGroups());
+            Assert.Equal(UserStatus.Ready, facade.RpLoadWithPassword(dir + "ann@example.com/", "ann@example.com", FacadeTests.Secure("Passw0rd")));
+            Assert.Equal(new[] { "ann@example.com" }, facade.GetGroups().Single().UserPermissions.Select(x => x.Email));
+        }
+
+        [Fact]
+        public void StatusFollowsReadyAndLocalStatus()
+        {
+            var tresor = new Tresor();
+            Func<TresorReadyStatus, TresorLocalStatus, Tresor.Statuses> status = (ready, local) =>
+            {
+                tresor.ReadyStatus = ready;
+                tresor.LocalStatus = local;
+                return tresor.Status;
+            };
+            Assert.Equal(Tresor.Statuses.Creating, status(TresorReadyStatus.NotCreatedRevocable, TresorLocalStatus.Unmounted));
+            Assert.Equal(Tresor.Statuses.Downloading, status(TresorReadyStatus.Unloaded, TresorLocalStatus.Unmounted));
+            Assert.Equal(Tresor.Statuses.Fired, status(TresorReadyStatus.FiredOrDeleted, TresorLocalStatus.Mounted));
+            Assert.Equal(Tresor.Statuses.Leaving, status(TresorReadyStatus.AboutToDeleteOrLeaveRevocable, TresorLocalStatus.Mounted));
+            Assert.Equal(Tresor.Statuses.Left, status(TresorReadyStatus.LeftOrDeleteMessagesSending, TresorLocalStatus.Mounted));
+            Assert.Equal(Tresor.Statuses.Unmounted, status(TresorReadyStatus.Loaded, TresorLocalStatus.MountedAndDisabled));
+            Assert.Equal(Tresor.Statuses.Mounted, status(TresorReadyStatus.Refreshing, TresorLocalStatus.MountedAndChecking));
+            Assert.Equal(Tresor.Statuses.Syncing, status(TresorReadyStatus.Loaded, TresorLocalStatus.MountedAndPushing));
+            Assert.Equal(TresorBase.StatusIcons.Working, tresor.StatusIcon);
+            tresor.IsWaitingForConfirmation = true;
+            Assert.Equal(Tresor.Statuses.WaitingForConfirmation, tresor.Status);
+        }
+    }
+}
