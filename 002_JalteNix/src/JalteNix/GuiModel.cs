@@ -36,6 +36,7 @@ namespace JalteNix
         public SystrayManager SystrayManager { get; protected set; }
         public MessageChecker MessageChecker { get; protected set; }
         public WindowsManager WindowsManager { get; protected set; }
+        public ThreadTimer UpdateTimer { get; protected set; }
 
         public SignInViewModel SignInViewModel { get; protected set; }
         public RegisterWindowModel RegisterWindowModel { get; protected set; }
@@ -190,6 +191,27 @@ namespace JalteNix
                 }, false);
 
             LoginHandler.OnPropertyChanged(x => x.State, OnLoginStateChanged);
+
+            // Unless updater_disabled, updates are looked for every 6 hours; a new version is
+            // offered in a balloon that opens the settings.
+            UpdateTimer = new ThreadTimer(() =>
+            {
+                SettingsViewModel.CheckForUpdate();
+                if (SettingsViewModel.UpdateState == SettingsViewModel.UpdateStates.NewVersionReady)
+                    SystrayManager.ShowBalloon("A new version of Zenlavo is available", "Click here to install version " + SettingsViewModel.NewVersion.ToVersion,
+                        () => GuiTools.RunOnGuiThread(() => { OpenZenlavo(); WindowsManager.ShowSettingsWindow(); SettingsViewModel.CurrentPage = SettingsViewModel.Pages.About; }, false));
+            }, (int)TimeSpan.FromHours(6).TotalMilliseconds) { ThreadName = "UpdateCheck" };
+            facade.VersionStatusCallback += OnVersionStatus;
+        }
+
+        /// <summary>
+        /// A version the core no longer supports is told to the user, and an update is looked for.
+        /// </summary>
+        void OnVersionStatus(VersionStatus status)
+        {
+            if (status == VersionStatus.Supported) return;
+            ShowMessagePopup("This version of Zenlavo is no longer supported. Please install the new version from the settings.");
+            Ctx.Thread.QueueItem(SettingsViewModel.CheckForUpdate);
         }
 
         /// <summary>
@@ -228,6 +250,8 @@ namespace JalteNix
             SyncManager.Start();
             MessageChecker.Start();
             UsageAndLogReporter.Start();
+            if (!AppSettings.IsUpdaterDisabled) UpdateTimer.Start();
+            OnVersionStatus(Facade.GetVersionStatus());
         }
 
         /// <summary>
@@ -238,6 +262,7 @@ namespace JalteNix
             MessageChecker.Stop();
             SyncManager.Stop();
             UsageAndLogReporter.Stop();
+            UpdateTimer.Stop(false);
             TresorRefreshManager.Reset();
         }
 

@@ -302,6 +302,47 @@ namespace JalteNix
             });
 
             OpenLegalCommand = new DelegateCommand((x) => GuiTools.OpenRedirectLink(@"legal"));
+            UpdateNowCommand = new DelegateCommand(x => GuiTools.Busy(CheckForUpdate));
+            InstallNewVersionCommand = new DelegateCommand(x => GuiTools.Busy(InstallNewVersion));
+        }
+
+        /// <summary>
+        /// Reads the signed update list; UpdateState tells the outcome and NewVersion the package.
+        /// </summary>
+        public void CheckForUpdate()
+        {
+            UpdateState = UpdateStates.Checking;
+            try
+            {
+                NewVersion = UpdaterTools.GetNewVersion();
+                UpdateState = NewVersion == null ? UpdateStates.UpToDate : UpdateStates.NewVersionReady;
+            }
+            catch (Exception ex)
+            {
+                Ctx.Exception.Handle(ex);
+                UpdateState = UpdateStates.Error;
+            }
+        }
+
+        /// <summary>
+        /// Downloads and starts the new version's installer, which then closes this client over
+        /// the pipe.
+        /// </summary>
+        public void InstallNewVersion()
+        {
+            if (NewVersion == null) return;
+            UpdateState = UpdateStates.Downloading;
+            App.GuiModel.SystrayManager.ShowUpdateInProgressBalloon();
+            try
+            {
+                if (UpdaterTools.InstallUpdate(NewVersion) == null)
+                    UpdateState = UpdateStates.Error;
+            }
+            catch (Exception ex)
+            {
+                Ctx.Exception.Handle(ex);
+                UpdateState = UpdateStates.Error;
+            }
         }
     }
 }
