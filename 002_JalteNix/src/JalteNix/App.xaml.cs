@@ -70,6 +70,8 @@ namespace JalteNix
             model.WindowsManager.StartHidden = args.Contains("/tray");
             new ShellExtManager(PipeServer);
             ShellExtInstaller.RegisterDll();
+            // The tray icon is set to stay visible rather than hide among the inactive ones.
+            Ctx.Exception.TryDo(() => GuiV3.Utils.NotifyTraySettings.QuickProgramSet("zenlavo.exe"));
 
             SystrayIcon = new TaskbarIcon { ToolTipText = "Zenlavo" };
             var menu = new ContextMenu();

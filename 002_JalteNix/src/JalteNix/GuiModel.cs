@@ -245,6 +245,8 @@ namespace JalteNix
             LpData = LocalProfileData.Load(Facade);
             Facade.InitGroups();
             CurrentUser = new User { Email = email, Name = Facade.RpGetUsername() };
+            GuiTools.FacadeMachineId = Facade.GetVersionUniqueId();
+            ZenlavoExceptionHandler.ErrorDetailsSink = Facade.SendErrorDetails;
             TresorRefreshManager.Reset();
             TresorRefreshManager.RefreshGroups();
             SyncManager.Start();
@@ -259,6 +261,7 @@ namespace JalteNix
         /// </summary>
         public void StopServices()
         {
+            ZenlavoExceptionHandler.ErrorDetailsSink = null;
             MessageChecker.Stop();
             SyncManager.Stop();
             UsageAndLogReporter.Stop();

@@ -242,7 +242,9 @@ namespace JalteNix
         }
 
 		public static HttpWebRequest CreateRegServerRequest(string path) {
-			var req = (HttpWebRequest)WebRequest.Create("https://registration-server.example/" + path);
+			// reg_server_hostname, when set, names the registration server (e.g. one on this machine).
+			var host = AppSettings.RegServerHostName;
+			var req = (HttpWebRequest)WebRequest.Create((host != "" ? "http://" + host + "/" : "https://registration-server.example/") + path);
 			// 4 800 000 ms is 80 minutes, leaving room for large log uploads.
 			req.Timeout = 4800000; //80 minutes
 			// Without write buffering the body length must be set or chunking used before writing,

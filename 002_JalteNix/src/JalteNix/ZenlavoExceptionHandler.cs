@@ -6,6 +6,11 @@ namespace JalteNix
 
     public class ZenlavoExceptionHandler : IExceptionHandler
     {
+        /// <summary>
+        /// Where the details go besides the log: the core's error report while one is signed in.
+        /// </summary>
+        public static System.Action<string> ErrorDetailsSink;
+
         public void Handle(System.Exception exception)
         {
             // Network failures anywhere in the inner-exception chain are dropped without logging,
@@ -19,6 +24,7 @@ namespace JalteNix
             try
             {
                 Ctx.Log.WriteLine("Exception: \r\n\r\n{0}", exception);
+                ErrorDetailsSink?.Invoke(exception.ToString());
             }
             catch
             {
