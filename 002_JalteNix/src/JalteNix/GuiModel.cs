@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Windows.Input;
 using GuiV3;
 using JalteNix.Facade;
 using JalteNix.Model;
@@ -121,10 +122,11 @@ namespace JalteNix
             }
         }
 
-        public IEnumerable<Tresor> Tresors
-        {
-            get { lock (CompactViewItems) return CompactViewItems.OfType<TresorViewModel>().Select(x => x.Tresor).ToArray(); }
-        }
+        private Tresor[] _tresors = new Tresor[0];
+        /// <summary>
+        /// A copy taken whenever the list changes (on the GUI thread), so workers can read it.
+        /// </summary>
+        public IEnumerable<Tresor> Tresors { get { return _tresors; } }
 
         public bool IsLoggedIn { get { return LoginHandler.State == LoginHandler.States.LoggedIn; } }
         public bool IsCoreActive { get { return IsLoggedIn; } }
@@ -141,6 +143,7 @@ namespace JalteNix
             Instance = this;
             Facade = facade;
             CompactViewItems = new ObservableCollection<ICompactViewItem>();
+            CompactViewItems.CollectionChanged += (s, e) => _tresors = CompactViewItems.OfType<TresorViewModel>().Select(x => x.Tresor).ToArray();
             AvailableUsers = new ObservableCollection<User>();
             FirstSyncTresors = new TresorSelector[0];
             PopupContainerModel = new PopupContainerModel();
@@ -152,6 +155,23 @@ namespace JalteNix
             RegisterWindowModel = new RegisterWindowModel(LoginHandler);
             SettingsViewModel = new SettingsViewModel();
             SettingsViewModel.LogoutCommand = new DelegateCommand(x => Logout());
+            ChooseFirstSyncFolderCommand = new DelegateCommand(x =>
+            {
+                var selector = (TresorSelector)x;
+                var path = FolderBrowserUtil.GetTresorPath(selector.Tresor);
+                if (path != null && !TresorOSManager.CheckLocalPathConflict(ref path)) selector.Tresor.LocalPath = path;
+                selector.ShowError = false;
+            });
+            FinishFirstSyncCommand = new DelegateCommand(x =>
+            {
+                var selected = FirstSyncTresors.Where(t => t.IsSelected).ToArray();
+                foreach (var selector in selected) selector.ShowError = !selector.Tresor.IsPathSelected;
+                var window = (FirstSyncWindow)x;
+                window.ShowError = selected.Any(t => t.ShowError);
+                if (window.ShowError) return;
+                foreach (var selector in selected) selector.Tresor.SetupSyncing(selector.Tresor.LocalPath, false);
+                window.Close();
+            });
 
             UsageAndLogReporter = new UsageAndLogReporter(facade.GetCloudPerfStat, Path.Combine(Ctx.Env.ProgramDirectory, "logs"));
             MessageChecker = new MessageChecker(facade, UsageAndLogReporter);
@@ -248,6 +268,7 @@ namespace JalteNix
             GuiTools.FacadeMachineId = Facade.GetVersionUniqueId();
             ZenlavoExceptionHandler.ErrorDetailsSink = Facade.SendErrorDetails;
             TresorRefreshManager.Reset();
+            firstRefreshDone = false;
             TresorRefreshManager.RefreshGroups();
             SyncManager.Start();
             MessageChecker.Start();
@@ -278,7 +299,7 @@ namespace JalteNix
             Facade.DeleteSecureStoreData();
             Facade.CoreDispose();
             LoginHandler.CoreInit();
-            lock (CompactViewItems) CompactViewItems.Clear();
+            CompactViewItems.Clear();
             SelectedTresor = null;
             SelectedShareRequest = null;
             CurrentUser = null;
@@ -309,8 +330,35 @@ namespace JalteNix
             });
         }
 
+        public ICommand ChooseFirstSyncFolderCommand { get; protected set; }
+        public ICommand FinishFirstSyncCommand { get; protected set; }
+        bool firstRefreshDone;
+
+        /// <summary>
+        /// After the first refresh of a sign-in where none of the tresors syncs here yet, the
+        /// first-sync window offers them: each chosen one with a folder is set up for syncing.
+        /// </summary>
+        void ShowFirstSyncWindow()
+        {
+            var unmounted = Tresors.Where(t => t.Status == Tresor.Statuses.Unmounted).ToArray();
+            if (unmounted.Length == 0 || Tresors.Any(t => t.IsMountedOrSyncing) || LpData.TresorsToMount.Items.Count > 0) return;
+            FirstSyncTresors = unmounted.Select(t => new TresorSelector(t)).ToArray();
+            var window = new FirstSyncWindow { DataContext = this };
+            window.Closed += (s, e) =>
+            {
+                foreach (var selector in FirstSyncTresors.Where(x => x.Tresor.Status == Tresor.Statuses.Unmounted))
+                    selector.Tresor.LocalPath = null;
+            };
+            window.ShowDialogEx();
+        }
+
         public void OnRefreshed()
         {
+            if (!firstRefreshDone)
+            {
+                firstRefreshDone = true;
+                GuiTools.RunOnGuiThread(ShowFirstSyncWindow, false);
+            }
             if (SelectedTresor != null && !CompactViewItems.Contains(SelectedTresor))
                 SelectedTresor = null;
             if (SelectedShareRequest != null && !CompactViewItems.Contains(SelectedShareRequest))
