@@ -13,45 +13,11 @@ using Zenlavo.Facade;
 namespace JalteNix.Tests
 {
     /// <summary>
-    /// The program's facade (FacadeMethodWrapper) on the core stand-in. The core is one per
-    /// process, so these tests run one at a time, each on its own profiles folder.
+    /// The program's facade (FacadeMethodWrapper) on the core stand-in.
     /// </summary>
     [Collection("Core")]
-    public class FacadeTests : IDisposable
+    public class FacadeTests : CoreTest
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "jnx-core-" + Guid.NewGuid().ToString("N")) + "/";
-        readonly FacadeMethodWrapper facade = new FacadeMethodWrapper();
-
-        public FacadeTests()
-        {
-            Assert.Equal(CoreState.Inited, facade.CoreInit(dir, false));
-        }
-
-        public void Dispose()
-        {
-            facade.CoreDispose();
-            Directory.Delete(dir, true);
-        }
-
-        internal static SecureString Secure(string text)
-        {
-            var result = new SecureString();
-            foreach (var c in text) result.AppendChar(c);
-            return result;
-        }
-
-        /// <summary>
-        /// Registers and activates an account with the code the core left in the profile.
-        /// </summary>
-        internal static string SignUp(IFacade facade, string profiles, string email)
-        {
-            var profile = profiles + email + "/";
-            facade.RpPreGenUserSignKey(KeyType.Rsa4096);
-            Assert.Equal(UserStatus.Unverified, facade.RegRegisterUser(profile, email, Secure("Passw0rd"), "Ann", "Lee", null));
-            Assert.Equal(UserStatus.Ready, facade.RegVerifyCode(File.ReadAllText(profile + "verification-code.txt").Trim()));
-            return profile;
-        }
-
         [Fact]
         public void RegisterVerifyThenSignInWithPasswordAndMasterKey()
         {
@@ -76,7 +42,7 @@ namespace JalteNix.Tests
         [Fact]
         public void CreateMountListPushAndDeleteGroup()
         {
-            SignUp(facade, dir, "ann@example.com");
+            SignUp("ann@example.com");
             var uri = facade.CreateTresor("Docs", "");
             var folder = dir + "Docs";
             facade.MountTresor(uri, folder);
@@ -99,23 +65,21 @@ namespace JalteNix.Tests
         [Fact]
         public void InviteAndAcceptShareRequest()
         {
-            SignUp(facade, dir, "ann@example.com");
+            SignUp("ann@example.com");
             var uri = facade.CreateTresor("Shared", "");
             Assert.True(facade.InviteUser(uri, new UserPermission { Email = "bob@example.com", UserRole = UserRole.Editor }, Secure("pairing")));
             Assert.True(facade.GetGroups().Single().UserPermissions.Single(x => x.Email == "bob@example.com").IsPending);
 
-            SignUp(facade, dir, "bob@example.com");
+            SignUp("bob@example.com");
             Assert.Empty(facade.GetGroups());
-            // ShareRequest's own constructor needs GuiModel, which does not load under Mono: the
-            // request is read from the core's array directly.
-            var requests = QualeDex.Facade.tres_get_share_requests();
-            var request = requests.itemsArray.ToStructureArray<tres_share_request_t>(requests.count).Single();
-            Assert.Equal("Shared", request.groupName.Convert());
-            Assert.Equal("ann@example.com", request.inviterEmail.Convert());
+            string serial = null;
+            var request = ShareRequests(x =>
+            {
+                Assert.Equal("Shared", x.groupName.Convert());
+                Assert.Equal("ann@example.com", x.inviterEmail.Convert());
+                serial = Convert.ToBase64String(x.handshakeSerial.Convert());
+            }).Single();
             Assert.True(request.isPasswordProtected);
-            var serial = Convert.ToBase64String(request.handshakeSerial.Convert());
-            QualeDex.Facade.tres_free_share_request_array(requests);
-
             Assert.False(facade.AcceptShareRequest(serial, Secure("wrong")));
             Assert.True(facade.AcceptShareRequest(serial, Secure("pairing")));
             var member = facade.GetGroups().Single().UserPermissions.Single(x => x.Email == "bob@example.com");
@@ -126,7 +90,7 @@ namespace JalteNix.Tests
         [Fact]
         public void AdditionalDataAndSecureStoreSurviveRestart()
         {
-            var profile = SignUp(facade, dir, "ann@example.com");
+            var profile = SignUp("ann@example.com");
             facade.LpInit(dir + "local/");
             facade.LpSetAdditionalData("settings", new byte[] { 1, 2, 3 });
             facade.LpSave();

@@ -11,22 +11,19 @@ namespace JalteNix.Tests
     /// sets itself are checked.
     /// </summary>
     [Collection("Core")]
-    public class LoginTests : IDisposable
+    public class LoginTests : CoreTest
     {
-        // LoginHandler starts the core on the program's own profiles folder.
-        readonly string dir = GuiTools.ProfilesDirectory;
-        readonly FacadeMethodWrapper facade = new FacadeMethodWrapper();
         readonly LoginHandler login;
         const string Email = "ann@example.com";
 
-        public LoginTests()
+        // LoginHandler starts the core on the program's own profiles folder.
+        public LoginTests() : base(GuiTools.ProfilesDirectory)
         {
             GuiTools.DisableGuiThreadInvoke = true;
-            facade.CoreInit(dir, false);
             login = new LoginHandler(facade);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             facade.DeleteSecureStoreData();
             facade.CoreDispose();
@@ -42,13 +39,13 @@ namespace JalteNix.Tests
         [Fact]
         public void SignInWithWrongThenGoodPassword()
         {
-            FacadeTests.SignUp(facade, dir, Email);
+            SignUp(Email);
             facade.CoreDispose();
             facade.CoreInit(dir, false);
 
-            Assert.Equal(UserStatus.InvalidPassword, login.DoLogin(Email, FacadeTests.Secure("wrong")));
+            Assert.Equal(UserStatus.InvalidPassword, login.DoLogin(Email, Secure("wrong")));
             Assert.Null(facade.RpGetUserEmail());
-            Assert.Equal(UserStatus.Ready, login.DoLogin(Email, FacadeTests.Secure("Passw0rd")));
+            Assert.Equal(UserStatus.Ready, login.DoLogin(Email, Secure("Passw0rd")));
             Assert.Equal(Email, facade.RpGetUserEmail());
             Assert.Equal(LoginHandler.States.LoggingIn, login.State);
         }
@@ -58,7 +55,7 @@ namespace JalteNix.Tests
         {
             login.StartRegister();
             Assert.Equal(LoginHandler.States.Register, login.State);
-            Assert.Equal(UserStatus.Unverified, login.DoRegister(Email, FacadeTests.Secure("Passw0rd"), "Ann", "Lee", false));
+            Assert.Equal(UserStatus.Unverified, login.DoRegister(Email, Secure("Passw0rd"), "Ann", "Lee", false));
             Assert.True(login.IsAfterRegister);
             Assert.False(login.CheckAccountVerificationCode("wrong"));
             Assert.True(login.CheckAccountVerificationCode(Code()));
@@ -85,10 +82,10 @@ namespace JalteNix.Tests
         public void ExistingUnconfirmedEmailIsRefusedUntilDeleted()
         {
             login.StartRegister();
-            login.DoRegister(Email, FacadeTests.Secure("Passw0rd"), "Ann", "Lee", false);
-            Assert.Equal(UserStatus.InvalidPassword, login.DoRegister(Email, FacadeTests.Secure("Other0ne"), "Ann", "Lee", false));
+            login.DoRegister(Email, Secure("Passw0rd"), "Ann", "Lee", false);
+            Assert.Equal(UserStatus.InvalidPassword, login.DoRegister(Email, Secure("Other0ne"), "Ann", "Lee", false));
             login.DeleteUser(Email);
-            Assert.Equal(UserStatus.Unverified, login.DoRegister(Email, FacadeTests.Secure("Other0ne"), "Ann", "Lee", false));
+            Assert.Equal(UserStatus.Unverified, login.DoRegister(Email, Secure("Other0ne"), "Ann", "Lee", false));
         }
     }
 }

@@ -17,10 +17,10 @@ namespace JalteNix.Tests
             // Mono's marshaling of a SecureString to a string gives only its length, so of the
             // password rules the length ones are checked here.
             data.SetInputFocus("Password", false);
-            data.Password = FacadeTests.Secure("abcdEF1");
+            data.Password = CoreTest.Secure("abcdEF1");
             Assert.Equal("The password is too short!", errors["Password"]);
             data.SetInputFocus("PasswordAgain", false);
-            data.PasswordAgain = FacadeTests.Secure("abcdEF12");
+            data.PasswordAgain = CoreTest.Secure("abcdEF12");
             Assert.Equal("The passwords do not match!", errors["PasswordAgain"]);
             data.EmailAddress = "not an address";
             data.SetInputFocus("EmailAddress", false);

@@ -12,25 +12,14 @@ namespace JalteNix.Tests
     /// which do not load under Mono, end in these).
     /// </summary>
     [Collection("Core")]
-    public class SharingTests : IDisposable
+    public class SharingTests : CoreTest
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "jnx-share-" + Guid.NewGuid().ToString("N")) + "/";
-        readonly FacadeMethodWrapper facade = new FacadeMethodWrapper();
-
-        public SharingTests() { facade.CoreInit(dir, false); }
-
-        public void Dispose()
-        {
-            facade.CoreDispose();
-            Directory.Delete(dir, true);
-        }
-
         UserPermission Member(string email) { return facade.GetGroups().Single().UserPermissions.SingleOrDefault(x => x.Email == email); }
 
         [Fact]
         public void RolesChangeMembersGoAndDeclinedRequestsDisappear()
         {
-            FacadeTests.SignUp(facade, dir, "ann@example.com");
+            SignUp("ann@example.com");
             var uri = facade.CreateTresor("Team", "");
             facade.InviteUser(uri, new UserPermission { Email = "bob@example.com", UserRole = UserRole.Reader }, null);
             facade.InviteUser(uri, new UserPermission { Email = "cid@example.com", UserRole = UserRole.Reader }, null);
@@ -40,19 +29,14 @@ namespace JalteNix.Tests
             facade.RemovePendingUser(uri, "cid@example.com");
             Assert.Null(Member("cid@example.com"));
 
-            FacadeTests.SignUp(facade, dir, "bob@example.com");
-            var requests = QualeDex.Facade.tres_get_share_requests();
-            Assert.Equal(1u, requests.count);
-            QualeDex.Facade.tres_free_share_request_array(requests);
-            FacadeTests.SignUp(facade, dir, "dan@example.com");
-            requests = QualeDex.Facade.tres_get_share_requests();
-            var serial = Convert.ToBase64String(QualeDex.SimpleHLFacade.FacadeExtensionMethods.Convert(
-                QualeDex.SimpleHLFacade.FacadeExtensionMethods.ToStructureArray<QualeDex.tres_share_request_t>(requests.itemsArray, requests.count)[0].handshakeSerial));
-            QualeDex.Facade.tres_free_share_request_array(requests);
+            SignUp("bob@example.com");
+            Assert.Single(ShareRequests());
+            SignUp("dan@example.com");
+            var serial = FirstSerial();
             facade.DeclineShareRequest(serial);
-            Assert.Equal(0u, QualeDex.Facade.tres_get_share_requests().count);
+            Assert.Empty(ShareRequests());
 
-            Assert.Equal(UserStatus.Ready, facade.RpLoadWithPassword(dir + "ann@example.com/", "ann@example.com", FacadeTests.Secure("Passw0rd")));
+            Assert.Equal(UserStatus.Ready, facade.RpLoadWithPassword(dir + "ann@example.com/", "ann@example.com", Secure("Passw0rd")));
             Assert.Null(Member("dan@example.com"));
             Assert.True(facade.ChangePermission(uri, new UserPermission { Email = "bob@example.com", UserRole = UserRole.Manager }));
             Assert.Equal(UserRole.Manager, Member("bob@example.com").UserRole);

@@ -52,36 +52,29 @@ namespace JalteNix.Tests
             var stored = auto.GetSecureStoreData();
             Assert.Equal(UserStatus.Ready, auto.RpLoadWithMasterKey(GuiTools.GetUserProfilePath(stored.UserEmail), stored.MasterKey));
         }
+    }
 
+    [Collection("Core")]
+    public class LocalProfileDataTests : CoreTest
+    {
         [Fact]
         public void LocalProfileDataSurvivesSaveAndLoad()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "jnx-lp-" + Guid.NewGuid().ToString("N")) + "/";
-            var facade = new FacadeMethodWrapper();
-            facade.CoreInit(dir, false);
-            try
-            {
-                facade.LpInit(dir + "local/");
-                var data = LocalProfileData.Load(facade);
-                Assert.True(data.ShowNotifications);
-                data.ShowNotifications = false;
-                data.TresorsToMount["zenlavo://group/1"] = "/tmp/Docs";
-                data.LastSyncTime["zenlavo://group/1"] = new DateTime(2026, 12, 1, 10, 0, 0);
-                data.Save();
+            facade.LpInit(dir + "local/");
+            var data = LocalProfileData.Load(facade);
+            Assert.True(data.ShowNotifications);
+            data.ShowNotifications = false;
+            data.TresorsToMount["zenlavo://group/1"] = "/tmp/Docs";
+            data.LastSyncTime["zenlavo://group/1"] = new DateTime(2026, 12, 1, 10, 0, 0);
+            data.Save();
 
-                facade.CoreDispose();
-                facade.CoreInit(dir, false);
-                facade.LpInit(dir + "local/");
-                var loaded = LocalProfileData.Load(facade);
-                Assert.False(loaded.ShowNotifications);
-                Assert.Equal("/tmp/Docs", loaded.TresorsToMount["zenlavo://group/1"]);
-                Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), loaded.LastSyncTime["zenlavo://group/1"]);
-            }
-            finally
-            {
-                facade.CoreDispose();
-                Directory.Delete(dir, true);
-            }
+            facade.CoreDispose();
+            facade.CoreInit(dir, false);
+            facade.LpInit(dir + "local/");
+            var loaded = LocalProfileData.Load(facade);
+            Assert.False(loaded.ShowNotifications);
+            Assert.Equal("/tmp/Docs", loaded.TresorsToMount["zenlavo://group/1"]);
+            Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), loaded.LastSyncTime["zenlavo://group/1"]);
         }
     }
 }

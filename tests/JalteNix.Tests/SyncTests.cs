@@ -49,47 +49,36 @@ namespace JalteNix.Tests
     }
 
     [Collection("Core")]
-    public class FileChangeTests
+    public class FileChangeTests : CoreTest
     {
         [Fact]
         public void BurstOfFileChangesGivesOneBatchOfHints()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "jnx-sync-" + Guid.NewGuid().ToString("N")) + "/";
-            var facade = new FacadeMethodWrapper();
-            facade.CoreInit(dir, false);
-            try
-            {
-                FacadeTests.SignUp(facade, dir, "ann@example.com");
-                var uri = facade.CreateTresor("Docs", "");
-                var folder = dir + "Docs";
-                facade.MountTresor(uri, folder);
-                // Left unmounted: a mounted Tresor starts its file watcher, which asks WPF whether
-                // it runs in the designer. The hints reach the core all the same.
-                var tresor = new Tresor { TresorUri = uri, LocalPath = folder };
-                var reporter = new UsageAndLogReporter(facade.GetCloudPerfStat, dir);
-                var handler = new FileModificationHandler(facade, new SyncManager(d => new TresorSyncAlgorithm(d), new MessageChecker(facade, reporter), reporter), () => new[] { tresor });
+            SignUp("ann@example.com");
+            var uri = facade.CreateTresor("Docs", "");
+            var folder = dir + "Docs";
+            facade.MountTresor(uri, folder);
+            // Left unmounted: a mounted Tresor starts its file watcher, which asks WPF whether
+            // it runs in the designer. The hints reach the core all the same.
+            var tresor = new Tresor { TresorUri = uri, LocalPath = folder };
+            var reporter = new UsageAndLogReporter(facade.GetCloudPerfStat, dir);
+            var handler = new FileModificationHandler(facade, new SyncManager(d => new TresorSyncAlgorithm(d), new MessageChecker(facade, reporter), reporter), () => new[] { tresor });
 
-                foreach (var name in new[] { "a.txt", "b.txt", "c.txt" })
-                {
-                    File.WriteAllText(Path.Combine(folder, name), name);
-                    // Windows paths, as the file watcher reports them.
-                    handler.OnFileChanged(tresor, folder + "\\" + name, false);
-                }
-                Thread.Sleep(1000);
+            foreach (var name in new[] { "a.txt", "b.txt", "c.txt" })
+            {
+                File.WriteAllText(Path.Combine(folder, name), name);
+                // Windows paths, as the file watcher reports them.
+                handler.OnFileChanged(tresor, folder + "\\" + name, false);
+            }
+            Thread.Sleep(1000);
+            facade.PushHints(folder);
+            Assert.Equal(0UL, facade.GetCloudPerfStat().UploadedFilesCountWoConflict);
+
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
                 facade.PushHints(folder);
-                Assert.Equal(0UL, facade.GetCloudPerfStat().UploadedFilesCountWoConflict);
-
-                Assert.True(SpinWait.SpinUntil(() =>
-                {
-                    facade.PushHints(folder);
-                    return facade.GetCloudPerfStat().UploadedFilesCountWoConflict == 3;
-                }, 6000));
-            }
-            finally
-            {
-                facade.CoreDispose();
-                Directory.Delete(dir, true);
-            }
+                return facade.GetCloudPerfStat().UploadedFilesCountWoConflict == 3;
+            }, 6000));
         }
     }
 }

@@ -15,23 +15,12 @@ namespace JalteNix.Tests
     /// states.
     /// </summary>
     [Collection("Core")]
-    public class TresorTests : IDisposable
+    public class TresorTests : CoreTest
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "jnx-tresor-" + Guid.NewGuid().ToString("N")) + "/";
-        readonly FacadeMethodWrapper facade = new FacadeMethodWrapper();
-
-        public TresorTests() { facade.CoreInit(dir, false); }
-
-        public void Dispose()
-        {
-            facade.CoreDispose();
-            Directory.Delete(dir, true);
-        }
-
         [Fact]
         public void CreatedTresorShowsMembersAndFollowsTheCoresStates()
         {
-            FacadeTests.SignUp(facade, dir, "ann@example.com");
+            SignUp("ann@example.com");
             var uri = facade.CreateTresor("Docs", "");
             facade.InviteUser(uri, new UserPermission { Email = "bob@example.com", UserRole = UserRole.Reader }, null);
             var group = facade.GetGroups().Single();
@@ -58,20 +47,17 @@ namespace JalteNix.Tests
         [Fact]
         public void LeavingRemovesTheTresorForTheMemberOnly()
         {
-            FacadeTests.SignUp(facade, dir, "ann@example.com");
+            SignUp("ann@example.com");
             var uri = facade.CreateTresor("Team", "");
             facade.InviteUser(uri, new UserPermission { Email = "bob@example.com", UserRole = UserRole.Editor }, null);
-            FacadeTests.SignUp(facade, dir, "bob@example.com");
-            var requests = QualeDex.Facade.tres_get_share_requests();
-            var serial = Convert.ToBase64String(QualeDex.SimpleHLFacade.FacadeExtensionMethods.Convert(
-                QualeDex.SimpleHLFacade.FacadeExtensionMethods.ToStructureArray<QualeDex.tres_share_request_t>(requests.itemsArray, requests.count)[0].handshakeSerial));
-            QualeDex.Facade.tres_free_share_request_array(requests);
+            SignUp("bob@example.com");
+            var serial = FirstSerial();
             Assert.True(facade.AcceptShareRequest(serial, null));
 
             Assert.False(facade.DeleteTresor(uri));
             facade.LeaveTresor(uri);
             Assert.Empty(facade.GetGroups());
-            Assert.Equal(UserStatus.Ready, facade.RpLoadWithPassword(dir + "ann@example.com/", "ann@example.com", FacadeTests.Secure("Passw0rd")));
+            Assert.Equal(UserStatus.Ready, facade.RpLoadWithPassword(dir + "ann@example.com/", "ann@example.com", Secure("Passw0rd")));
             Assert.Equal(new[] { "ann@example.com" }, facade.GetGroups().Single().UserPermissions.Select(x => x.Email));
         }
 
