@@ -56,8 +56,6 @@ namespace JalteNix.Tests
             Assert.Equal(UserRole.Owner, group.UserPermissions.Single().UserRole);
             Assert.Equal(1UL, facade.GetCloudPerfStat().UploadedFilesCountWoConflict);
 
-            facade.UnmountTresor(uri);
-            Assert.Null(facade.GetGroups().Single().LocalPath);
             Assert.True(facade.DeleteTresor(uri));
             Assert.Empty(facade.GetGroups());
         }

@@ -39,9 +39,6 @@ namespace JalteNix.Tests
             facade.UnmountTresor(uri);
             Assert.Equal(Tresor.Statuses.Unmounted, tresor.Status);
             Assert.Null(facade.GetGroups().Single().LocalPath);
-
-            Assert.True(facade.DeleteTresor(uri));
-            Assert.Empty(facade.GetGroups());
         }
 
         [Fact]
