@@ -28,7 +28,8 @@ namespace JalteNix.ViewModels
         public ICommand LoginCommand { get; protected set; }
         public ICommand RegisterCommand { get; protected set; }
         public ICommand UserDeletedOkCommand { get; protected set; }
-        public SecureString Password { get; protected set; }
+        private SecureString _password;
+        public SecureString Password { get { return _password; } set { _password = value; NotifyPropertyChanged("Password"); } }
 
         public ProfileData[] AvailableProfiles
         {
