@@ -92,6 +92,7 @@ namespace JalteNix
                     SelectedShareRequest = null;
                 }
                 NotifyPropertyChanged("SelectedTresor");
+                NotifyPropertyChanged("SelectedItem");
             }
         }
 
@@ -105,6 +106,7 @@ namespace JalteNix
                 _selectedShareRequest = value;
                 if (value != null) SelectedTresor = null;
                 NotifyPropertyChanged("SelectedShareRequest");
+                NotifyPropertyChanged("SelectedItem");
             }
         }
 
@@ -118,7 +120,6 @@ namespace JalteNix
             {
                 if (value is TresorViewModel) SelectedTresor = (TresorViewModel)value;
                 else if (value is ShareRequest) SelectedShareRequest = (ShareRequest)value;
-                NotifyPropertyChanged("SelectedItem");
             }
         }
 
