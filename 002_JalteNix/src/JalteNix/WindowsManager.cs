@@ -27,7 +27,7 @@ namespace JalteNix
         /// <summary>
         /// The main window once it has been shown (only such a window may own dialogs).
         /// </summary>
-        public MainWindow MainWindow { get { return mainWindow != null && mainWindow.IsLoaded ? mainWindow : null; } }
+        public MainWindow MainWindow { get { return mainWindow != null && (mainWindow.IsLoaded || mainWindow.IsVisible) ? mainWindow : null; } }
 
         public WindowsManager(GuiModel model)
         {
