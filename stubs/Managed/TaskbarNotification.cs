@@ -46,7 +46,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
                 if (e.Button == Forms.MouseButtons.Right && ContextMenu != null)
                     ContextMenu.IsOpen = true;
             };
-            IsVisibleChanged += (s, e) => notifyIcon.Visible = Visibility == Visibility.Visible;
         }
 
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)

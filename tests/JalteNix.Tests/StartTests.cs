@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
-using GuiV1.src.Updater.Clients;
+using GarneBex;
 using JalteNix.Facade;
 using JalteNix.GuiTest;
 using PelroNix;
@@ -23,9 +23,9 @@ namespace JalteNix.Tests
             UpdaterTools.ArgumentsReceived += handler;
             try
             {
-                using (var client = new ZenlavoPipeClient(UpdaterTools.PipeName) { DefaultReadTimeout = 2000, DefaultWriteTimeout = 2000 })
+                // As a second start hands them on (App.SendArgsToRunningInstance).
+                using (var client = UpdaterClient.GetClient(UpdaterTools.PipeName, 2000))
                 {
-                    Assert.True(client.Connect(2000));
                     client.SendArgs(new[] { "/tray", "two words", "" });
                 }
                 Assert.True(arrived.WaitOne(5000));

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using GarneBex;
-using GuiV1.src.Updater.Clients;
 using GuiV3.ViewModels;
 using Hardcodet.Wpf.TaskbarNotification;
 using MiraVo;
@@ -104,9 +103,9 @@ namespace JalteNix
         /// </summary>
         static bool SendArgsToRunningInstance(string[] args)
         {
-            using (var client = new ZenlavoPipeClient(UpdaterTools.PipeName) { DefaultReadTimeout = 2000, DefaultWriteTimeout = 2000 })
+            using (var client = UpdaterClient.GetClient(UpdaterTools.PipeName, 500))
             {
-                if (!client.Connect(500)) return false;
+                if (client == null) return false;
                 client.SendArgs(args);
                 return true;
             }

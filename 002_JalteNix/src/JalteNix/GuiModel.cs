@@ -296,9 +296,8 @@ namespace JalteNix
         /// </summary>
         public void Logout()
         {
-            StopServices();
+            Shutdown();
             Facade.DeleteSecureStoreData();
-            Facade.CoreDispose();
             LoginHandler.CoreInit();
             CompactViewItems.Clear();
             SelectedTresor = null;
@@ -308,7 +307,7 @@ namespace JalteNix
         }
 
         /// <summary>
-        /// At exit: the timers stop and the core is disposed.
+        /// At exit and sign-out: the timers stop and the core is disposed.
         /// </summary>
         public void Shutdown()
         {

@@ -42,18 +42,8 @@ namespace JalteNix
             AccountActivationModel = new AccountActivationModel();
 
             var waiting = AccountActivationModel.WaitingControlModel;
-            AccountActivationModel.CheckActivation = () =>
-            {
-                if (!LoginHandler.CheckAccountVerification()) return false;
-                GuiTools.RunOnGuiThread(Activated, false);
-                return true;
-            };
-            waiting.CheckCode = code =>
-            {
-                if (!LoginHandler.CheckAccountVerificationCode(code)) return false;
-                GuiTools.RunOnGuiThread(Activated, false);
-                return true;
-            };
+            AccountActivationModel.CheckActivation = () => Activated(LoginHandler.CheckAccountVerification());
+            waiting.CheckCode = code => Activated(LoginHandler.CheckAccountVerificationCode(code));
             waiting.RetryAction = () => LoginHandler.ResendVerificationEmail();
 
             loginHandler.OnPropertyChanged(x => x.State, () =>
@@ -112,10 +102,18 @@ namespace JalteNix
             AccountActivationModel.WaitingControlModel.State = WaitingControlModel.States.Waiting;
         }
 
-        void Activated()
+        /// <summary>
+        /// An activated account stops the waiting and shows the done page.
+        /// </summary>
+        bool Activated(bool verified)
         {
-            AccountActivationModel.WaitingControlModel.State = WaitingControlModel.States.Stopped;
-            CurrentPage = RegisterWindowPage.Done;
+            if (verified)
+                GuiTools.RunOnGuiThread(() =>
+                {
+                    AccountActivationModel.WaitingControlModel.State = WaitingControlModel.States.Stopped;
+                    CurrentPage = RegisterWindowPage.Done;
+                }, false);
+            return verified;
         }
     }
 }

@@ -40,17 +40,17 @@ namespace JalteNix
             {
                 case LoginHandler.States.Login:
                 case LoginHandler.States.UserDeletedNotification:
-                    CloseRegisterWindow();
+                    CloseQuietly(registerWindow);
                     ShowSignInWindow();
                     break;
                 case LoginHandler.States.Register:
                 case LoginHandler.States.AccountVerification:
-                    CloseSignInWindow();
+                    CloseQuietly(signInWindow);
                     ShowRegisterWindow();
                     break;
                 case LoginHandler.States.LoggedIn:
-                    CloseSignInWindow();
-                    CloseRegisterWindow();
+                    CloseQuietly(signInWindow);
+                    CloseQuietly(registerWindow);
                     if (!StartHidden) ShowMainWindow();
                     StartHidden = false;
                     break;
@@ -82,17 +82,13 @@ namespace JalteNix
             registerWindow.Activate();
         }
 
-        void CloseSignInWindow()
+        /// <summary>
+        /// Closes a step's window on the way to the next step, without its closing reaction.
+        /// </summary>
+        void CloseQuietly(Window window)
         {
             switching = true;
-            if (signInWindow != null) signInWindow.Close();
-            switching = false;
-        }
-
-        void CloseRegisterWindow()
-        {
-            switching = true;
-            if (registerWindow != null) registerWindow.Close();
+            if (window != null) window.Close();
             switching = false;
         }
 

@@ -86,10 +86,10 @@ namespace JalteNix.ViewModels
         /// </summary>
         public void RefreshProfiles()
         {
-            var dir = GuiTools.ProfilesDirectory;
-            AvailableProfiles = Directory.GetDirectories(dir)
-                .Select(path => new ProfileData { Path = path + "\\", Email = Path.GetFileName(path) })
-                .Where(x => GuiTools.IsValidEmailAddress(x.Email))
+            AvailableProfiles = Directory.GetDirectories(GuiTools.ProfilesDirectory)
+                .Select(Path.GetFileName)
+                .Where(GuiTools.IsValidEmailAddress)
+                .Select(email => new ProfileData { Path = GuiTools.GetUserProfilePath(email), Email = email })
                 .ToArray();
             if (string.IsNullOrEmpty(SelectedProfileEmail) && AvailableProfiles.Length > 0)
                 SelectedProfileEmail = AvailableProfiles.First().Email;
