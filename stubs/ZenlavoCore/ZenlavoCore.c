@@ -64,7 +64,7 @@ enum { CORE_ERROR, CORE_INITED, CORE_ALREADY_INITED, CORE_DISPOSED, CORE_ALREADY
 enum { US_UNKNOWN, US_READY, US_VERIFIED, US_UNVERIFIED, US_DELETED, US_NETWORK, US_FORMAT,
        US_INVALID_PASSWORD, US_INVALID_MASTERKEY, US_INVALID_CLOUD };
 enum { LS_NONE, LS_UNMOUNTED, LS_MOUNTING, LS_MOUNTED, LS_CHECKING, LS_PULLING, LS_PUSHING };
-enum { RS_LOADED = 5 };
+enum { RS_LOADED = 5, RS_FIRED_OR_DELETED = 7 };
 enum { ROLE_OWNER = 4 };
 
 #define MAXS 1024
@@ -80,7 +80,8 @@ typedef struct {
     char email[MAXS], first[MAXS], last[MAXS], password[MAXS], code[16], masterkey[65];
     int verified, deleted;
 } account_t;
-typedef struct { char email[MAXS]; uint32_t perm; int pending; char serial[33]; char password[MAXS]; } member_t;
+/* fired: removed by a manager, or the group deleted; kept until the member leaves. */
+typedef struct { char email[MAXS]; uint32_t perm; int pending, fired; char serial[33]; char password[MAXS]; } member_t;
 typedef struct {
     uint32_t id; char uri[MAXS], name[MAXS], cloud[MAXS]; int deleted;
     member_t members[MAX_MEMBERS]; int nmembers;
@@ -264,8 +265,17 @@ static const char *store_str(store_t *st, const char *key)
 /* ---- the server file ---- */
 static void server_file(char *out) { snprintf(out, MAXS, "%s/server.db", server_dir); }
 
-static void hexs(const char *s, char *out) { hex_enc((const unsigned char *)s, strlen(s), out); }
-static void unhexs(const char *h, char *out) { size_t n = hex_dec(h, (unsigned char *)out); out[n] = 0; }
+/* A text field of the server file: hex, or "-" when empty, so that every line keeps its columns. */
+static const char *hexs(const char *s, char *out)
+{
+    hex_enc((const unsigned char *)s, strlen(s), out);
+    return out[0] ? out : "-";
+}
+static void unhexs(const char *h, char *out)
+{
+    size_t n = strcmp(h, "-") ? hex_dec(h, (unsigned char *)out) : 0;
+    out[n] = 0;
+}
 
 static void server_save(void)
 {
@@ -276,18 +286,16 @@ static void server_save(void)
     if (!f) return;
     for (int i = 0; i < naccounts; i++) {
         account_t *x = &accounts[i];
-        hexs(x->email, a[0]); hexs(x->password, a[1]); hexs(x->first, a[2]); hexs(x->last, a[3]);
-        fprintf(f, "A %s %s %s %s %d %s %s %d\n", a[0], a[1], a[2][0] ? a[2] : "-", a[3][0] ? a[3] : "-",
-                x->verified, x->code, x->masterkey, x->deleted);
+        fprintf(f, "A %s %s %s %s %d %s %s %d\n", hexs(x->email, a[0]), hexs(x->password, a[1]), hexs(x->first, a[2]),
+                hexs(x->last, a[3]), x->verified, x->code, x->masterkey, x->deleted);
     }
     for (int i = 0; i < ngroups; i++) {
         group_t *g = &groups[i];
-        hexs(g->uri, a[0]); hexs(g->name, a[1]); hexs(g->cloud, a[2]);
-        fprintf(f, "G %u %s %s %s %d\n", g->id, a[0], a[1], a[2][0] ? a[2] : "-", g->deleted);
+        fprintf(f, "G %u %s %s %s %d\n", g->id, hexs(g->uri, a[0]), hexs(g->name, a[1]), hexs(g->cloud, a[2]), g->deleted);
         for (int j = 0; j < g->nmembers; j++) {
             member_t *m = &g->members[j];
-            hexs(m->email, a[0]); hexs(m->password, a[1]);
-            fprintf(f, "M %s %u %d %s %s\n", a[0], m->perm, m->pending, m->serial[0] ? m->serial : "-", a[1][0] ? a[1] : "-");
+            fprintf(f, "M %s %u %d %s %s %d\n", hexs(m->email, a[0]), m->perm, m->pending, m->serial[0] ? m->serial : "-",
+                    hexs(m->password, a[1]), m->fired);
         }
     }
     fclose(f);
@@ -311,24 +319,20 @@ static void server_load(void)
             account_t *x = &accounts[naccounts++];
             memset(x, 0, sizeof *x);
             sscanf(line + 2, "%s %s %s %s %d %15s %64s %d", a[0], a[1], a[2], a[3], &x->verified, x->code, x->masterkey, &x->deleted);
-            unhexs(a[0], x->email); unhexs(a[1], x->password);
-            if (strcmp(a[2], "-")) unhexs(a[2], x->first);
-            if (strcmp(a[3], "-")) unhexs(a[3], x->last);
+            unhexs(a[0], x->email); unhexs(a[1], x->password); unhexs(a[2], x->first); unhexs(a[3], x->last);
             if (!strcmp(x->email, session_email)) session = x;
         } else if (line[0] == 'G' && ngroups < MAX_GROUPS) {
             g = &groups[ngroups++];
             memset(g, 0, sizeof *g);
             sscanf(line + 2, "%u %s %s %s %d", &g->id, a[0], a[1], a[2], &g->deleted);
-            unhexs(a[0], g->uri); unhexs(a[1], g->name);
-            if (strcmp(a[2], "-")) unhexs(a[2], g->cloud);
+            unhexs(a[0], g->uri); unhexs(a[1], g->name); unhexs(a[2], g->cloud);
             if (g->id >= next_group_id) next_group_id = g->id + 1;
         } else if (line[0] == 'M' && g && g->nmembers < MAX_MEMBERS) {
             member_t *m = &g->members[g->nmembers++];
             memset(m, 0, sizeof *m);
-            sscanf(line + 2, "%s %u %d %32s %s", a[0], &m->perm, &m->pending, m->serial, a[1]);
-            unhexs(a[0], m->email);
+            sscanf(line + 2, "%s %u %d %32s %s %d", a[0], &m->perm, &m->pending, m->serial, a[1], &m->fired);
+            unhexs(a[0], m->email); unhexs(a[1], m->password);
             if (!strcmp(m->serial, "-")) m->serial[0] = 0;
-            if (strcmp(a[1], "-")) unhexs(a[1], m->password);
         }
     }
     free(line);
@@ -340,11 +344,17 @@ static account_t *find_account(const char *email)
     for (int i = 0; i < naccounts; i++) if (!strcasecmp(accounts[i].email, email)) return &accounts[i];
     return NULL;
 }
-static group_t *find_group(const char *uri)
+/* Also a deleted group, which its former members see until they leave it. */
+static group_t *find_any_group(const char *uri)
 {
     if (!uri) return NULL;
-    for (int i = 0; i < ngroups; i++) if (!groups[i].deleted && !strcmp(groups[i].uri, uri)) return &groups[i];
+    for (int i = 0; i < ngroups; i++) if (!strcmp(groups[i].uri, uri)) return &groups[i];
     return NULL;
+}
+static group_t *find_group(const char *uri)
+{
+    group_t *g = find_any_group(uri);
+    return g && !g->deleted ? g : NULL;
 }
 static member_t *find_member(group_t *g, const char *email)
 {
@@ -353,7 +363,9 @@ static member_t *find_member(group_t *g, const char *email)
     return NULL;
 }
 static void remove_member(group_t *g, member_t *m) { *m = g->members[--g->nmembers]; }
-static member_t *me(group_t *g) { return session_loaded ? find_member(g, session->email) : NULL; }
+/* The signed-in user's membership, also a fired one; me() is only a current one. */
+static member_t *my_membership(group_t *g) { return session_loaded ? find_member(g, session->email) : NULL; }
+static member_t *me(group_t *g) { member_t *m = my_membership(g); return m && !m->fired ? m : NULL; }
 static int can_manage(group_t *g) { member_t *m = me(g); return m && !m->pending && m->perm >= 3; }
 
 static void store_dir(group_t *g, char *out) { snprintf(out, MAXS, "%s/groups/%u", server_dir, g->id); }
@@ -482,7 +494,10 @@ static group_t *group_at(const char *localPath)
     if (!localPath) return NULL;
     char want[MAXS]; copy(want, localPath); norm_path(want);
     for (int i = 0; i < mounts.count; i++)
-        if (!strcmp((char *)mounts.items[i].data, want)) return find_group(mounts.items[i].key);
+        if (!strcmp((char *)mounts.items[i].data, want)) {
+            group_t *g = find_group(mounts.items[i].key);
+            return g && me(g) ? g : NULL;
+        }
     return NULL;
 }
 static void pull_group(group_t *g)
@@ -833,20 +848,22 @@ EXPORT tres_array_t tres_get_groups(void)
     tres_group_t *out = r.itemsArray;
     for (int i = 0; i < ngroups; i++) {
         group_t *g = &groups[i];
-        member_t *m = me(g);
-        if (g->deleted || !m || m->pending) continue;
+        member_t *m = my_membership(g);
+        if (!m || m->pending) continue;
         tres_group_t *x = &out[r.count++];
         memset(x, 0, sizeof *x);
         const char *path = store_str(&mounts, g->uri);
         x->groupId = g->id; x->groupName = u2w(g->name); x->groupUri = u2w(g->uri); x->cloudName = u2w(g->cloud);
         x->localPath = u2w(path);
-        x->tresorState = RS_LOADED;
+        x->tresorState = g->deleted || m->fired ? RS_FIRED_OR_DELETED : RS_LOADED;
         x->localState = path ? LS_MOUNTED : LS_UNMOUNTED;
         tres_user_with_permission_t *p = malloc(sizeof *p * g->nmembers);
         for (int j = 0; j < g->nmembers; j++) {
-            p[j].email = u2w(g->members[j].email); p[j].permission = g->members[j].perm; p[j].isPending = g->members[j].pending;
+            if (g->members[j].fired) continue;
+            tres_user_with_permission_t *u = &p[x->permissions.count++];
+            u->email = u2w(g->members[j].email); u->permission = g->members[j].perm; u->isPending = g->members[j].pending;
         }
-        x->permissions.count = g->nmembers; x->permissions.itemsArray = p;
+        x->permissions.itemsArray = p;
     }
     UNLOCK();
     return r;
@@ -1040,7 +1057,7 @@ EXPORT int32_t tres_invite_user(tres_wstring_t groupUri, tres_user_permission_t 
     LOCK();
     server_load();
     group_t *g = find_group(uri);
-    if (g && email && can_manage(g) && !find_member(g, email) && g->nmembers < MAX_MEMBERS) {
+    if (g && email && email[0] && can_manage(g) && !find_member(g, email) && g->nmembers < MAX_MEMBERS) {
         member_t *m = &g->members[g->nmembers++];
         memset(m, 0, sizeof *m);
         copy(m->email, email); m->perm = permission.permission; m->pending = 1; copy(m->password, pw);
@@ -1063,7 +1080,7 @@ EXPORT int32_t tres_remove_user(tres_wstring_t groupUri, tres_wstring_t userEmai
     group_t *g = find_group(uri);
     member_t *m = find_member(g, email);
     if (m && !m->pending && m->perm != ROLE_OWNER && can_manage(g)) {
-        remove_member(g, m);
+        m->fired = 1;
         server_save();
         item_changed(g->uri);
         ok = 1;
@@ -1109,8 +1126,8 @@ EXPORT void tres_leave_group(tres_wstring_t groupUri)
     char *uri = ws(groupUri);
     LOCK();
     server_load();
-    group_t *g = find_group(uri);
-    member_t *m = me(g);
+    group_t *g = find_any_group(uri);
+    member_t *m = my_membership(g);
     if (m) {
         remove_member(g, m);
         if (store_find(&mounts, g->uri)) { store_delete(&mounts, g->uri); profile_save(); }
@@ -1131,6 +1148,7 @@ EXPORT int32_t tres_delete_group(tres_wstring_t groupUri)
     member_t *m = me(g);
     if (m && m->perm == ROLE_OWNER) {
         g->deleted = 1;
+        remove_member(g, m);
         if (store_find(&mounts, g->uri)) { store_delete(&mounts, g->uri); profile_save(); }
         server_save();
         item_changed(g->uri);

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -46,6 +47,45 @@ namespace JalteNix.Tests
             Assert.Equal(manager.InternetNotAvailWaitTime, algorithm.WaitTime);
         }
 
+        class SyncTresor : ISyncTresor
+        {
+            public int Runs;
+            public Action DuringRun;
+            public event PropertyChangedEventHandler PropertyChanged { add { } remove { } }
+            public bool IsMountedOrSyncing { get { return true; } }
+            public string LocalPath { get { return null; } }
+            public string Name { get { return "Docs"; } }
+            public bool IsSharedTresor { get { return false; } }
+            public bool IsSelectedTresor { get { return false; } }
+            public void SyncNow() { Interlocked.Increment(ref Runs); DuringRun?.Invoke(); DuringRun = null; }
+        }
+
+        [Fact]
+        public void RefreshesDoNotPostponeADueRunAndASyncNowDuringARunIsKept()
+        {
+            var reporter = new UsageAndLogReporter(x => new CloudPerfStat(), Path.GetTempPath());
+            var manager = new SyncManager(d => new TresorSyncAlgorithm(d), new MessageChecker(new FacadeMethodWrapper(), reporter), reporter);
+            var tresor = new SyncTresor();
+            manager.Start();
+            manager.RefreshTresors(new[] { tresor });
+            manager.NotSharedTresorWaitTime = TimeSpan.FromMilliseconds(400);
+            for (int i = 0; i < 15; i++)
+            {
+                manager.RefreshTresors(new[] { tresor });
+                Thread.Sleep(100);
+            }
+            Assert.True(tresor.Runs >= 2);
+
+            manager.NotSharedTresorWaitTime = TimeSpan.FromHours(1);
+            var timer = manager.TresorDatas.LockAction(x => x.Single()).Timer;
+            Thread.Sleep(300);
+            int runs = tresor.Runs;
+            // What SyncManager.SyncNow does, once before and once during the run.
+            tresor.DuringRun = () => timer.NextRunTime = DateTime.Now;
+            timer.NextRunTime = DateTime.Now;
+            Assert.True(SpinWait.SpinUntil(() => tresor.Runs == runs + 2, 2000));
+            manager.Stop();
+        }
     }
 
     [Collection("Core")]

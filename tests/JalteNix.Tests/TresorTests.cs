@@ -42,20 +42,34 @@ namespace JalteNix.Tests
         }
 
         [Fact]
-        public void LeavingRemovesTheTresorForTheMemberOnly()
+        public void FormerMembersSeeTheTresorFiredOrDeletedUntilTheyLeave()
         {
             SignUp("ann@example.com");
-            var uri = facade.CreateTresor("Team", "");
-            facade.InviteUser(uri, new UserPermission { Email = "bob@example.com", UserRole = UserRole.Editor }, null);
+            var team = facade.CreateTresor("Team", "");
+            var docs = facade.CreateTresor("Docs", "");
+            foreach (var uri in new[] { team, docs })
+                facade.InviteUser(uri, new UserPermission { Email = "bob@example.com", UserRole = UserRole.Editor }, null);
+            Assert.False(facade.InviteUser(team, new UserPermission { Email = "", UserRole = UserRole.Editor }, null));
             SignUp("bob@example.com");
-            var serial = FirstSerial();
-            Assert.True(facade.AcceptShareRequest(serial, null));
+            Assert.True(facade.AcceptShareRequest(FirstSerial(), null));
+            Assert.True(facade.AcceptShareRequest(FirstSerial(), null));
+            Assert.False(facade.DeleteTresor(team));
 
-            Assert.False(facade.DeleteTresor(uri));
-            facade.LeaveTresor(uri);
-            Assert.Empty(facade.GetGroups());
             Assert.Equal(UserStatus.Ready, facade.RpLoadWithPassword(dir + "ann@example.com/", "ann@example.com", Secure("Passw0rd")));
-            Assert.Equal(new[] { "ann@example.com" }, facade.GetGroups().Single().UserPermissions.Select(x => x.Email));
+            Assert.True(facade.RemoveUser(team, "bob@example.com"));
+            Assert.True(facade.DeleteTresor(docs));
+            var left = facade.GetGroups().Single();
+            Assert.Equal(new[] { "ann@example.com" }, left.UserPermissions.Select(x => x.Email));
+
+            Assert.Equal(UserStatus.Ready, facade.RpLoadWithPassword(dir + "bob@example.com/", "bob@example.com", Secure("Passw0rd")));
+            Assert.All(facade.GetGroups(), x => Assert.Equal(TresorReadyStatus.FiredOrDeleted, x.ReadyStatus));
+            // A refresh finds the tresor it shows: the core's new group is the same tresor.
+            var shown = facade.GetGroups().ToList();
+            var change = shown.RefreshCollection(facade.GetGroups(), (x, y) => x.Equals(y), y => y, (x, y) => x.RefreshDataFrom(y));
+            Assert.Equal(2, change.ModifiedItems.Length);
+            facade.LeaveTresor(team);
+            facade.LeaveTresor(docs);
+            Assert.Empty(facade.GetGroups());
         }
 
         [Fact]

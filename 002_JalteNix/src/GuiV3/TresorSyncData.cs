@@ -71,8 +71,8 @@ namespace GuiV3
 
     /// <summary>
     /// Picks the next run from the manager's wait times: no internet, then an unmounted tresor
-    /// (selected or not), then an absent user, then shared or not. Each failed run doubles the
-    /// wait, up to 2^MaxBackoffLevel times.
+    /// (selected or not), then an absent user, then shared or not. The wait counts from the last
+    /// run, and each failed run doubles it, up to 2^MaxBackoffLevel times.
     /// </summary>
     public class TresorSyncAlgorithm : ITresorSyncAlgorithm
     {
@@ -80,6 +80,7 @@ namespace GuiV3
 
         public TresorSyncData SyncData { get; protected set; }
         public int BackoffLevel { get; protected set; }
+        DateTime lastRun = DateTime.Now;
 
         public TresorSyncAlgorithm(TresorSyncData syncData)
         {
@@ -100,13 +101,20 @@ namespace GuiV3
             }
         }
 
+        /// <summary>
+        /// A run that is already due (a sync-now, also one asked for during a run) is kept.
+        /// </summary>
         public void RecalcNextRun()
         {
-            SyncData.Timer.NextRunTime = DateTime.Now + TimeSpan.FromTicks(WaitTime.Ticks << BackoffLevel);
+            var timer = SyncData.Timer;
+            lock (timer)
+                if (timer.NextRunTime > DateTime.Now)
+                    timer.NextRunTime = lastRun + TimeSpan.FromTicks(WaitTime.Ticks << BackoffLevel);
         }
 
         public void Run()
         {
+            lastRun = DateTime.Now;
             try
             {
                 SyncData.Tresor.SyncNow();

@@ -279,13 +279,15 @@ namespace JalteNix
         }
 
         /// <summary>
-        /// Stops what signing in started; the core is kept for the next sign-in.
+        /// Stops what signing in started and saves the profile's settings (last sync times among
+        /// them); the core is kept for the next sign-in.
         /// </summary>
         public void StopServices()
         {
             ZenlavoExceptionHandler.ErrorDetailsSink = null;
             MessageChecker.Stop();
             SyncManager.Stop();
+            LpData.Save();
             UsageAndLogReporter.Stop();
             UpdateTimer.Stop(false);
             TresorRefreshManager.Reset();
@@ -299,6 +301,9 @@ namespace JalteNix
             Shutdown();
             Facade.DeleteSecureStoreData();
             LoginHandler.CoreInit();
+            LpData = new LocalProfileData();
+            foreach (var tresor in Tresors) tresor.Dispose();
+            SyncManager.RefreshTresors(new ISyncTresor[0]);
             CompactViewItems.Clear();
             SelectedTresor = null;
             SelectedShareRequest = null;

@@ -273,6 +273,7 @@ namespace JalteNix
                 if (ShowNotifications == value) return;
 
                 App.GuiModel.LpData.ShowNotifications = value;
+                App.GuiModel.LpData.Save();
                 NotifyPropertyChanged("ShowNotifications");
             }
         }

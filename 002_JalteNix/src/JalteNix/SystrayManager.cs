@@ -110,7 +110,7 @@
   				var content = "This tresor contains file(s) exceeding the current 1.5GB limit,\rthus they will not be synched.";
   				// A ticked check box means "do not show again", so the flag becomes false.
   				// Unticking it turns the warning back on.
-  				BallonWarning(title, content, x => { Provider.LpData.ShowFileSizeWarning = !x; });
+  				BallonWarning(title, content, x => { Provider.LpData.ShowFileSizeWarning = !x; Provider.LpData.Save(); });
   			}
   		}
   	}

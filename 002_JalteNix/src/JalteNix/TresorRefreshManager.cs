@@ -161,6 +161,9 @@ namespace JalteNix
                                         // the old user states the comparison reads.
                                         tvm.Tresor.RefreshDataFrom(t);
                                     });
+                                // A tresor that left the list stops watching its folder.
+                                foreach (var tvm in rgData.GroupChangeResult.DeletedItems)
+                                    tvm.Tresor.Dispose();
                             }
                             // Callbacks run on the UI thread after the view models are updated, so
                             // rgData.GroupChangeResult is complete when they see it.

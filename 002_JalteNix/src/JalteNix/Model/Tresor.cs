@@ -207,6 +207,7 @@ namespace JalteNix.Model
             {
                 if (_lastSyncTime == value) return;
                 _lastSyncTime = value;
+                App.GuiModel.LpData.LastSyncTime[TresorUri] = value;
                 NotifyPropertyChanged(() => LastSyncTime);
             }
         }

@@ -98,5 +98,20 @@ namespace JalteNix.Model
             LocalStatus = newData.LocalStatus;
             UserPermissions = newData.UserPermissions;
         }
+
+        /// <summary>
+        /// A tresor is the same one as another with its TresorUri, so a refresh finds the tresor
+        /// that it already shows; without a TresorUri, only itself.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            var other = obj as TresorBase;
+            return ReferenceEquals(this, other) || other != null && TresorUri != null && TresorUri == other.TresorUri;
+        }
+
+        public override int GetHashCode()
+        {
+            return TresorUri == null ? 0 : TresorUri.GetHashCode();
+        }
     }
 }
