@@ -63,6 +63,8 @@ namespace JalteNix.Tests
             facade.LpInit(dir + "local/");
             var data = LocalProfileData.Load(facade);
             Assert.True(data.ShowNotifications);
+            // A new profile's tresors go below "My Tresors" in the user's documents.
+            Assert.Equal(FolderBrowserUtil.GetMyTresorsPath(), data.LastTresorBasePath);
             data.ShowNotifications = false;
             data.TresorsToMount["zenlavo://group/1"] = "/tmp/Docs";
             data.LastSyncTime["zenlavo://group/1"] = new DateTime(2026, 12, 1, 10, 0, 0);

@@ -159,8 +159,7 @@ namespace JalteNix
             ChooseFirstSyncFolderCommand = new DelegateCommand(x =>
             {
                 var selector = (TresorSelector)x;
-                var path = FolderBrowserUtil.GetTresorPath(selector.Tresor);
-                if (path != null && !TresorOSManager.CheckLocalPathConflict(ref path)) selector.Tresor.LocalPath = path;
+                FolderBrowserUtil.GetTresorPath(selector.Tresor);
                 selector.ShowError = false;
             });
             FinishFirstSyncCommand = new DelegateCommand(x =>
@@ -171,6 +170,8 @@ namespace JalteNix
                 window.ShowError = selected.Any(t => t.ShowError);
                 if (window.ShowError) return;
                 foreach (var selector in selected) selector.Tresor.SetupSyncing(selector.Tresor.LocalPath, false);
+                // What is left was not set up; the window's Closed handler clears their paths.
+                FirstSyncTresors = FirstSyncTresors.Except(selected).ToArray();
                 window.Close();
             });
 
@@ -351,7 +352,7 @@ namespace JalteNix
             var window = new FirstSyncWindow { DataContext = this };
             window.Closed += (s, e) =>
             {
-                foreach (var selector in FirstSyncTresors.Where(x => x.Tresor.Status == Tresor.Statuses.Unmounted))
+                foreach (var selector in FirstSyncTresors)
                     selector.Tresor.LocalPath = null;
             };
             window.ShowDialogEx();
@@ -503,6 +504,7 @@ namespace JalteNix
         public void NewTresorClicked(string localPath)
         {
             var model = new NewTresorModel(this);
+            model.Tresor.TresorUserStates.Add(new TresorUserState { Role = UserRole.Owner, User = CurrentUser });
             var window = new NewTresorWindow { Model = model };
             if (!string.IsNullOrEmpty(localPath)) model.LocalPath = localPath;
             model.CancelCommand = new DelegateCommand(x => window.Close());

@@ -28,6 +28,7 @@ namespace JalteNix
 
         public LocalProfileData()
         {
+            LastTresorBasePath = FolderBrowserUtil.GetMyTresorsPath();
             MinimizeOnExit = true;
             ShowNotifications = true;
             ShowFileSizeWarning = true;

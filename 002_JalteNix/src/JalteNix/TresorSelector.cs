@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 
 using JalteNix.Model;
+using JalteNix.MvvmFw;
 #endregion
 
 namespace JalteNix
@@ -92,6 +93,12 @@ namespace JalteNix
         {
             // No handler can be attached yet, so these notifications reach nobody.
             this.Tresor = tresor;
+            // The chosen folder replaces the button.
+            tresor.OnPropertyChanged(x => x.IsPathSelected, () =>
+            {
+                NotifyPropertyChanged("ChooseFolderVisible");
+                NotifyPropertyChanged("LocalPathVisible");
+            });
         }
 
         #region PropertyChanged

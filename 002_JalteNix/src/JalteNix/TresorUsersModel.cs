@@ -289,9 +289,10 @@ namespace JalteNix
 
             var wnd = new TresorPermissionWindow();
             // The dialog edits clones in a second model, so closing with cancel leaves Users and
-            // the folder's states as they were.
-            wnd.Model = new TresorPermissionModel(new TresorUsersModel(Tresor, Manager, true, isUserAddVisible) { Users = usersCopy });
-            wnd.Model.ApplyCommand = new DelegateCommand(param0 =>
+            // the folder's states as they were. The commands are set before the model becomes the
+            // window's DataContext, which is not told of later changes.
+            var model = new TresorPermissionModel(new TresorUsersModel(Tresor, Manager, true, isUserAddVisible) { Users = usersCopy });
+            model.ApplyCommand = new DelegateCommand(param0 =>
             {
                 // The edited copy becomes both this model's list and the folder's own list, so the
                 // apply step below only sees changes made in the dialog.
@@ -299,7 +300,8 @@ namespace JalteNix
                 ApplyUserChangesCommand.Execute(null);
                 wnd.Close();
             });
-            wnd.Model.CancelCommand = new DelegateCommand(param0 => wnd.Close());
+            model.CancelCommand = new DelegateCommand(param0 => wnd.Close());
+            wnd.Model = model;
             wnd.ShowDialogEx();
         }
 
