@@ -107,6 +107,10 @@ namespace JalteNix.Tests
             Assert.Null(facade.LpGetAdditionalData("settings"));
             facade.DeleteSecureStoreData();
             Assert.Null(facade.GetSecureStoreData());
+            // One that cannot be read (another Windows user's) counts as none.
+            File.WriteAllBytes(GuiTools.ProfilesDirectory + "securestore.dat", new byte[64]);
+            Assert.Null(facade.GetSecureStoreData());
+            facade.DeleteSecureStoreData();
         }
 
         [Fact]

@@ -42,7 +42,8 @@ namespace JalteNix.Tests
         public void FakeFacadeSettingSelectsTheFacadeAndItsAnswers()
         {
             Assert.IsType<FacadeMethodWrapper>(FacadeSelector.Create(AppSettings.FakeFacadeOptions.Real));
-            Assert.IsType<FakeFacade>(FacadeSelector.Create(AppSettings.FakeFacadeOptions.Questions));
+            // The questions decide the other statuses; a sign-in that passes them is Ready.
+            Assert.Equal(UserStatus.Ready, Assert.IsType<FakeFacade>(FacadeSelector.Create(AppSettings.FakeFacadeOptions.Questions)).DefaultUserStatus);
 
             var noLogin = FacadeSelector.Create(AppSettings.FakeFacadeOptions.NoLogin);
             Assert.Null(noLogin.GetLazyInviteData());

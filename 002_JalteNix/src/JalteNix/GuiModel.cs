@@ -306,6 +306,9 @@ namespace JalteNix
             foreach (var tresor in Tresors) tresor.Dispose();
             SyncManager.RefreshTresors(new ISyncTresor[0]);
             CompactViewItems.Clear();
+            // The next user starts with an empty sign-in and registration form.
+            SignInViewModel.Password = new System.Security.SecureString();
+            RegisterWindowModel.PersonalDataModel.Reset();
             SelectedTresor = null;
             SelectedShareRequest = null;
             CurrentUser = null;

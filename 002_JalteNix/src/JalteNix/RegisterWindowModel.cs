@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Windows.Input;
 using JalteNix.MvvmFw;
@@ -19,6 +20,7 @@ namespace JalteNix
     {
         private RegisterWindowPage _currentPage;
         private bool _isBusy;
+        private bool _showError;
 
         public LoginHandler LoginHandler { get; protected set; }
         public PersonalDataModel PersonalDataModel { get; protected set; }
@@ -34,6 +36,8 @@ namespace JalteNix
         }
 
         public bool IsBusy { get { return _isBusy; } set { _isBusy = value; NotifyPropertyChanged("IsBusy"); } }
+        /// <summary>The registration failed on the network, the data's format or else.</summary>
+        public bool ShowError { get { return _showError; } set { _showError = value; NotifyPropertyChanged("ShowError"); } }
 
         public RegisterWindowModel(LoginHandler loginHandler)
         {
@@ -45,15 +49,23 @@ namespace JalteNix
             AccountActivationModel.CheckActivation = () => Activated(LoginHandler.CheckAccountVerification());
             waiting.CheckCode = code => Activated(LoginHandler.CheckAccountVerificationCode(code));
             waiting.RetryAction = () => LoginHandler.ResendVerificationEmail();
+            // The sign-in window's model handles these too; here they tell why registering failed.
+            Action showError = () => { if (LoginHandler.State == LoginHandler.States.Register) ShowError = true; };
+            loginHandler.OnNetworkError += showError;
+            loginHandler.OnFormatError += showError;
+            loginHandler.OnUnknownError += showError;
 
             loginHandler.OnPropertyChanged(x => x.State, () =>
             {
+                // Leaving the activation (back to sign in, or the window closed) stops its polling.
+                if (loginHandler.State != LoginHandler.States.AccountVerification)
+                    waiting.State = WaitingControlModel.States.Stopped;
                 if (loginHandler.State == LoginHandler.States.Register)
                 {
                     CurrentPage = RegisterWindowPage.PersonalData;
                     if (loginHandler.IsLazyInvite && string.IsNullOrEmpty(PersonalDataModel.EmailAddress))
                     {
-                        PersonalDataModel.EmailAddress = loginHandler.LazyInviteData.Email;
+                        PersonalDataModel.EmailAddress = loginHandler.LazyInviteData.Email ?? "";
                         PersonalDataModel.IsLazyInvite = true;
                     }
                 }
@@ -65,6 +77,8 @@ namespace JalteNix
             {
                 if (IsBusy) return;
                 if (CurrentPage == RegisterWindowPage.PersonalData) Register();
+                else if (CurrentPage == RegisterWindowPage.AccountActivation && waiting.State == WaitingControlModel.States.EnterCode)
+                    waiting.CheckCodeCommand.Execute(null);
             });
             BackToLoginCommand = new DelegateCommand(x => LoginHandler.GoToLoginScreen());
         }
@@ -84,6 +98,7 @@ namespace JalteNix
                 return;
             }
             var email = GuiTools.TrimEmailAddress(data.EmailAddress);
+            ShowError = false;
             GuiTools.Busy(() => LoginHandler.DoRegister(email, data.Password.Copy(), data.FirstName.Trim(), data.LastName.Trim(), data.IsLazyInvite),
                 status =>
                 {
@@ -97,7 +112,7 @@ namespace JalteNix
 
         void StartActivation()
         {
-            AccountActivationModel.EmailAddress = PersonalDataModel.EmailAddress;
+            AccountActivationModel.EmailAddress = LoginHandler.Facade.RpGetUserEmail();
             CurrentPage = RegisterWindowPage.AccountActivation;
             AccountActivationModel.WaitingControlModel.State = WaitingControlModel.States.Waiting;
         }

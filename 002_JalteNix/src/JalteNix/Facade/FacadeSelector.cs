@@ -15,7 +15,8 @@ namespace JalteNix.Facade
             if (option == AppSettings.FakeFacadeOptions.Real)
                 return new FacadeMethodWrapper();
 
-            var fake = new FakeFacade();
+            // The questions decide the other statuses; a sign-in that passes them all is Ready.
+            var fake = new FakeFacade { DefaultUserStatus = UserStatus.Ready };
             if (option == AppSettings.FakeFacadeOptions.Questions)
                 return fake;
 
@@ -25,7 +26,6 @@ namespace JalteNix.Facade
             fake.IsNetworkError.Value = false;
             fake.IsProfileExistsInCloud.Value = true;
             fake.IsUserAlreadyExists.Value = false;
-            fake.DefaultUserStatus = UserStatus.Ready;
             return fake;
         }
     }

@@ -62,7 +62,8 @@ namespace JalteNix.ViewModels
             loginHandler.OnSecureStoreLogin = email => SelectedProfileEmail = email;
             loginHandler.OnPropertyChanged(x => x.State, () =>
             {
-                if (loginHandler.State == LoginHandler.States.Login) RefreshProfiles();
+                // With usesampledata the sample profiles stay.
+                if (loginHandler.State == LoginHandler.States.Login && !AppSettings.UseSampleData) RefreshProfiles();
                 NotifyPropertyChanged("ShowUserDeleted");
             });
 

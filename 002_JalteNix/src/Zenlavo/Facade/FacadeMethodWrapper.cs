@@ -110,6 +110,7 @@ namespace Zenlavo.Facade
         /// </summary>
         public string GetPromotionCode()
         {
+            if (GetLazyInviteData() != null) return null;
             var data = GuiTools.GetLazyInviteDataFromFilename(Path.GetFileName(Ctx.Env.CurrentExePath), false);
             return data == null ? null : data.Code;
         }
@@ -117,7 +118,16 @@ namespace Zenlavo.Facade
         public SecureStoreData GetSecureStoreData()
         {
             if (!Ctx.Fs.FileExists(SecureStorePath)) return null;
-            return Utils.Deserialize<SecureStoreData>(ProtectedDataUtils.Unprotect(Ctx.Fs.ReadAllBytes(SecureStorePath)));
+            // One that cannot be read (protected for another Windows user, or damaged) is none.
+            try
+            {
+                return Utils.Deserialize<SecureStoreData>(ProtectedDataUtils.Unprotect(Ctx.Fs.ReadAllBytes(SecureStorePath)));
+            }
+            catch (Exception ex)
+            {
+                Ctx.Log.WriteLine("The stored login cannot be read: " + ex.Message);
+                return null;
+            }
         }
 
         public void SetSecureStoreData(SecureStoreData data)

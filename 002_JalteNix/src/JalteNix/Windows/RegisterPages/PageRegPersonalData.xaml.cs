@@ -45,7 +45,11 @@ namespace JalteNix.Windows.RegisterPages
                 return;
 
             // Only GotFocus counts as gaining focus; any other routed event reports focus lost.
-            Model.SetInputFocus(senderBinding.Path.Path, e.RoutedEvent == UIElement.GotFocusEvent);
+            var isFocused = e.RoutedEvent == UIElement.GotFocusEvent;
+            // The password field shows the warning that a password cannot be recovered.
+            if (senderBinding.Path.Path == "Password")
+                Model.PasswordFieldFocused = isFocused;
+            Model.SetInputFocus(senderBinding.Path.Path, isFocused);
         }
     }
 }
