@@ -2,13 +2,15 @@
  * Stand-in for the native core ZenlavoCore.dll (the real one can't be had here). It is no
  * encryption or sync engine: it exports the tres_* functions of QualeDex/Facade.cs with the same
  * struct layouts (strings as UTF-16) and keeps real state, so the program's managed facade runs
- * on it. Built for POSIX systems (Mono loads it as libZenlavoCore.so).
+ * on it. Built for POSIX systems (Mono loads it as libZenlavoCore.so), and on Windows with MinGW's
+ * gcc as ZenlavoCore.dll.
  *
  * The "server" (accounts, groups, members, invitations, stored files) lives in one folder,
  * <profiles>/.server/, shared by every profile of the machine. A profile folder holds the signed-in
  * user's mounts and additional data; the local profile folder its own additional data.
  * Registration writes the verification code to <profile>/verification-code.txt.
  */
+#define _CRT_RAND_S
 #include <dirent.h>
 #include <errno.h>
 #include <pthread.h>
@@ -20,7 +22,27 @@
 #include <time.h>
 #include <unistd.h>
 
+#ifdef _WIN32
+#include <direct.h>
+#define EXPORT __declspec(dllexport)
+#define mkdir(path, mode) _mkdir(path)
+#define strcasecmp _stricmp
+static ssize_t getline(char **line, size_t *cap, FILE *f)
+{
+    size_t n = 0;
+    int c;
+    while ((c = fgetc(f)) != EOF) {
+        if (n + 2 > *cap) { *cap = *cap ? *cap * 2 : 256; *line = realloc(*line, *cap); }
+        (*line)[n++] = (char)c;
+        if (c == '\n') break;
+    }
+    if (!n) return -1;
+    (*line)[n] = 0;
+    return (ssize_t)n;
+}
+#else
 #define EXPORT __attribute__((visibility("default")))
+#endif
 
 /* ---- structs of QualeDex/FacadeStructs.cs ---- */
 typedef struct { uint32_t length; uint16_t *data; } tres_wstring_t;
@@ -163,9 +185,13 @@ static size_t hex_dec(const char *s, unsigned char *out)
 static void random_hex(char *out, int nbytes)
 {
     unsigned char b[32];
+#ifdef _WIN32
+    for (int i = 0; i < nbytes; i++) { unsigned int v; rand_s(&v); b[i] = (unsigned char)v; }
+#else
     FILE *f = fopen("/dev/urandom", "rb");
     if (!f || fread(b, 1, nbytes, f) != (size_t)nbytes) for (int i = 0; i < nbytes; i++) b[i] = rand();
     if (f) fclose(f);
+#endif
     hex_enc(b, nbytes, out);
 }
 

@@ -47,6 +47,8 @@ namespace JalteNix.Tests
                         new Tresor { Name = "Docs", TresorUri = "u1", LocalPath = @"C:\Docs1" },
                         new Tresor { Name = "Photos", TresorUri = "u3", LocalPath = null },
                         new Tresor { Name = "Docs", TresorUri = "u3", LocalPath = @"C:\Docs3" },
+                        // A generated name skips one that a tresor has.
+                        new Tresor { Name = "Docs (2)", TresorUri = "u4", LocalPath = @"C:\DocsTwo" },
                     }
                 };
                 var manager = new TresorOSManager(provider);
@@ -55,10 +57,10 @@ namespace JalteNix.Tests
                 try { manager.CreateFavoritesForTresors(links); } catch (Exception) { }
 
                 Assert.Equal(new[] { "Old" }, links.Deleted);
-                Assert.Equal(new[] { @"Docs (2) -> C:\Docs2", @"Docs (3) -> C:\Docs3" }, links.Created.OrderBy(x => x));
+                Assert.Equal(new[] { @"Docs (2) -> C:\DocsTwo", @"Docs (3) -> C:\Docs2", @"Docs (4) -> C:\Docs3" }, links.Created.OrderBy(x => x));
 
                 // Mono gives the favourites folder with this system's separators.
-                var favourite = Path.Combine(home, "user", ".zenlavo", "ann@example.com", "Tresors", "Docs (2)") + @"\Letters";
+                var favourite = Path.Combine(home, "user", ".zenlavo", "ann@example.com", "Tresors", "Docs (3)") + @"\Letters";
                 Assert.False(manager.CheckLocalPathConflict(ref favourite));
                 Assert.Equal(@"C:\Docs2\Letters", favourite);
                 var taken = @"c:\docs3\";

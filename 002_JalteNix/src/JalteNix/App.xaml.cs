@@ -48,6 +48,9 @@ namespace JalteNix
             int update = Array.FindIndex(args, x => x.Equals("/update", StringComparison.OrdinalIgnoreCase));
             if (update >= 0 && update + 1 < args.Length)
             {
+                // The package folder that this exe runs from is copied over the installation, so
+                // the updater logs in the data folder.
+                Ctx.Log = new MiraVo.Log.FileLog(GuiTools.GetZenlavoDataDir() + "logs\\updater.log");
                 UpdaterTools.StartUpdaterClient(args[update + 1], string.Join(" ", args.Where((x, i) => i != update && i != update + 1)));
                 Shutdown();
                 return;
@@ -113,6 +116,8 @@ namespace JalteNix
 
         public void ExitApp()
         {
+            // Closing the sign-in window on the way out calls this again.
+            if (IsShuttingDown) return;
             IsShuttingDown = true;
             Ctx.Exception.TryDo(() => { if (GuiModel != null) GuiModel.Shutdown(); });
             if (SystrayIcon != null) SystrayIcon.Dispose();

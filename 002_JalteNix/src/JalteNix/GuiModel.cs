@@ -221,7 +221,7 @@ namespace JalteNix
                 SettingsViewModel.CheckForUpdate();
                 if (SettingsViewModel.UpdateState == SettingsViewModel.UpdateStates.NewVersionReady)
                     SystrayManager.ShowBalloon("A new version of Zenlavo is available", "Click here to install version " + SettingsViewModel.NewVersion.ToVersion,
-                        () => GuiTools.RunOnGuiThread(() => { OpenZenlavo(); WindowsManager.ShowSettingsWindow(); SettingsViewModel.CurrentPage = SettingsViewModel.Pages.About; }, false));
+                        () => GuiTools.RunOnGuiThread(() => { OpenZenlavo(); WindowsManager.ShowSettingsWindow(SettingsViewModel.Pages.About); }, false));
             }, (int)TimeSpan.FromHours(6).TotalMilliseconds) { ThreadName = "UpdateCheck" };
             facade.VersionStatusCallback += OnVersionStatus;
         }
@@ -265,6 +265,7 @@ namespace JalteNix
             var email = Facade.RpGetUserEmail();
             Facade.LpInit(GuiTools.GetUserProfilePath(email) + "local\\");
             LpData = LocalProfileData.Load(Facade);
+            SettingsViewModel.LoadProxySettings(LpData);
             Facade.InitGroups();
             CurrentUser = new User { Email = email, Name = Facade.RpGetUsername() };
             GuiTools.FacadeMachineId = Facade.GetVersionUniqueId();

@@ -19,6 +19,12 @@ namespace JalteNix
         /// <summary>tresorUri → local path, mounted once the tresor shows up.</summary>
         public MySerializableDictionary<string, string> TresorsToMount { get; set; }
         public MySerializableDictionary<string, DateTime?> LastSyncTimes { get; set; }
+        public bool UseProxy { get; set; }
+        public ProxyType ProxyType { get; set; }
+        public bool ProxyRequiresAuth { get; set; }
+        public string ProxyUser { get; set; }
+        /// <summary>The proxy password (UTF-16), protected for this Windows user as the stored login is.</summary>
+        public byte[] ProxyPassword { get; set; }
 
         [XmlIgnore]
         public AutoIndexer<DateTime?, string> LastSyncTime { get; protected set; }

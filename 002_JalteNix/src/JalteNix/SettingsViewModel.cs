@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Runtime.InteropServices;
 using System.Security;
 using System.Reflection;
 using Microsoft.Win32;
@@ -302,9 +304,62 @@ namespace JalteNix
                 }
             });
 
+            this.OnMultiplePropertyChanged(SaveProxySettings, x => x.UseProxy, x => x.ProxyType, x => x.ProxyRequiresAuth, x => x.ProxyUser, x => x.ProxyPassword);
+
             OpenLegalCommand = new DelegateCommand((x) => GuiTools.OpenRedirectLink(@"legal"));
             UpdateNowCommand = new DelegateCommand(x => GuiTools.Busy(CheckForUpdate));
             InstallNewVersionCommand = new DelegateCommand(x => GuiTools.Busy(InstallNewVersion));
+        }
+
+        /// <summary>
+        /// The proxy settings of the profile that signed in. The program's own web requests (update
+        /// check, usage and log posts) go through the proxy they choose; the core has none.
+        /// </summary>
+        public void LoadProxySettings(LocalProfileData data)
+        {
+            loadingProxySettings = true;
+            _useProxy = data.UseProxy;
+            _proxyType = data.ProxyType;
+            _proxyRequiresAuth = data.ProxyRequiresAuth;
+            _proxyUser = data.ProxyUser;
+            _proxyPassword = new SecureString();
+            if (data.ProxyPassword != null)
+                foreach (var c in System.Text.Encoding.Unicode.GetChars(Zenlavo.ProtectedDataUtils.Unprotect(data.ProxyPassword)))
+                    _proxyPassword.AppendChar(c);
+            NotifyPropertyChanged(() => UseProxy, () => ProxyType, () => ProxyRequiresAuth, () => ProxyUser, () => ProxyPassword);
+            loadingProxySettings = false;
+            ApplyProxySettings();
+        }
+
+        bool loadingProxySettings;
+
+        void SaveProxySettings()
+        {
+            if (loadingProxySettings) return;
+            var data = App.GuiModel.LpData;
+            data.UseProxy = UseProxy;
+            data.ProxyType = ProxyType;
+            data.ProxyRequiresAuth = ProxyRequiresAuth;
+            data.ProxyUser = ProxyUser;
+            var password = new byte[ProxyPassword.Length * 2];
+            var unprotected = Marshal.SecureStringToGlobalAllocUnicode(ProxyPassword);
+            Marshal.Copy(unprotected, password, 0, password.Length);
+            Marshal.ZeroFreeGlobalAllocUnicode(unprotected);
+            data.ProxyPassword = Zenlavo.ProtectedDataUtils.Protect(password);
+            Array.Clear(password, 0, password.Length);
+            data.Save();
+            ApplyProxySettings();
+        }
+
+        /// <summary>
+        /// Unticked, no proxy; ticked, the system's proxy, with the credentials when it requires them.
+        /// </summary>
+        void ApplyProxySettings()
+        {
+            var proxy = UseProxy ? WebRequest.GetSystemWebProxy() : null;
+            if (proxy != null && ProxyRequiresAuth)
+                proxy.Credentials = new NetworkCredential(ProxyUser, ProxyPassword);
+            WebRequest.DefaultWebProxy = proxy;
         }
 
         /// <summary>

@@ -34,12 +34,16 @@
 
   			// Tresors without a local path are skipped. Sorting by TresorUri keeps duplicate-name
   			// suffixes stable: three tresors named "Docs" become "Docs", "Docs (2)" and "Docs
-  			// (3)".
-  			favoritesDirToRealDir = 
-  				Provider.Tresors.Where(x => x.LocalPath != null).OrderBy(x => x.TresorUri)
-  				.GroupBy(x => x.Name)
-  				.SelectMany(x => x.Select((y, i) => new Pair<string, string>(y.Name + (i > 0 ? " (" + (i + 1) + ")" : ""), y.LocalPath)))
-  				.ToDictionary(x => x.Name, x => x.Path);
+  			// (3)". A generated name skips one that is taken, also by another tresor's own name.
+  			var tresors = Provider.Tresors.Where(x => x.LocalPath != null).OrderBy(x => x.TresorUri).ToArray();
+  			var ownNames = new HashSet<string>(tresors.Select(x => x.Name));
+  			favoritesDirToRealDir = new Dictionary<string, string>();
+  			foreach (var tresor in tresors) {
+  				var name = tresor.Name;
+  				for (int i = 2; favoritesDirToRealDir.ContainsKey(name) || name != tresor.Name && ownNames.Contains(name); i++)
+  					name = tresor.Name + " (" + i + ")";
+  				favoritesDirToRealDir[name] = tresor.LocalPath;
+  			}
   			// Links with no matching tresor are removed. Links already present are left as they
   			// are, even if their target changed. Each failure is ignored so that the remaining
   			// links are still processed.

@@ -125,10 +125,10 @@ namespace JalteNix
             else App.Current.Dispatcher.BeginInvoke(new System.Action(App.Current.ExitApp));
         }
 
-        public void ShowSettingsWindow()
+        public void ShowSettingsWindow(SettingsViewModel.Pages page = SettingsViewModel.Pages.General)
         {
+            Model.SettingsViewModel.CurrentPage = page;
             if (settingsWindow != null) { settingsWindow.Activate(); return; }
-            Model.SettingsViewModel.CurrentPage = SettingsViewModel.Pages.General;
             settingsWindow = new SettingsWindow { Model = Model.SettingsViewModel };
             settingsWindow.Closed += (s, e) => settingsWindow = null;
             settingsWindow.ShowDialogEx();
