@@ -73,18 +73,6 @@ namespace JalteNix
         void DeleteLink(string linkDir, string linkName);
     }
 
-    public class Pair<T1, T2>
-    {
-        public T1 Name { get; set; }
-        public T2 Path { get; set; }
-
-        public Pair(T1 name, T2 path)
-        {
-            Name = name;
-            Path = path;
-        }
-    }
-
     /// <summary>
     /// Binary size units; the value indexes the suffix list B, KB, MB, ...
     /// </summary>

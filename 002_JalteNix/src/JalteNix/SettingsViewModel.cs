@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Security;
 using System.Reflection;
 using Microsoft.Win32;
@@ -341,12 +340,8 @@ namespace JalteNix
             data.ProxyType = ProxyType;
             data.ProxyRequiresAuth = ProxyRequiresAuth;
             data.ProxyUser = ProxyUser;
-            var password = new byte[ProxyPassword.Length * 2];
-            var unprotected = Marshal.SecureStringToGlobalAllocUnicode(ProxyPassword);
-            Marshal.Copy(unprotected, password, 0, password.Length);
-            Marshal.ZeroFreeGlobalAllocUnicode(unprotected);
-            data.ProxyPassword = Zenlavo.ProtectedDataUtils.Protect(password);
-            Array.Clear(password, 0, password.Length);
+            using (var password = new DDay.Base.SecureStringToStringMarshaler(ProxyPassword))
+                data.ProxyPassword = Zenlavo.ProtectedDataUtils.Protect(System.Text.Encoding.Unicode.GetBytes(password.String));
             data.Save();
             ApplyProxySettings();
         }
