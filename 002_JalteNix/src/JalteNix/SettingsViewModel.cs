@@ -322,9 +322,14 @@ namespace JalteNix
             _proxyRequiresAuth = data.ProxyRequiresAuth;
             _proxyUser = data.ProxyUser;
             _proxyPassword = new SecureString();
-            if (data.ProxyPassword != null)
-                foreach (var c in System.Text.Encoding.Unicode.GetChars(Zenlavo.ProtectedDataUtils.Unprotect(data.ProxyPassword)))
-                    _proxyPassword.AppendChar(c);
+            // One protected for another Windows user (the profiles are program-wide) reads as none.
+            try
+            {
+                if (data.ProxyPassword != null)
+                    foreach (var c in System.Text.Encoding.Unicode.GetChars(Zenlavo.ProtectedDataUtils.Unprotect(data.ProxyPassword)))
+                        _proxyPassword.AppendChar(c);
+            }
+            catch (System.Security.Cryptography.CryptographicException) { }
             NotifyPropertyChanged(() => UseProxy, () => ProxyType, () => ProxyRequiresAuth, () => ProxyUser, () => ProxyPassword);
             loadingProxySettings = false;
             ApplyProxySettings();
