@@ -55,6 +55,8 @@ namespace JalteNix.Tests
             Assert.Equal(TresorLocalStatus.Mounted, group.LocalStatus);
             Assert.Equal(UserRole.Owner, group.UserPermissions.Single().UserRole);
             Assert.Equal(1UL, facade.GetCloudPerfStat().UploadedFilesCountWoConflict);
+            // The array releases its groups, their strings and member tables itself as well.
+            QualeDex.Facade.tres_get_groups().Dispose();
 
             Assert.True(facade.DeleteTresor(uri));
             Assert.Empty(facade.GetGroups());

@@ -26,6 +26,44 @@ namespace JalteNix.Tests
         }
 
         [Fact]
+        public void TimerStartsOneLoopAndRestartsAfterANonBlockingStop()
+        {
+            int inside = 0, most = 0, runs = 0;
+            var timer = new ThreadTimer(() =>
+            {
+                most = Math.Max(most, Interlocked.Increment(ref inside));
+                Interlocked.Increment(ref runs);
+                Thread.Sleep(50);
+                Interlocked.Decrement(ref inside);
+            }, 0);
+            timer.Start();
+            timer.Start();
+            Thread.Sleep(300);
+            Assert.Equal(1, most);
+
+            timer.Stop(false);
+            timer.Start();
+            int before = runs;
+            Assert.True(SpinWait.SpinUntil(() => runs > before + 2, 2000));
+            Assert.Equal(ThreadTimer.Statuses.Running, timer.Status);
+            timer.Stop();
+        }
+
+        class Pool : MyThreadPool
+        {
+            public Pool() : base(1) { }
+            public int SchedulerWaitMs() { return ActAsScheduler(); }
+        }
+
+        [Fact]
+        public void PoolSchedulerWaitsWithoutTimeoutWhenNoJobIsScheduled()
+        {
+            var pool = new Pool();
+            pool.AddJob(new ThreadPoolJobOld(job => { }));
+            Assert.Equal(-1, pool.SchedulerWaitMs());
+        }
+
+        [Fact]
         public void WaitIsChosenFromInternetMountSelectionUserAndSharing()
         {
             var reporter = new UsageAndLogReporter(x => new CloudPerfStat(), Path.GetTempPath());

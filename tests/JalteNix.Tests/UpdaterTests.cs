@@ -7,6 +7,8 @@ using GuiV1.src.Updater.Clients;
 using GuiV1.Windows;
 using Ionic.Zip;
 using MiraVo;
+using MiraVo.Environment;
+using MiraVo.Processes;
 using Org.BouncyCastle.Crypto;
 using UpdateCommon;
 using Xunit;
@@ -77,6 +79,11 @@ namespace JalteNix.Tests
             Assert.True(ActiveClient.DownloadVersion(goodInfo, Keys.Public, downloads, extractDir));
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(extractDir + "app.txt"));
             Assert.False(File.Exists(extractDir + "skip.txt"));
+
+            // A partial package left by an earlier run is downloaded again, not reused unverified.
+            File.WriteAllBytes(Path.Combine(downloads, "pkg.zip"), package.Take(package.Length / 2).ToArray());
+            Assert.Equal(ActiveClient.DownloadResult.OK, ActiveClient.DownloadToFile(goodInfo, downloads, TimeSpan.FromDays(1), Keys.Public, out _));
+            Assert.Equal(ActiveClient.DownloadResult.AlreadyExists, ActiveClient.DownloadToFile(goodInfo, downloads, TimeSpan.FromDays(1), Keys.Public, out _));
         }
 
         [Fact]
@@ -99,6 +106,60 @@ namespace JalteNix.Tests
             Assert.Equal("ext-new", File.ReadAllText(client + "ZenlavoExt64_1.dll"));
             using (var zip = ZipFile.Read(dir + "backup.zip"))
                 Assert.DoesNotContain(zip.Entries, x => x.FileName == "app.pdb");
+        }
+
+        /// <summary>
+        /// This machine, except that the clients the updater closes and starts are pipe servers
+        /// in this process: the new version never opens its pipe, the restored one answers.
+        /// </summary>
+        class UpdaterEnvironment : IEnvironment, IProcess
+        {
+            readonly IEnvironment real = new LocalEnvironment();
+            public string PipeName;
+            public NamedPipeServer Running;
+            public void Sleep(int msec) { real.Sleep(msec); }
+            public void Exit() { }
+            public string Version { get { return real.Version; } }
+            public string ProgramDirectory { get { return real.ProgramDirectory; } }
+            public string CurrentExePath { get { return real.CurrentExePath; } }
+            public IProcess GetCurrentProcess() { return real.GetCurrentProcess(); }
+            public IProcess GetProcessById(int processId) { return this; }
+            public bool WaitForHandle(WaitHandle waitHandle, int msec) { return real.WaitForHandle(waitHandle, msec); }
+            public IProcess StartProcess(string filename, string args)
+            {
+                if (args.StartsWith(UpdaterClient.UpdateErrorParam)) Running = ActiveClient.StartPipeServer(PipeName);
+                return this;
+            }
+            public int Id { get { return 0; } }
+            public bool WaitForExit(int msec) { return SpinWait.SpinUntil(() => !Running.IsRunning, msec); }
+            public bool WaitForInputIdle(int msec) { return true; }
+        }
+
+        [Fact]
+        public void UpdateRestoresTheBackupWhenTheNewVersionDoesNotAnswer()
+        {
+            var env = new UpdaterEnvironment { PipeName = "jnx-test-" + Guid.NewGuid().ToString("N").Substring(0, 8) };
+            Directory.CreateDirectory(dir + "client");
+            Directory.CreateDirectory(dir + "new");
+            File.WriteAllText(dir + "client/app.exe", "old");
+            File.WriteAllText(dir + "new/app.exe", "new");
+            var oldEnv = Ctx.Env;
+            Ctx.Env = env;
+            env.Running = ActiveClient.StartPipeServer(env.PipeName);
+            ActiveClient.ExitCallback = () => env.Running.Stop();
+            ActiveClient.CheckFunctionalityCallback = () => true;
+            try
+            {
+                Assert.Equal(UpdaterClient.UpdateResult.OldClientRestored, UpdaterClient.StartUpdate(env.PipeName, dir + "client/app.exe", dir.TrimEnd('/'), dir + "new/", ""));
+                Assert.Equal("old", File.ReadAllText(dir + "client/app.exe"));
+            }
+            finally
+            {
+                Ctx.Env = oldEnv;
+                env.Running.Stop();
+                ActiveClient.ExitCallback = null;
+                ActiveClient.CheckFunctionalityCallback = null;
+            }
         }
 
         [Fact]

@@ -16,8 +16,7 @@ namespace MiraVo.FileSystem
                 case GalretiaFileMode.Create: return new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
                 case GalretiaFileMode.Open: return File.Open(filePath, FileMode.Open, FileAccess.ReadWrite);
                 case GalretiaFileMode.Append: return File.Open(filePath, FileMode.Append, FileAccess.Write);
-                // Readers let writers in: a caller may rewrite a file it still has open for reading.
-                default: return new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                default: return new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
             }
         }
 

@@ -144,8 +144,8 @@ namespace GarneBex
 			string fullfn = tmpPath + "\\" + filename;
 			zipFn = null;
 
-			// A file written within badUpdateWaitTime is reused instead of downloaded again. This
-			// also remembers a failed signature check for that long.
+			// A file written within badUpdateWaitTime is reused instead of downloaded again, once
+			// its signature verifies. This also remembers a failed signature check for that long.
 			if (Ctx.Fs.FileExists(fullfn) && (DateTime.Now - Ctx.Fs.GetLastWriteTime(fullfn)) < badUpdateWaitTime)
 			{
 				// The size is checked first, so a large package is never read as text just to
@@ -156,8 +156,15 @@ namespace GarneBex
 				}
 				else
 				{
-					zipFn = fullfn;
-					return DownloadResult.AlreadyExists;
+					// A partial or unverified file left by an earlier run is downloaded again.
+					bool cachedSignatureOk;
+					using (Stream cachedStream = Ctx.Fs.OpenRead(fullfn))
+						cachedSignatureOk = BcSignUtils.Verify(cachedStream, info.Signature, publicKey);
+					if (cachedSignatureOk)
+					{
+						zipFn = fullfn;
+						return DownloadResult.AlreadyExists;
+					}
 				}
 			}
 
@@ -186,15 +193,17 @@ namespace GarneBex
 				return DownloadResult.DownloadError;
 			}
 
+			bool signatureOk;
 			using (Stream packageStream = Ctx.Fs.OpenRead(fullfn))
 			{
-				if (!BcSignUtils.Verify(packageStream, info.Signature, publicKey))
-				{
-					// The package is replaced by the marker text, so the next call within the wait
-					// time returns LastSignatureError without downloading again.
-					Ctx.Fs.WriteAllText(fullfn, "SIGN_ERROR");
-					return DownloadResult.SignatureError;
-				}
+				signatureOk = BcSignUtils.Verify(packageStream, info.Signature, publicKey);
+			}
+			if (!signatureOk)
+			{
+				// The package, closed above, is replaced by the marker text, so the next call
+				// within the wait time returns LastSignatureError without downloading again.
+				Ctx.Fs.WriteAllText(fullfn, "SIGN_ERROR");
+				return DownloadResult.SignatureError;
 			}
 
 			zipFn = fullfn;
@@ -246,7 +255,7 @@ namespace GarneBex
 		{
 			Ctx.Log.WriteLine("[Updater] Trying start update from path: " + updatePath);
 			// getting exes
-			string[] exeFiles = Ctx.Fs.GetFiles(updatePath, false).Where(x => x.EndsWith(".exe")).Select(x => Path.GetFileName(x.ToLower())).ToArray();
+			string[] exeFiles = Ctx.Fs.GetFiles(updatePath, false).Where(x => x.ToLower().EndsWith(".exe")).Select(x => Path.GetFileName(x.ToLower())).ToArray();
 			// The first listed name found in the directory listing is used, not the first name in
 			// this list. Names are compared in lower case.
 			string runExeName = exeFiles.FirstOrDefault(x => x == "guiv1.exe" || x == "zenlavo.exe" || x == "garrimex.exe" || x == "update.exe" || x == "updater.exe" || x == "garnebex.exe");

@@ -11,13 +11,15 @@ namespace GarneBex
         {
             if (data == null) throw new ArgumentNullException("data");
 
-            var RSA = new RSACryptoServiceProvider();
-            RSA.ImportParameters(privateKey);
+            using (var RSA = new RSACryptoServiceProvider())
+            using (var sh = new SHA256Managed())
+            {
+                RSA.ImportParameters(privateKey);
 
-            var sh = new SHA256Managed();
-            var dataHash = sh.ComputeHash(data);
+                var dataHash = sh.ComputeHash(data);
 
-            return RSA.SignHash(dataHash, "SHA256");
+                return RSA.SignHash(dataHash, "SHA256");
+            }
         }
 
         public static bool Verify(Stream data, byte[] signature, RSAParameters publicKey)
@@ -26,13 +28,15 @@ namespace GarneBex
             if (data == null) throw new ArgumentNullException("data");
             if (signature == null) throw new ArgumentNullException("signature");
 
-            var RSA = new RSACryptoServiceProvider();
-            RSA.ImportParameters(publicKey);
+            using (var RSA = new RSACryptoServiceProvider())
+            using (var sh = new SHA256Managed())
+            {
+                RSA.ImportParameters(publicKey);
 
-            var sh = new SHA256Managed();
-            var dataHash = sh.ComputeHash(data);
+                var dataHash = sh.ComputeHash(data);
 
-            return RSA.VerifyHash(dataHash, "SHA256", signature);
+                return RSA.VerifyHash(dataHash, "SHA256", signature);
+            }
         }
 
     }

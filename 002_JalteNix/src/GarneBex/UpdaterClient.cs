@@ -88,8 +88,9 @@ namespace GarneBex {
                         return UpdateResult.Ok;
                     }
                     else {
-                        // New version cannot start? Try to close...:
-                        if (!UpdaterClient.CloseClient(pipeName)) {
+                        // New version cannot start? Try to close...: one that never opened its
+                        // pipe has nothing to close, so the backup is restored below.
+                        if (!UpdaterClient.CloseClient(pipeName, true)) {
                             return UpdateResult.NewClientStucked;
                         }
                     }
@@ -166,10 +167,10 @@ namespace GarneBex {
             }
             return client;
         }
-        public static bool CloseClient(string pipeName) {
+        public static bool CloseClient(string pipeName, bool isClosedWithoutClient = false) {
             using (var client = GetClient(pipeName)) {
                 if (client == null) {
-                    return false;
+                    return isClosedWithoutClient;
                 }
                 
                 // The id is read while the pipe still answers, because it is needed after

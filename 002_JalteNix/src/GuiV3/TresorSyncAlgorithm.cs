@@ -438,10 +438,13 @@ namespace GuiV3
         }
 
         protected enum JobFilterModes { NeedToRun, NotElapsedYet }
+        /// <summary>
+        /// A job at MaxValue will not run, so it is not pending either.
+        /// </summary>
         protected ThreadPoolJobOld[] FilterJobs(DateTime now, JobFilterModes mode = JobFilterModes.NeedToRun)
         {
             lock (Jobs)
-                return Jobs.Where(x => !x.IsRunning && (mode == JobFilterModes.NeedToRun ? x.NextRunTime <= now : x.NextRunTime > now)).ToArray();
+                return Jobs.Where(x => !x.IsRunning && (mode == JobFilterModes.NeedToRun ? x.NextRunTime <= now : x.NextRunTime > now && x.WillRun)).ToArray();
         }
 
         protected int ActAsFollower()
@@ -466,7 +469,9 @@ namespace GuiV3
 
             if (jobToExecute != null)
             {
-                jobToExecute.Action(jobToExecute);
+                // A failing job is reported and still released, so it can be picked again.
+                try { jobToExecute.Action(jobToExecute); }
+                catch (Exception ex) { Ctx.Exception.Handle(ex); }
                 jobToExecute.IsRunning = false;
                 RescheduleJobs();
             }
@@ -522,7 +527,9 @@ namespace GuiV3
 
             if (jobToExecute != null)
             {
-                jobToExecute.Action(jobToExecute);
+                // A failing job is reported and still released, so it can be picked again.
+                try { jobToExecute.Action(jobToExecute); }
+                catch (Exception ex) { Ctx.Exception.Handle(ex); }
                 jobToExecute.IsRunning = false;
                 RescheduleJobs();
             }

@@ -69,8 +69,8 @@ namespace JalteNix
         }
 
         /// <summary>
-        /// Does nothing if already running. If a stop was requested, a new thread is started that
-        /// first joins the old one, so the two loops never run Action at once.
+        /// Does nothing if already starting or running. If a stop was requested, a new thread is
+        /// started that first joins the old one, so the two loops never run Action at once.
         /// </summary>
         public void Start()
         {
@@ -83,9 +83,10 @@ namespace JalteNix
 
             lock (this)
             {
-                if (Status == Statuses.Running)
+                if (Status == Statuses.Starting) return;
+                if (Status == Statuses.Running || Status == Statuses.Stopping)
                 {
-                    if (!StopAfterThisCycle) return;
+                    if (Status == Statuses.Running && !StopAfterThisCycle) return;
                     
                     // The running thread cannot join itself, so a restart from inside Action skips
                     // the join.
@@ -142,16 +143,20 @@ namespace JalteNix
                         }
                     }
 
-                    // Captured before Thread is cleared so the stopping flag can still be reset on
-                    // this thread.
-                    var t = Thread;
+                    // This loop's own thread, whose stopping flag is reset below even when a new
+                    // thread has taken over Thread.
+                    var t = System.Threading.Thread.CurrentThread;
                     lock (this)
                     {
                         // Reset so that a later Start runs the loop again.
                         StopAfterThisCycle = false;
-                        Thread = null;
-
-                        Status = Statuses.Stopped;
+                        // A Start during the stop has already handed on to a new thread, which
+                        // joins this one and keeps its own Thread and status.
+                        if (Status != Statuses.Starting)
+                        {
+                            Thread = null;
+                            Status = Statuses.Stopped;
+                        }
                     }
 
                     Ctx.Thread.SetThreadStopping(t, false);

@@ -195,7 +195,7 @@ namespace QualeDex {
     }
 
     /// <summary>
-    /// Dispose frees the four strings but not the nested permissions array or its item table.
+    /// Dispose frees the four strings and the nested permissions array with its item table.
     /// </summary>
     public struct tres_group_t : IDisposable
     {
@@ -214,6 +214,7 @@ namespace QualeDex {
             groupUri.Dispose();
             cloudName.Dispose();
             localPath.Dispose();
+            permissions.Dispose();
         }
     }
 
@@ -222,13 +223,9 @@ namespace QualeDex {
         public uint count;
         public IntPtr itemsArray;
 
-        /// <summary>
-        /// Items are read and freed as tres_wstring_t records, whose size and layout differ from
-        /// tres_group_t.
-        /// </summary>
         public void Dispose()
         {
-            var items = itemsArray.ToStructureArray<tres_wstring_t>(count);
+            var items = itemsArray.ToStructureArray<tres_group_t>(count);
             foreach (var item in items)
             {
                 item.Dispose();

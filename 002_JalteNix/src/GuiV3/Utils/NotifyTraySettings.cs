@@ -32,7 +32,7 @@ namespace GuiV3.Utils
 			var rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegKeyName, true);
 			if (rk == null) { return null; }
 			var data = (byte[]) rk.GetValue(RegValueName);
-			if (data == null) { return null; }
+			if (data == null) { rk.Dispose(); return null; }
 			
 			var result = new NotifyTraySettings {
 				RegKey = rk,
@@ -56,18 +56,19 @@ namespace GuiV3.Utils
 		// Allow to change recipe program cards mode
 		public static bool QuickProgramSet(string programSubString, NotifyIconData.Modes newMode = NotifyIconData.Modes.ShowIconAndNotifications) {
 			// Get current registry value
-			var current = NotifyTraySettings.GetCurrent();
-			if (current == null) { return false; }
-			// find program
-			var prg = current.Items.Where(x => x.Name.ToLower().Contains(programSubString)).ToArray();
-			if (prg.Length == 0) { return false; }
-			// change mode
-			foreach (var notifyIconData in prg) {
-				notifyIconData.Mode = newMode;
+			using (var current = NotifyTraySettings.GetCurrent()) {
+				if (current == null) { return false; }
+				// find program
+				var prg = current.Items.Where(x => x.Name.ToLower().Contains(programSubString)).ToArray();
+				if (prg.Length == 0) { return false; }
+				// change mode
+				foreach (var notifyIconData in prg) {
+					notifyIconData.Mode = newMode;
+				}
+				// save
+				current.Save();
+				return true;
 			}
-			// save
-			current.Save();
-			return true;
 		}
 
 		// Save data to registry

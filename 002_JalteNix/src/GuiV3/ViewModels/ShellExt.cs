@@ -55,7 +55,7 @@ namespace GuiV3.ViewModels
                     foreach (var dll in dlls)
                     {
                         Process.Start(sys32 + "regsvr32.exe", 
-                            string.Format(" /s " + (isUnregister ? "/u " : "") + "\"{0}\"", dll));
+                            string.Format(" /s " + (isUnregister ? "/u " : "") + "\"{0}\"", dll))?.Dispose();
                     }
                 }
                 catch (Exception ex)

@@ -680,10 +680,10 @@ namespace Zenlavo.Facade
         public static CloudPerfStat GetCloudPerfStat(bool reset = false)
         {
             var statF = Facade.tres_get_cloud_perf_stat(reset ? 1 : 0);
-            // Native times are seconds since 1970-01-01; for example 86400 gives 1970-01-02 00:00.
-            // The DateTime kind is Unspecified.
-            var startTimeN = new DateTime(1970, 1, 1).AddSeconds(statF.startTime);
-            var endTimeN = new DateTime(1970, 1, 1).AddSeconds(statF.endTime);
+            // Native times are seconds since 1970-01-01 UTC; for example 86400 gives 1970-01-02
+            // 00:00 UTC.
+            var startTimeN = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(statF.startTime);
+            var endTimeN = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(statF.endTime);
             var stat = new CloudPerfStat()
             {
                 UploadedFilesCountWoConflict = statF.uploadedFilesCountWoConflict,
@@ -702,8 +702,6 @@ namespace Zenlavo.Facade
                 GetChangesCount = statF.getChangesCount,
                 GoogleAPICallCount = statF.googleAPICallCount
             };
-            // ToUniversalTime treats an Unspecified value as local time, so these ticks are
-            // shifted by the machine's UTC offset.
             stat.StartTime = stat.StartTimeNet.ToUniversalTime().Ticks;
             stat.EndTime = stat.EndTimeNet.ToUniversalTime().Ticks;
             return stat;
