@@ -130,6 +130,9 @@ namespace JalteNix.Tests
                 Assert.True(File.Exists(Path.Combine(logs, "zenlavo.log")));
 
                 AppSettings.DoNotDeleteLogs = false;
+                // With no server to take them, the logs stay for the next send.
+                reporter.SendZippedLogs();
+                Assert.True(File.Exists(Path.Combine(logs, "zenlavo.log")));
                 Serve(reporter.SendZippedLogs, 1);
                 Assert.Empty(Directory.GetFiles(logs));
             }

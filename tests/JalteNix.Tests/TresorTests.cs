@@ -73,6 +73,21 @@ namespace JalteNix.Tests
         }
 
         [Fact]
+        public void ClearingAListDetachesItsMembersAndAFilteredViewClearsOnlyItsType()
+        {
+            var tresor = new Tresor();
+            var member = new TresorUserState();
+            tresor.TresorUserStates.Add(member);
+            Assert.Same(tresor, member.Tresor);
+            tresor.TresorUserStates.Clear();
+            Assert.Null(member.Tresor);
+
+            var items = new List<object> { 1, "a", 2 };
+            new FilteredCollection<object, int>(items).Clear();
+            Assert.Equal(new object[] { "a" }, items);
+        }
+
+        [Fact]
         public void StatusFollowsReadyAndLocalStatus()
         {
             var tresor = new Tresor();

@@ -10,30 +10,38 @@ namespace JalteNix
 {
     public static class ExtensionMethods
     {
-        public static NotifyCollectionChangedEventHandler AutoAttachDetachCol<T>(Action<T, bool> attachFunction)
+        /// <summary>
+        /// attachedItems are the items already attached. A Reset (Clear) lists no old items, so
+        /// the handler keeps the collection's items after each change to detach them then.
+        /// </summary>
+        public static NotifyCollectionChangedEventHandler AutoAttachDetachCol<T>(Action<T, bool> attachFunction, IEnumerable<T> attachedItems = null)
         {
+            var attached = (attachedItems ?? new T[0]).ToArray();
             return (sender, args) =>
             {
                 // Move reports the same items as both old and new, so they would be detached and
                 // reattached for nothing; it is skipped.
                 if (args.Action == NotifyCollectionChangedAction.Move) return; // nem lehet oda-vissza mezolni oket
 
-                if (args.OldItems != null)
-                    foreach (T item in args.OldItems.OfType<T>())
+                var oldItems = args.Action == NotifyCollectionChangedAction.Reset ? attached : args.OldItems?.OfType<T>();
+                if (oldItems != null)
+                    foreach (T item in oldItems)
                         attachFunction(item, false);
 
                 if (args.NewItems != null)
                     foreach (T item in args.NewItems.OfType<T>())
                         attachFunction(item, true);
+
+                attached = ((System.Collections.IEnumerable)sender).OfType<T>().ToArray();
             };
         }
 
         /// <summary>
         /// Helper method for CollectionChanged event.
         /// </summary>
-        public static void AutoAttachDetach<T>(this INotifyCollectionChanged col, Action<T, bool> attachFunction)
+        public static void AutoAttachDetach<T>(this INotifyCollectionChanged col, Action<T, bool> attachFunction, IEnumerable<T> attachedItems = null)
         {
-            col.CollectionChanged += AutoAttachDetachCol<T>(attachFunction);
+            col.CollectionChanged += AutoAttachDetachCol<T>(attachFunction, attachedItems);
         }
 
         /// <summary>
@@ -43,14 +51,14 @@ namespace JalteNix
         {
             foreach (T item in col) attachFunction(item, true);
 
-            ((INotifyCollectionChanged)col).AutoAttachDetach(attachFunction);
+            ((INotifyCollectionChanged)col).AutoAttachDetach(attachFunction, col.ToArray());
         }
 
         public static void AutoAttachDetach<T>(this SafeObservable<T> col, Action<T, bool> attachFunction)
         {
             foreach (T item in col) attachFunction(item, true);
 
-            ((INotifyCollectionChanged)col).AutoAttachDetach(attachFunction);
+            ((INotifyCollectionChanged)col).AutoAttachDetach(attachFunction, col.ToArray());
         }
 
         /// <summary>

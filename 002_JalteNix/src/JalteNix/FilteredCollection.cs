@@ -30,9 +30,9 @@ namespace JalteNix
 		}
 
 		public void Clear() {
-			// Clear removes only T items, leaving other base items; it uses a base-backed
-			// enumeration during removal.
-			foreach (var item in this) {
+			// Clear removes only T items, leaving other base items; they are copied first, as the
+			// view changes with each removal.
+			foreach (var item in this.ToArray()) {
 				BaseCollection.Remove(item);
 			}
 		}

@@ -11,8 +11,8 @@ namespace JalteNix
     {
         /// <summary>
         /// Returns the chosen path, or null on cancel. The default folder is created so the dialog
-        /// can start in it. It is removed again if another folder is picked and it did not exist
-        /// before. A null defaultLocation throws.
+        /// can start in it. It is removed again if another folder is picked or the dialog is
+        /// cancelled, and it did not exist before. A null defaultLocation throws.
         /// </summary>
         public static string ChooseFolderPath(string defaultLocation, Window wnd = null)
         {
@@ -58,6 +58,14 @@ namespace JalteNix
             }
             else
             {
+                try
+                {
+                    if (!bDefaultDirExists)
+                        Directory.Delete(defaultLocation);
+                }
+                catch
+                {
+                }
                 return null;
             }
         }

@@ -263,11 +263,10 @@ namespace JalteNix
 			var json = JsonConvert.SerializeObject(inputJson);
 			// The length is the UTF-8 byte count, matching what StreamWriter writes by default.
 			req.ContentLength = Encoding.UTF8.GetByteCount(json);
-			var wr = new StreamWriter(req.GetRequestStream());
-			wr.Write(json);
-			// Closing the writer closes the request stream; the caller still must call
-			// GetResponse.
-			wr.Close();
+			// Closing the writer closes the request stream, also when the write fails; the caller
+			// still must call GetResponse.
+			using (var wr = new StreamWriter(req.GetRequestStream()))
+				wr.Write(json);
 			return req;
 		}
 

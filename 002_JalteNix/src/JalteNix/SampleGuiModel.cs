@@ -55,6 +55,7 @@ namespace JalteNix
                 {
                     var result = getTresor(name);
                     result.LocalPath = mounted ? "random" : null;
+                    result.Status = stat;
                     return result;
                 };
 

@@ -23,9 +23,7 @@ namespace JalteNix
 
         public int Compare(T x, T y)
         {
-            // Subtraction can overflow for selector values far apart, for example int.MinValue and
-            // 1, reversing the sign.
-            return Selector(x) - Selector(y);
+            return Selector(x).CompareTo(Selector(y));
         }
         #endregion
     }

@@ -28,12 +28,12 @@ namespace JalteNix
 
         /// <summary>
         /// Clears pending callbacks and the signalled state; a worker already running is not
-        /// stopped and still finishes its pass.
+        /// stopped and still finishes its pass, and clears its in-progress flag itself, so a
+        /// later request joins it instead of starting a second worker.
         /// </summary>
         public void Reset()
         {
             needToRefreshGroups = false;
-            groupRefreshInProgress = false;
             GroupsRefreshed.Reset();
             afterRefreshGroups.Clear();
         }

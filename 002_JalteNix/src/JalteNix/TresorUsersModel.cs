@@ -219,8 +219,17 @@ namespace JalteNix
 
             Tresor.OnPropertyChanged(x => x.CanChangePermissions, refreshProps);
 
-            // INotifyCollectionChanged -> manual refresh events
-            Tresor.TresorUserStates.CollectionChanged += (param0, param1) => refreshProps();
+            // INotifyCollectionChanged -> manual refresh events, moved to the list that replaces
+            // the folder's one when the permission dialog's changes are applied
+            var watchedUsers = Tresor.TresorUserStates;
+            NotifyCollectionChangedEventHandler usersChanged = (param0, param1) => refreshProps();
+            watchedUsers.CollectionChanged += usersChanged;
+            Tresor.OnPropertyChanged(x => x.TresorUserStates, () =>
+            {
+                watchedUsers.CollectionChanged -= usersChanged;
+                watchedUsers = Tresor.TresorUserStates;
+                watchedUsers.CollectionChanged += usersChanged;
+            });
 
             #endregion
 
@@ -369,8 +378,8 @@ namespace JalteNix
         {
             var wnd = new NewUserWindow();
             wnd.Model.Reset();
-            // Offers only known users not already on this folder.
-            wnd.Model.AvailableUserEmails = Manager.AvailableUsers.Select(x => x.Email).Except(Tresor.TresorUserStates.Select(x => x.User.Email)).ToArray();
+            // Offers only known users not already on this folder or on the list being edited.
+            wnd.Model.AvailableUserEmails = Manager.AvailableUsers.Select(x => x.Email).Except(Users.Select(x => x.User.Email)).ToArray();
             wnd.Model.Tresor = Tresor;
             wnd.Model.SelectedUserEmail = GuiTools.IsDesignTime ? wnd.Model.AvailableUserEmails.FirstOrDefault() : null;
             // Only an owner may grant Manager; others can grant Reader or Editor.

@@ -117,8 +117,8 @@ namespace JalteNix
             try
             {
                 using (var ms = new MemoryStream())
+                using (var zip = new ZipFile())
                 {
-                    var zip = new ZipFile();
                     zip.AddDirectory(LogsPath);
                     zip.Save(ms);
 
@@ -126,15 +126,19 @@ namespace JalteNix
                     // Saving leaves the position at the end, so rewind before handing the stream
                     // to the upload.
                     ms.Seek(0, SeekOrigin.Begin);
-                    GuiTools.RegServerSendLogs(ms);
+                    using (GuiTools.RegServerSendLogs(ms))
+                    {
+                    }
                 }
             }
             catch
             {
+                // The logs stay for the next send.
+                return;
             }
 
-            // Deletion runs even if zipping or uploading failed. Files still locked by a writer
-            // fail to delete and are skipped one by one.
+            // Deletion runs only after the upload. Files still locked by a writer fail to delete
+            // and are skipped one by one.
             if (!AppSettings.DoNotDeleteLogs)
             {
                 foreach (var item in Directory.GetFiles(LogsPath).Where(x => !x.Contains(@"\tmp\")))

@@ -61,10 +61,11 @@ namespace JalteNix.Controls
                     if (!AddAsNewFolder) {
                         BaseFolder = Utils.FixPath(BaseFolder) + NewFolderName;
                     } else if (AddAsNewFolder) {
-                        NewFolderName = Path.GetFileName(BaseFolder);
-                        // GetDirectoryName throws on a path with invalid characters. In that case
-                        // BaseFolder keeps its earlier value instead of failing the mode switch.
+                        // GetFileName and GetDirectoryName throw on a path with invalid characters.
+                        // In that case both keep their earlier values instead of failing the mode
+                        // switch.
                         try {
+                            NewFolderName = Path.GetFileName(BaseFolder);
                             BaseFolder = Path.GetDirectoryName(BaseFolder);
                         } catch { }
                     }

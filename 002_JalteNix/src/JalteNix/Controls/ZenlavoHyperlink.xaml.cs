@@ -100,7 +100,8 @@ namespace JalteNix.Controls
             PreviewMouseDown += delegate { IsPressed = true; RefreshHyperlinkColor(); };
             PreviewMouseUp += delegate { IsPressed = false; RefreshHyperlinkColor(); };
             MouseEnter += delegate { RefreshHyperlinkColor(); };
-            MouseLeave += delegate { RefreshHyperlinkColor(); };
+            // Without capture the release outside the link is not seen, so leaving ends the press.
+            MouseLeave += delegate { IsPressed = false; RefreshHyperlinkColor(); };
         }
 
         public void RefreshHyperlinkColor()

@@ -392,8 +392,9 @@ namespace JalteNix.Model
         private bool IsIgnored(string fn)
         {
             // Shell metadata, Office lock and temp files, and the client's own ".zenlavo" files are
-            // never reported; names are compared case-sensitively.
-            if (fn == null || fn == "desktop.ini" || fn == "thumbs.db" || fn.StartsWith(".~") || fn.StartsWith(".zenlavo") || fn.StartsWith("~$") || fn.EndsWith(".tmp"))
+            // never reported; the shell's names are compared ignoring case, as Windows writes
+            // "Thumbs.db".
+            if (fn == null || fn.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase) || fn.Equals("thumbs.db", StringComparison.OrdinalIgnoreCase) || fn.StartsWith(".~") || fn.StartsWith(".zenlavo") || fn.StartsWith("~$") || fn.EndsWith(".tmp"))
                 return true;
             return false;
         }

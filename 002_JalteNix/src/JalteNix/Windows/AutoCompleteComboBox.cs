@@ -36,6 +36,10 @@ namespace JalteNix.Windows
             // on Loaded.
             this.Loaded += delegate
             {
+                // Loaded comes again after every unload, while the parts found before keep their
+                // handlers.
+                if (textBox != null && textBox == this.Template.FindName("PART_EditableTextBox", this))
+                    return;
                 // get a reference to the textbox part
                 textBox = this.Template.FindName("PART_EditableTextBox", this) as TextBox;
                 popup = this.Template.FindName("PART_Popup", this) as Popup;

@@ -13,12 +13,17 @@ namespace JalteNix.Windows
     public PopupContainer()
     {
       // This handler is attached before InitializeComponent so it also runs for a DataContext set
-      // from XAML. Each new model gets an OnReset handler that clears the folder chooser.
+      // from XAML. The model gets an OnReset handler that clears the folder chooser, and the
+      // model it replaces loses it.
+      System.Action reset = () => popupChooseFolder.Reset();
       DataContextChanged += (param0, param1) =>
       {
+        var oldModel = param1.OldValue as PopupContainerModel;
+        if (oldModel != null)
+          oldModel.OnReset -= reset;
         if (Model == null)
           return;
-        Model.OnReset += () => popupChooseFolder.Reset();
+        Model.OnReset += reset;
       };
       InitializeComponent();
       tabs.SetTabEnumBinding<PopupContainerModel, PopupContainerPopups>(Model, x => x.SelectedPopup, s =>

@@ -297,8 +297,8 @@ namespace JalteNix.src.Controls
                 if (_State == States.Opening)
                 {
                     panelRight.Width = Double.NaN;
-                    RefreshMinWidths();
                     State = States.Opened;
+                    RefreshMinWidths();
                 }
                 else if (_State == States.Closing) CollapseNow();
                 FollowMySize = false;
@@ -361,13 +361,14 @@ namespace JalteNix.src.Controls
             isLoaded = true;
             // When starting collapsed, the right pane gets a fixed 530 width so the first
             // OpenRightPanel has a width to grow to. Otherwise the opened column layout waits for
-            // Loaded, when the left column has an actual width.
+            // Loaded, when the left column has an actual width; no animation runs, so it is
+            // Opened at once.
             if (IsCollapsed)
             {
                 panelRight.Width = 530;
                 CollapseNow();
             }
-            else Loaded += (s, e) => SetOpenedState();
+            else Loaded += (s, e) => { SetOpenedState(); State = States.Opened; RefreshMinWidths(); };
         }
         #endregion
 
