@@ -36,12 +36,13 @@ namespace JalteNix.Windows
             // on Loaded.
             this.Loaded += delegate
             {
+                // get a reference to the textbox part
+                var textBoxPart = this.Template.FindName("PART_EditableTextBox", this) as TextBox;
                 // Loaded comes again after every unload, while the parts found before keep their
                 // handlers.
-                if (textBox != null && textBox == this.Template.FindName("PART_EditableTextBox", this))
+                if (textBoxPart != null && textBoxPart == textBox)
                     return;
-                // get a reference to the textbox part
-                textBox = this.Template.FindName("PART_EditableTextBox", this) as TextBox;
+                textBox = textBoxPart;
                 popup = this.Template.FindName("PART_Popup", this) as Popup;
                 // if we cant find the textBox, or the popup, we have a
                 // problem, because we wont get the name of it from the
