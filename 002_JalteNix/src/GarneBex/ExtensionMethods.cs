@@ -12,8 +12,7 @@ namespace GarneBex
             using (var outMs = new MemoryStream())
             {
                 zipEntry.Extract(outMs);
-                var bin = outMs.ToArray();
-                return bin;
+                return outMs.ToArray();
             }
         }
 

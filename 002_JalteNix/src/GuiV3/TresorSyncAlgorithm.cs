@@ -100,7 +100,7 @@ namespace GuiV3
                             // lock, so a timer status change on another thread cannot race
                             // RefreshTresors or RecalcTresorNextRunTime. Removal happens only once
                             // the folder is inactive and its timer no longer blocks deletion.
-                            TresorDatas.LockAction(param0 => tresorDatas.Remove(data));
+                            TresorDatas.LockAction(x => tresorDatas.Remove(data));
                         }
                     };
                     tresorDatas.Add(data);

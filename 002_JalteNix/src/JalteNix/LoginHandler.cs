@@ -432,26 +432,26 @@ namespace JalteNix
         {
             add
             {
-                PropertyChangedEventHandler nh;
-                PropertyChangedEventHandler oh = _propertyChanged;
+                PropertyChangedEventHandler previous;
+                PropertyChangedEventHandler current = _propertyChanged;
                 do
                 {
-                    nh = oh;
-                    PropertyChangedEventHandler oh2 = (PropertyChangedEventHandler)Delegate.Combine(nh, value);
-                    oh = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, oh2, nh);
-                } while (oh != nh);
+                    previous = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, updated, previous);
+                } while (current != previous);
             }
 
             remove
             {
-                PropertyChangedEventHandler nh;
-                PropertyChangedEventHandler oh = _propertyChanged;
+                PropertyChangedEventHandler previous;
+                PropertyChangedEventHandler current = _propertyChanged;
                 do
                 {
-                    nh = oh;
-                    PropertyChangedEventHandler oh2 = (PropertyChangedEventHandler)Delegate.Remove(nh, value);
-                    oh = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, oh2, nh);
-                } while (oh != nh);
+                    previous = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref _propertyChanged, updated, previous);
+                } while (current != previous);
             }
         }
 

@@ -42,7 +42,7 @@
   				App.Current.SystrayIcon.Visibility = System.Windows.Visibility.Visible;
   				// The stored action runs only while logged in. It is cleared after every click so
   				// that a later balloon without an action cannot repeat it.
-  				App.Current.SystrayIcon.TrayBalloonTipClicked += (param0, param1) => {
+  				App.Current.SystrayIcon.TrayBalloonTipClicked += (s, e) => {
   					if (Provider.IsLoggedIn)
   						BalloonAction.SafeInvoke();
   					BalloonAction = null;
@@ -94,7 +94,7 @@
   					// window.
   					if (popup == null || chkBox == null) return;
   					popup.MessageText = title.ToUpper() + "\r\r" + content;
-  					popup.OkCommand = new DelegateCommand(param0 => {
+  					popup.OkCommand = new DelegateCommand(x => {
   						if (doNotShowChanged != null)
   							doNotShowChanged(chkBox.IsChecked ?? false);
   						popup.Visibility = System.Windows.Visibility.Collapsed;

@@ -167,13 +167,13 @@ namespace JalteNix
         }
 
         /// <summary>
-        /// Only acts when the status was Running (enum value 2). It is then switched to Stopping in
+        /// Only acts when the status was Running. It is then switched to Stopping in
         /// the same atomic step, so concurrent calls stop only once.
         /// </summary>
         public void Stop(bool blocking = true)
         {
             if (Interlocked.CompareExchange(ref status, 
-                (int)Statuses.Stopping, (int)Statuses.Running) != 2)
+                (int)Statuses.Stopping, (int)Statuses.Running) != (int)Statuses.Running)
                 return;
 
             var thread = Thread;

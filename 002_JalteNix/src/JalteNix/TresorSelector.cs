@@ -110,32 +110,32 @@ namespace JalteNix
         {
             add
             {
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler previous;
                 PropertyChangedEventHandler propertyChanged = this.PropertyChangedEvent;
                 do
                 {
-                    handler2 = propertyChanged;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Combine(handler2, value);
+                    previous = propertyChanged;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(previous, value);
                     // Swaps in the combined list only if no other thread changed the field since
                     // it was read; otherwise retries with the newer list, so concurrent
                     // subscriptions are not lost.
-                    propertyChanged = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.PropertyChangedEvent, handler3, handler2);
+                    propertyChanged = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.PropertyChangedEvent, updated, previous);
                 }
-                while (propertyChanged != handler2);
+                while (propertyChanged != previous);
             }
             remove
             {
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler previous;
                 PropertyChangedEventHandler propertyChanged = this.PropertyChangedEvent;
                 do
                 {
-                    handler2 = propertyChanged;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Remove(handler2, value);
+                    previous = propertyChanged;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(previous, value);
                     // Same retry as in add, so a removal never overwrites a handler added
                     // concurrently.
-                    propertyChanged = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.PropertyChangedEvent, handler3, handler2);
+                    propertyChanged = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.PropertyChangedEvent, updated, previous);
                 }
-                while (propertyChanged != handler2);
+                while (propertyChanged != previous);
             }
         }
         /// <summary>

@@ -222,7 +222,7 @@ namespace JalteNix
             // INotifyCollectionChanged -> manual refresh events, moved to the list that replaces
             // the folder's one when the permission dialog's changes are applied
             var watchedUsers = Tresor.TresorUserStates;
-            NotifyCollectionChangedEventHandler usersChanged = (param0, param1) => refreshProps();
+            NotifyCollectionChangedEventHandler usersChanged = (s, e) => refreshProps();
             watchedUsers.CollectionChanged += usersChanged;
             Tresor.OnPropertyChanged(x => x.TresorUserStates, () =>
             {
@@ -235,12 +235,12 @@ namespace JalteNix
 
             InitUsersList();
 
-            NewUserCommand = new DelegateCommand(param0 => NewUserClicked());
-            CancelChangesCommand = new DelegateCommand(param0 => CancelChangesClicked());
-            ApplyUserChangesCommand = new DelegateCommand(param0 => ApplyUserChangesClicked());
+            NewUserCommand = new DelegateCommand(x => NewUserClicked());
+            CancelChangesCommand = new DelegateCommand(x => CancelChangesClicked());
+            ApplyUserChangesCommand = new DelegateCommand(x => ApplyUserChangesClicked());
             // ChangePermissionsClicked is called with true, so the dialog always shows the
             // add-user section.
-            ChangePermissionsCommand = new DelegateCommand(param0 => ChangePermissionsClicked(true));
+            ChangePermissionsCommand = new DelegateCommand(x => ChangePermissionsClicked(true));
         }
 
         #region users added/removed
@@ -301,7 +301,7 @@ namespace JalteNix
             // the folder's states as they were. The commands are set before the model becomes the
             // window's DataContext, which is not told of later changes.
             var model = new TresorPermissionModel(new TresorUsersModel(Tresor, Manager, true, isUserAddVisible) { Users = usersCopy });
-            model.ApplyCommand = new DelegateCommand(param0 =>
+            model.ApplyCommand = new DelegateCommand(x =>
             {
                 // The edited copy becomes both this model's list and the folder's own list, so the
                 // apply step below only sees changes made in the dialog.
@@ -309,7 +309,7 @@ namespace JalteNix
                 ApplyUserChangesCommand.Execute(null);
                 wnd.Close();
             });
-            model.CancelCommand = new DelegateCommand(param0 => wnd.Close());
+            model.CancelCommand = new DelegateCommand(x => wnd.Close());
             wnd.Model = model;
             wnd.ShowDialogEx();
         }

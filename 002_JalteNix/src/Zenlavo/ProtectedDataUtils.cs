@@ -26,8 +26,7 @@ namespace Zenlavo
             Array.Copy(data, randBytes, randBytes.Length);
             var protectedData = new byte[data.Length - randBytes.Length];
             Array.Copy(data, randBytes.Length, protectedData, 0, protectedData.Length);
-            var retData = ProtectedData.Unprotect(protectedData, randBytes, DataProtectionScope.CurrentUser);
-            return retData;
+            return ProtectedData.Unprotect(protectedData, randBytes, DataProtectionScope.CurrentUser);
         }
 
     }

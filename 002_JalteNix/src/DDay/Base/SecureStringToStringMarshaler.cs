@@ -70,7 +70,7 @@ namespace DDay.Base
                 // The cleanup delegate runs even if the copy throws, so the unmanaged BSTR is
                 // always zeroed and freed.
                 RuntimeHelpers.ExecuteCodeWithGuaranteedCleanup(
-                    param0 =>
+                    userData =>
                     {
                         RuntimeHelpers.PrepareConstrainedRegions();
                         try {
@@ -88,7 +88,7 @@ namespace DDay.Base
                             pointer[i] = stringPointer[i];
                         }
                     },
-                    (param0, param1) =>
+                    (userData, exceptionThrown) =>
                     {
                         if(stringPtr != IntPtr.Zero) {
                             Marshal.ZeroFreeBSTR(stringPtr);

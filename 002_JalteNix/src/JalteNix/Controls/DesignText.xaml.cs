@@ -14,8 +14,8 @@
   			InitializeComponent();
   			// Down is caught on the bubbling event and up on the preview event. The mouse is not
   			// captured, so a release outside the control leaves IsPressed true.
-  			this.MouseLeftButtonDown += (param0, param1) => IsPressed = true;
-  			this.PreviewMouseLeftButtonUp += (param0, param1) => IsPressed = false;
+  			this.MouseLeftButtonDown += (s, e) => IsPressed = true;
+  			this.PreviewMouseLeftButtonUp += (s, e) => IsPressed = false;
   		}
 
   		public string[] Lines {

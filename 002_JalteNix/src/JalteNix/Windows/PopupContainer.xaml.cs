@@ -16,9 +16,9 @@ namespace JalteNix.Windows
       // from XAML. The model gets an OnReset handler that clears the folder chooser, and the
       // model it replaces loses it.
       System.Action reset = () => popupChooseFolder.Reset();
-      DataContextChanged += (param0, param1) =>
+      DataContextChanged += (s, e) =>
       {
-        var oldModel = param1.OldValue as PopupContainerModel;
+        var oldModel = e.OldValue as PopupContainerModel;
         if (oldModel != null)
           oldModel.OnReset -= reset;
         if (Model == null)

@@ -197,8 +197,8 @@ namespace JalteNix.Windows
         SelectedPopup = PopupContainerPopups.ChooseFolder;
       // Cancel only closes the dialog. It leaves Tresor, SelectedFolder and OkAction as they are
       // until Reset.
-      CancelCommand = new DelegateCommand(param0 => SelectedPopup = PopupContainerPopups.None);
-      OkCommand = new DelegateCommand(param0 =>
+      CancelCommand = new DelegateCommand(x => SelectedPopup = PopupContainerPopups.None);
+      OkCommand = new DelegateCommand(x =>
       {
         // OK closes the dialog only when OkAction exists and returns true. Returning false keeps
         // the dialog open, for example after a failed check.

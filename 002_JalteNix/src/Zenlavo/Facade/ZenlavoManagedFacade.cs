@@ -152,8 +152,7 @@ namespace Zenlavo.Facade
 
         public static VersionStatus GetVersionStatus()
         {
-            VersionStatus retF = (VersionStatus)(Facade.tres_get_version_status());
-            return retF;
+            return (VersionStatus)Facade.tres_get_version_status();
         }
         #endregion
 

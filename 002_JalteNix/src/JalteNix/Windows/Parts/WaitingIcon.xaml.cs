@@ -39,7 +39,7 @@ namespace JalteNix.Windows.Parts
                 opacityAnimation.KeyFrames.Add(new DiscreteDoubleKeyFrame((i % 2 == 0) ? 1 : 0.98, KeyTime.FromPercent(i / 24.0f)));
             }
 
-            IsVisibleChanged += (param0, param1) =>
+            IsVisibleChanged += (s, e) =>
             {
                 if (IsVisible == false)
                 {
