@@ -122,9 +122,7 @@ namespace GarneBex
 
 			// Union keeps the direct matches ahead of the indirect ones and drops duplicates by
 			// reference.
-			var aggrResult = directResult.Union(indirectResult).ToArray();
-
-			return aggrResult;
+			return directResult.Union(indirectResult).ToArray();
 		}
 
 		public enum DownloadResult
@@ -286,9 +284,7 @@ namespace GarneBex
 				// The bool result is ignored. If nothing was extracted, the directory is empty,
 				// and TryStartUpdate returns null.
 				DownloadVersion(verInfo, publicKey, tmpPath, extractDir);
-				var process = TryStartUpdate(extractDir, isSilent);
-
-				return process;
+				return TryStartUpdate(extractDir, isSilent);
 			}
 			catch (Exception ex)
 			{
@@ -312,7 +308,7 @@ namespace GarneBex
 				client.DefaultWriteTimeout = 2000;
 			};
 
-			pipeServer.TextReceived = (server, msg) =>
+			pipeServer.TextReceived = (client, msg) =>
 			{
 				string[] allParams = msg.Split(' ');
 				string[] commands = allParams.Select(x => x.ToLower()).ToArray();
@@ -330,10 +326,10 @@ namespace GarneBex
 
 					// The reply is sent and the pipe disconnected before ExitCallback runs, so the
 					// caller gets "close ok" before the app exits.
-					MessageStreamImplementation.SendText(server, "close ok");
+					MessageStreamImplementation.SendText(client, "close ok");
 
 					Common.Log("Close stream...");
-					server.Stream.Disconnect();
+					client.Stream.Disconnect();
 
 					Common.Log("App closing...");
 
@@ -343,13 +339,13 @@ namespace GarneBex
 				{
 					var mainExecVersion = Ctx.Env.Version;
 					Common.Log("Sending version: " + mainExecVersion);
-					MessageStreamImplementation.SendText(server, mainExecVersion);
+					MessageStreamImplementation.SendText(client, mainExecVersion);
 				}
 				else if (commands.Length >= 1 && commands[0] == "get-processid")
 				{
 					var curProcessId = Ctx.Env.GetCurrentProcess().Id;
 					Common.Log("Sending processid: " + curProcessId);
-					MessageStreamImplementation.SendText(server, curProcessId.ToString(CultureInfo.InvariantCulture));
+					MessageStreamImplementation.SendText(client, curProcessId.ToString(CultureInfo.InvariantCulture));
 				}
 				else if (commands.Length >= 1 && commands[0] == "check-functionality")
 				{
@@ -358,14 +354,14 @@ namespace GarneBex
 					// gets "ok" by default.
 					if (CheckFunctionalityCallback == null)
 					{
-						MessageStreamImplementation.SendText(server, "error");
+						MessageStreamImplementation.SendText(client, "error");
 					}
 					else
 					{
 						if (CheckFunctionalityCallback())
-							MessageStreamImplementation.SendText(server, "ok");
+							MessageStreamImplementation.SendText(client, "ok");
 						else
-							MessageStreamImplementation.SendText(server, "error");
+							MessageStreamImplementation.SendText(client, "error");
 					}
 				}
 

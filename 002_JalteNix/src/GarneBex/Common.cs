@@ -11,7 +11,6 @@ namespace GarneBex
 {
     public static class Common
     {
-        private static Action<string> ew;
         /// <summary>
         /// Replaceable so the updater can run without the Ctx logger.
         /// </summary>

@@ -11,14 +11,14 @@ namespace GarneBex
         {
             if (data == null) throw new ArgumentNullException("data");
 
-            using (var RSA = new RSACryptoServiceProvider())
-            using (var sh = new SHA256Managed())
+            using (var rsa = new RSACryptoServiceProvider())
+            using (var sha256 = new SHA256Managed())
             {
-                RSA.ImportParameters(privateKey);
+                rsa.ImportParameters(privateKey);
 
-                var dataHash = sh.ComputeHash(data);
+                var dataHash = sha256.ComputeHash(data);
 
-                return RSA.SignHash(dataHash, "SHA256");
+                return rsa.SignHash(dataHash, "SHA256");
             }
         }
 
@@ -28,14 +28,14 @@ namespace GarneBex
             if (data == null) throw new ArgumentNullException("data");
             if (signature == null) throw new ArgumentNullException("signature");
 
-            using (var RSA = new RSACryptoServiceProvider())
-            using (var sh = new SHA256Managed())
+            using (var rsa = new RSACryptoServiceProvider())
+            using (var sha256 = new SHA256Managed())
             {
-                RSA.ImportParameters(publicKey);
+                rsa.ImportParameters(publicKey);
 
-                var dataHash = sh.ComputeHash(data);
+                var dataHash = sha256.ComputeHash(data);
 
-                return RSA.VerifyHash(dataHash, "SHA256", signature);
+                return rsa.VerifyHash(dataHash, "SHA256", signature);
             }
         }
 

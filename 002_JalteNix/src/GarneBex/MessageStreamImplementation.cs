@@ -8,10 +8,10 @@ namespace GarneBex
     public static class MessageStreamImplementation
     {
 
-        public static void ReadMessageAsync(this IMessageStream intfObj, Action<byte[]> done)
+        public static void ReadMessageAsync(this IMessageStream messageStream, Action<byte[]> done)
         {
             var lenBuf = new byte[4];
-            intfObj.Stream.ReadAsync(lenBuf,
+            messageStream.Stream.ReadAsync(lenBuf,
                 lenBufReaded =>
                 {
                     try
@@ -19,7 +19,7 @@ namespace GarneBex
                         if (lenBufReaded != lenBuf.Length) { done(null); return; }
                         var msgLen = BitConverter.ToInt32(lenBuf, 0);
                         if (msgLen < 0) { done(null); return; }
-                        ReadBodyAsync(intfObj, new MemoryStream(), msgLen, done);
+                        ReadBodyAsync(messageStream, new MemoryStream(), msgLen, done);
                     }
                     catch
                     {
@@ -28,76 +28,76 @@ namespace GarneBex
                 });
         }
 
-        private static void ReadBodyAsync(IMessageStream intfObj, MemoryStream received, int remaining, Action<byte[]> done)
+        private static void ReadBodyAsync(IMessageStream messageStream, MemoryStream received, int remaining, Action<byte[]> done)
         {
             if (remaining == 0) { done(received.ToArray()); return; }
             var chunk = new byte[Math.Min(remaining, 81920)];
-            intfObj.Stream.ReadAsync(chunk,
+            messageStream.Stream.ReadAsync(chunk,
                 chunkReaded =>
                 {
                     if (chunkReaded != chunk.Length) { done(null); return; }
                     received.Write(chunk, 0, chunk.Length);
-                    ReadBodyAsync(intfObj, received, remaining - chunk.Length, done);
+                    ReadBodyAsync(messageStream, received, remaining - chunk.Length, done);
                 });
         }
 
-        public static void SendMessageAsync(this IMessageStream intfObj, byte[] message, Action done)
+        public static void SendMessageAsync(this IMessageStream messageStream, byte[] message, Action done)
         {
-            intfObj.Stream.WriteAsync(BitConverter.GetBytes(message.Length),
+            messageStream.Stream.WriteAsync(BitConverter.GetBytes(message.Length),
                 () =>
                 {
-                    intfObj.Stream.WriteAsync(message, done);
+                    messageStream.Stream.WriteAsync(message, done);
                 });
         }
 
-        public static byte[] ReadMessage(this IMessageStream intfObj, int timeoutMsec)
+        public static byte[] ReadMessage(this IMessageStream messageStream, int timeoutMsec)
         {
-            return AsyncUtils.WaitForResult<byte[]>(intfObj.ReadMessageAsync, timeoutMsec);
+            return AsyncUtils.WaitForResult<byte[]>(messageStream.ReadMessageAsync, timeoutMsec);
         }
 
-        public static void SendMessage(this IMessageStream intfObj, byte[] message, int timeoutMsec)
+        public static void SendMessage(this IMessageStream messageStream, byte[] message, int timeoutMsec)
         {
-            AsyncUtils.WaitForIt(done => SendMessageAsync(intfObj, message, done)).WaitOne(timeoutMsec);
+            AsyncUtils.WaitForIt(done => SendMessageAsync(messageStream, message, done)).WaitOne(timeoutMsec);
         }
 
-        public static void ReadTextAsync(this IMessageStream intfObj, Action<string> done)
+        public static void ReadTextAsync(this IMessageStream messageStream, Action<string> done)
         {
-            ReadMessageAsync(intfObj, msg => done(msg == null ? null : intfObj.DefaultEncoding.GetString(msg)));
+            ReadMessageAsync(messageStream, msg => done(msg == null ? null : messageStream.DefaultEncoding.GetString(msg)));
         }
 
-        public static void SendTextAsync(this IMessageStream intfObj, string text, Action done)
+        public static void SendTextAsync(this IMessageStream messageStream, string text, Action done)
         {
-            SendMessageAsync(intfObj, intfObj.DefaultEncoding.GetBytes(text), done);
+            SendMessageAsync(messageStream, messageStream.DefaultEncoding.GetBytes(text), done);
         }
 
-        public static string ReadText(this IMessageStream intfObj, int timeoutMsec)
+        public static string ReadText(this IMessageStream messageStream, int timeoutMsec)
         {
-            return AsyncUtils.WaitForResult<string>(intfObj.ReadTextAsync, timeoutMsec);
+            return AsyncUtils.WaitForResult<string>(messageStream.ReadTextAsync, timeoutMsec);
         }
 
-        public static void SendText(this IMessageStream intfObj, string text, int timeoutMsec)
+        public static void SendText(this IMessageStream messageStream, string text, int timeoutMsec)
         {
-            AsyncUtils.WaitForIt(done => SendTextAsync(intfObj, text, done)).WaitOne(timeoutMsec);
+            AsyncUtils.WaitForIt(done => SendTextAsync(messageStream, text, done)).WaitOne(timeoutMsec);
         }
 
-        public static byte[] ReadMessage(this IMessageStream intfObj)
+        public static byte[] ReadMessage(this IMessageStream messageStream)
         {
-            return ReadMessage(intfObj, intfObj.DefaultReadTimeout);
+            return ReadMessage(messageStream, messageStream.DefaultReadTimeout);
         }
 
-        public static string ReadText(this IMessageStream intfObj)
+        public static string ReadText(this IMessageStream messageStream)
         {
-            return ReadText(intfObj, intfObj.DefaultReadTimeout);
+            return ReadText(messageStream, messageStream.DefaultReadTimeout);
         }
 
-        public static void SendMessage(this IMessageStream intfObj, byte[] message)
+        public static void SendMessage(this IMessageStream messageStream, byte[] message)
         {
-            SendMessage(intfObj, message, intfObj.DefaultWriteTimeout);
+            SendMessage(messageStream, message, messageStream.DefaultWriteTimeout);
         }
 
-        public static void SendText(this IMessageStream intfObj, string text)
+        public static void SendText(this IMessageStream messageStream, string text)
         {
-            SendText(intfObj, text, intfObj.DefaultWriteTimeout);
+            SendText(messageStream, text, messageStream.DefaultWriteTimeout);
         }
 
     }

@@ -58,7 +58,7 @@ namespace GarneBex
             var waitEvents = new Dictionary<WaitHandle, Tuple<Action, Action>>();
 
             const int maxClientCount = 25;
-            using (var af = new Zenlavo.Facade.AutoFree())
+            using (var autoFree = new Zenlavo.Facade.AutoFree())
             {
                 for (int i = 0; i < maxClientCount; i++)
                 {
@@ -79,7 +79,7 @@ namespace GarneBex
                         if (client != null)
                             client.Dispose();
                         client = new Client(new NamedPipeServerStream(PipeName, PipeDirection.InOut, maxClientCount, PipeTransmissionMode.Byte, PipeOptions.Asynchronous));
-                        af.Add(client);
+                        autoFree.Add(client);
 
                         var conWaitEvent = AsyncUtils.StartWaiting(cb => client.Stream.BeginWaitForConnection(cb, null), client.Stream.EndWaitForConnection);
                         byte[] msg = null;

@@ -77,9 +77,7 @@ namespace JalteNix
 
             VersionChangeInfo[] verInfos = ActiveClient.FindCompatibleVersions(upd.VersionChangeInfos, Ctx.Env.Version);
             // Takes the first compatible version; null when none fits the running version.
-            VersionChangeInfo verInfo = verInfos.FirstOrDefault();
-
-            return verInfo;
+            return verInfos.FirstOrDefault();
         }
     }
 }

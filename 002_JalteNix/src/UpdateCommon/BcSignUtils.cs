@@ -22,9 +22,7 @@ namespace UpdateCommon
             RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
             generator.Init(new KeyGenerationParameters(new SecureRandom(), keySizeInBits));
 
-            AsymmetricCipherKeyPair keys = generator.GenerateKeyPair();
-
-            return keys;
+            return generator.GenerateKeyPair();
         }
 
         /// <summary>
