@@ -62,7 +62,7 @@ namespace GuiV3
                         // With no calls the error rate counts as 0, avoiding a division by zero.
                         // Example: 3 errors in 200 calls is 0.015, at or above 0.01, so internet
                         // counts as unavailable.
-                        double errorPercent = SyncErrorCountProvider.CallCount == 0 ? 0 : (double)SyncErrorCountProvider.ErrorCount / (double)SyncErrorCountProvider.CallCount;
+                        double errorPercent = SyncErrorCountProvider.CallCount == 0 ? 0 : (double)SyncErrorCountProvider.ErrorCount / SyncErrorCountProvider.CallCount;
                         IsInternetAvail = errorPercent < .01;
                     }
                 }
@@ -113,10 +113,9 @@ namespace GuiV3
                         data.Algorithm.RecalcNextRun();
                     }
 
-                    var newTresorLocal = newTresor;
                     newTresor.OnPropertyChanged(x => x.IsSelectedTresor, () =>
                                                                              {
-                                                                                 if (newTresorLocal.IsSelectedTresor)
+                                                                                 if (newTresor.IsSelectedTresor)
                                                                                  {
                                                                                      RecalcTresorNextRunTime();
                                                                                  }
@@ -395,7 +394,6 @@ namespace GuiV3
             AllTimers = new[] { Scheduler }.Union(Consumers).ToArray();
             foreach (var timer in AllTimers)
             {
-                var captureTimer = timer;
                 timer.OnStatusChanged = (t, newStatus) =>
                 {
                     if (newStatus == JalteNix.ThreadTimer.Statuses.Stopped)

@@ -134,9 +134,9 @@ namespace GuiV3.ViewModels
                             {
                                 // A prefix match on the path, so any file below a tresor folder
                                 // counts as inside it.
-                                var tresor = App.GuiModel.Tresors.Any(x => x.LocalPath != null && s.StartsWith(x.LocalPath));
+                                var isInTresor = App.GuiModel.Tresors.Any(x => x.LocalPath != null && s.StartsWith(x.LocalPath));
 
-                                if (tresor)
+                                if (isInTresor)
                                 {
                                     if (s.Contains("busy")) result = "busy";
                                     else if (s.Contains("error")) result = "error";
