@@ -227,14 +227,13 @@ namespace JalteNix
 
 		public static void SetFolderIcon(string folderPath, string icoFile) {
 			try {
-				WinApi.LPSHFOLDERCUSTOMSETTINGS f = new WinApi.LPSHFOLDERCUSTOMSETTINGS();
-				var path = folderPath;
+				WinApi.LPSHFOLDERCUSTOMSETTINGS settings = new WinApi.LPSHFOLDERCUSTOMSETTINGS();
 				// 1u reads the current settings, then 2u writes them back with the icon field mask
 				// bit (16u) added.
-				WinApi.SHGetSetFolderCustomSettings(ref f, path, 1u);
-				f.dwMask |= 16u;
-				f.pszIconFile = icoFile;
-				WinApi.SHGetSetFolderCustomSettings(ref f, path, 2u);
+				WinApi.SHGetSetFolderCustomSettings(ref settings, folderPath, 1u);
+				settings.dwMask |= 16u;
+				settings.pszIconFile = icoFile;
+				WinApi.SHGetSetFolderCustomSettings(ref settings, folderPath, 2u);
 			}
 			catch (Exception exc) {
 				Ctx.Exception.Handle(exc);
