@@ -111,9 +111,9 @@ namespace JalteNix
             }
         }
 
-        public LoginHandler(IFacade env)
+        public LoginHandler(IFacade facade)
         {
-            Facade = env;
+            Facade = facade;
             // Entering Login or Register always clears the post-registration flag.
             this.OnPropertyChanged(x => x.State, () =>
                 {

@@ -153,7 +153,7 @@ namespace JalteNix.Model
             GuiTools.RunOnGuiThread(FinishSyncing, true);
         }
 
-        public void OnFileStatusChanged(string message, FileType fileType, SyncAction syncAction, string filename, float position, bool ed, bool isError)
+        public void OnFileStatusChanged(string message, FileType fileType, SyncAction syncAction, string filename, float position, bool finished, bool isError)
         {
         }
 

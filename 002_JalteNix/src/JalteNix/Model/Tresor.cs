@@ -346,12 +346,12 @@ namespace JalteNix.Model
             get
             {
                 if (this.CurrentUser == null) return false;
-                // In spite of its name, isOwner is true for non-owners and for fired folders, so
-                // the negation below allows only a current owner.
-                var isOwner = this.Status == Statuses.Fired || !this.CurrentUser.IsOwner;
+                // Fired folders count as not owned, so the negation below allows only a current
+                // owner.
+                var isNotOwner = this.Status == Statuses.Fired || !this.CurrentUser.IsOwner;
                 // Delete is shown only to the owner, and only once data is loaded, refreshing,
                 // fired or deleted, or broken.
-                return !isOwner && (this.ReadyStatus == TresorReadyStatus.Loaded || this.ReadyStatus == TresorReadyStatus.Refreshing || this.ReadyStatus == TresorReadyStatus.FiredOrDeleted
+                return !isNotOwner && (this.ReadyStatus == TresorReadyStatus.Loaded || this.ReadyStatus == TresorReadyStatus.Refreshing || this.ReadyStatus == TresorReadyStatus.FiredOrDeleted
                                    || this.ReadyStatus == TresorReadyStatus.Broken);
             }
         }
@@ -363,9 +363,9 @@ namespace JalteNix.Model
             {
                 // The && binds tighter than ||, so the result is true when the status is Fired, or
                 // there is no current user, or the user is not the owner.
-                var isOwner = this.Status == Statuses.Fired || this.Status == Statuses.Broken && (this.CurrentUser == null || !this.CurrentUser.IsOwner) || this.CurrentUser == null || !this.CurrentUser.IsOwner;
+                var isNotOwner = this.Status == Statuses.Fired || this.Status == Statuses.Broken && (this.CurrentUser == null || !this.CurrentUser.IsOwner) || this.CurrentUser == null || !this.CurrentUser.IsOwner;
                 // Leave is shown only in the FiredOrDeleted or Broken ready states.
-                return isOwner && (this.ReadyStatus == TresorReadyStatus.FiredOrDeleted || this.ReadyStatus == TresorReadyStatus.Broken);
+                return isNotOwner && (this.ReadyStatus == TresorReadyStatus.FiredOrDeleted || this.ReadyStatus == TresorReadyStatus.Broken);
             }
         }
         #endregion
