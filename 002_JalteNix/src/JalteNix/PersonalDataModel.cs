@@ -29,8 +29,8 @@ namespace JalteNix
         private bool _isLazyInvite;
         private bool _showLazyInviteEmailChangePopup;
         private ICommand _changeEmailAddressCommand;
-        private ICommand _cancelEmailChangeCommand;
-        private ICommand _applyEmailChangeCommand;
+        private ICommand _emailChangeCancelCommand;
+        private ICommand _emailChangeOkCommand;
         private bool _passwordFieldFocused;
         private bool _passwordWarningFocused;
         private bool _showUserAlreadyExistsBadPassword;
@@ -158,24 +158,24 @@ namespace JalteNix
 
         public ICommand EmailChangeCancelCommand
         {
-            get { return _cancelEmailChangeCommand; }
+            get { return _emailChangeCancelCommand; }
             set
             {
-                if (_cancelEmailChangeCommand == value)
+                if (_emailChangeCancelCommand == value)
                     return;
-                _cancelEmailChangeCommand = value;
+                _emailChangeCancelCommand = value;
                 NotifyPropertyChanged("EmailChangeCancelCommand");
             }
         }
 
         public ICommand EmailChangeOkCommand
         {
-            get { return _applyEmailChangeCommand; }
+            get { return _emailChangeOkCommand; }
             set
             {
-                if (_applyEmailChangeCommand == value)
+                if (_emailChangeOkCommand == value)
                     return;
-                _applyEmailChangeCommand = value;
+                _emailChangeOkCommand = value;
                 NotifyPropertyChanged("EmailChangeOkCommand");
             }
         }

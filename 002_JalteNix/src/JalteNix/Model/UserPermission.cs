@@ -30,12 +30,11 @@ namespace JalteNix.Model
         /// </summary>
         public tres_user_permission_t ToStruct()
         {
-            var res = new tres_user_permission_t()
+            return new tres_user_permission_t()
                 {
                     email = Email.Convert(),
                     permission = (uint)UserRole
                 };
-            return res;
         }
     }
 }
