@@ -22,11 +22,11 @@ namespace JalteNix.Windows
         {
             // Loaded can fire again each time the view is re-added. Clearing SelectedItem before
             // setting index 0 returns both tab controls to their first tab every time.
-            this.tabs1.SelectedItem = null;
-            this.tabs1.SelectedIndex = 0;
+            this.tresorTabs.SelectedItem = null;
+            this.tresorTabs.SelectedIndex = 0;
 
-            this.tabs2.SelectedItem = null;
-            this.tabs2.SelectedIndex = 0;
+            this.usersTabs.SelectedItem = null;
+            this.usersTabs.SelectedIndex = 0;
         }
     }
 }
