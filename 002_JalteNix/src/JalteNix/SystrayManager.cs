@@ -82,7 +82,7 @@
   			// Marshalled to the GUI thread, so this method can be called from any thread.
   			GuiTools.RunOnGuiThread(() => App.Current.SystrayIcon.ToolTipText = text, true);
   		}
-  		protected void BallonWarning(string title, string content, Action<bool> doNotShowChanged = null) {
+  		protected void BalloonWarning(string title, string content, Action<bool> doNotShowChanged = null) {
   			GuiTools.RunOnGuiThread(() => {
   				// The balloon shows the text on one line. The popup keeps the original "\r"
   				// breaks.
@@ -110,7 +110,7 @@
   				var content = "This tresor contains file(s) exceeding the current 1.5GB limit,\rthus they will not be synched.";
   				// A ticked check box means "do not show again", so the flag becomes false.
   				// Unticking it turns the warning back on.
-  				BallonWarning(title, content, x => { Provider.LpData.ShowFileSizeWarning = !x; Provider.LpData.Save(); });
+  				BalloonWarning(title, content, x => { Provider.LpData.ShowFileSizeWarning = !x; Provider.LpData.Save(); });
   			}
   		}
   	}
