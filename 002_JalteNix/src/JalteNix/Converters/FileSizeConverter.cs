@@ -31,11 +31,11 @@ namespace JalteNix.Converters
             // Anything that is not an integer, null included, gives null rather than an error.
             if (!long.TryParse((value ?? "").ToString(), out num)) return null;
 
-            string f = (parameter != null && (parameter is string)) ? (string)parameter : "{0:0.#} {1}";
+            string format = (parameter != null && (parameter is string)) ? (string)parameter : "{0:0.#} {1}";
 
             // minRange GiB forces at least gigabyte units, so small files show as fractions of a
             // GB.
-            return GetAsString(num, SizeRange.GiB, SizeRange.EiB, f);
+            return GetAsString(num, SizeRange.GiB, SizeRange.EiB, format);
         }
 
         

@@ -46,11 +46,11 @@ namespace JalteNix.Converters
         /// </summary>
         public static bool AcceptableValue(object descriptor, object value)
         {
-            string d = SameStringRepresentation(descriptor);
+            string descriptorStr = SameStringRepresentation(descriptor);
             string valueStr = SameStringRepresentation(value);
-            if (!Equals(d, valueStr))
+            if (!Equals(descriptorStr, valueStr))
             {
-                string[] oneOf = d.Split(',');
+                string[] oneOf = descriptorStr.Split(',');
                 return oneOf.Select(x => x.Trim()).Any(x => x == valueStr);
             }
 

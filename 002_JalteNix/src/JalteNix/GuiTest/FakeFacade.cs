@@ -646,10 +646,10 @@ namespace JalteNix.GuiTest
 
         public bool DeleteTresor(string tresorUri)
         {
-            var x = Tresors.FirstOrDefault(y => y.TresorUri == tresorUri);
-            if (x == null)
+            var tresor = Tresors.FirstOrDefault(x => x.TresorUri == tresorUri);
+            if (tresor == null)
                 return false;
-            Tresors.Remove(x);
+            Tresors.Remove(tresor);
             return true;
         }
 
