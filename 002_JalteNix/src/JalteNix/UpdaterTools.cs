@@ -37,12 +37,13 @@ namespace JalteNix
 
         public static void StartUpdaterClient(string exePath, string exeArgs)
         {
-            // Directory of the running executable, which the updater uses as its install target.
-            string svelteExecutable = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            // Directory of the running executable: the new version, whose files the updater copies
+            // over the old one.
+            string sourceDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             // Backups go under the data directory; ProvidePath is expected to create the folder.
             string backupDir = Ctx.Fs.ProvidePath(GuiTools.GetZenlavoDataDir() + "\\backup\\");
 
-            GarneBex.UpdaterClient.UpdateResult res = GarneBex.UpdaterClient.StartUpdate(PipeName, exePath, backupDir, svelteExecutable, exeArgs);
+            GarneBex.UpdaterClient.UpdateResult res = GarneBex.UpdaterClient.StartUpdate(PipeName, exePath, backupDir, sourceDir, exeArgs);
             Ctx.Log.WriteLine("Updater client result: " + res);
             Ctx.Log.WriteLine("Updater client exiting...");
         }
